@@ -1,0 +1,6 @@
+using Prism.Events;
+
+namespace VELVERO.Admin.EventBus
+{
+    public class ErrorEvent : PubSubEvent<string> { }
+}
