@@ -145,7 +145,7 @@ namespace VELVERO.Admin.Services.Service.Menu
                 .ToListAsync();
         }
 
-        public async Task<(bool Success, string Message, long NewId)> CreateMenuAsync(SysMenu input)
+        public async Task<(bool Success, string Message, long NewMenuId)> CreateMenuAsync(SysMenu input)
         {
             if (string.IsNullOrWhiteSpace(input.Title))
                 return (false, "菜单名称不能为空", 0);

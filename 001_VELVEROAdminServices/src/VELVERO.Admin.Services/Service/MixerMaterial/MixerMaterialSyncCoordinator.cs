@@ -43,7 +43,7 @@ namespace VELVERO.Admin.Services.Service.MixerMaterial
             // 轮询兜底（由 SyncPollManager 统一调度）
             pollManager.Register("密炼物料", async () =>
             {
-                var result = await _mixerMaterialService.SyncFromRemoteAsync().ConfigureAwait(false);
+                await _mixerMaterialService.SyncFromRemoteAsync().ConfigureAwait(false);
                 // 无论新增还是更新都推送事件，让前端保持最新
                 _eventAggregator.GetEvent<MixerMaterialChangedEvent>()
                                 .Publish(new MixerMaterialChangedPayload { Action = "poll" });

@@ -1,0 +1,44 @@
+using Microsoft.Extensions.Configuration;
+using Prism.Container.Unity;
+using Prism.Events;
+using Prism.Ioc;
+using SqlSugar;
+using VELVERO.Admin.Core.Session;
+using VELVERO.Admin.Services;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VELVERO.Admin.Tests;
+
+/// <summary>
+/// 按程序的方式组装服务：Prism 容器 + ServiceRegistration，数据目录与数据库放在临时文件夹
+/// </summary>
+public sealed class TestHost : IDisposable
+{
+    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "velvero-tests", Guid.NewGuid().ToString("N"));
+
+    public IContainerExtension Container { get; }
+
+    public TestHost(IDictionary<string, string?>? settings = null)
+    {
+        Directory.CreateDirectory(Folder);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
+        var container = new UnityContainerExtension();
+        ContainerLocator.SetContainerExtension(container);
+        container.RegisterSingleton<IEventAggregator, EventAggregator>();
+        ServiceRegistration.RegisterServices(container,
+            b => b.AddInMemoryCollection(settings ?? new Dictionary<string, string?>()),
+            Path.Combine(Folder, "Admin.NET.db"));
+        Container = container;
+    }
+
+    public T Resolve<T>() => Container.Resolve<T>();
+
+    public ISqlSugarClient Db => Resolve<ISqlSugarClient>();
+
+    public void Dispose()
+    {
+        AppSession.CurrentUser = null;
+        ContainerLocator.ResetContainer();
+    }
+}
