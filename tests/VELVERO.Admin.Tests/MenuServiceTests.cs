@@ -36,13 +36,14 @@ public class MenuServiceTests
 
         Assert.Equal("存在子菜单，请先删除子节点", (await menus.DeleteMenuAsync(rootId)).Message);
 
-        var all = await menus.GetAllMenusForManageAsync();
+        var created = new[] { rootId, childId, homeId };
+        var all = (await menus.GetAllMenusForManageAsync()).Where(m => created.Contains(m.Id)).ToList();
         Assert.Equal(new[] { homeId, rootId, childId }, all.Select(m => m.Id));
         Assert.Equal("账号管理", all.Single(m => m.Id == childId).Title);
 
         Assert.True((await menus.DeleteMenuAsync(childId)).Success);
         Assert.True((await menus.DeleteMenuAsync(rootId)).Success);
-        Assert.Equal(new[] { homeId }, (await menus.GetAllMenusForManageAsync()).Select(m => m.Id));
+        Assert.Equal(new[] { homeId }, (await menus.GetAllMenusForManageAsync()).Select(m => m.Id).Intersect(created));
     }
 
     [Fact]

@@ -1,3 +1,6 @@
+extern alias backend;
+using backend::JeecgBackend;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Prism.Container.Unity;
 using Prism.Events;
@@ -30,6 +33,23 @@ public sealed class TestHost : IDisposable
             b => b.AddInMemoryCollection(settings ?? new Dictionary<string, string?>()),
             Path.Combine(Folder, "Admin.NET.db"));
         Container = container;
+    }
+
+    /// <summary>
+    /// 在本机空闲端口上启动 JeecgBoot 替身，返回指向它的客户端配置（与 appsettings.json 的推荐值一致）
+    /// </summary>
+    public static async Task<(WebApplication Backend, Dictionary<string, string?> Settings)> StartBackendAsync()
+    {
+        var backend = await JeecgBackendHost.StartAsync("http://127.0.0.1:0");
+        var settings = new Dictionary<string, string?>
+        {
+            ["JeecgIntegration:Enabled"] = "true",
+            ["JeecgIntegration:BaseUrl"] = JeecgBackendHost.BaseUrlOf(backend),
+            ["JeecgIntegration:UserListPath"] = "/sys/user/scada/queryUser",
+            ["JeecgIntegration:SyncAllUsersOnJeecgLogin"] = "true",
+            ["JeecgIntegration:DefaultTenantId"] = "1002",
+        };
+        return (backend, settings);
     }
 
     public T Resolve<T>() => Container.Resolve<T>();

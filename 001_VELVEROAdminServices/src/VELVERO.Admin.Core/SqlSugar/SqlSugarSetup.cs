@@ -1,10 +1,11 @@
+using System.Text.Json;
 using SqlSugar;
 using VELVERO.Admin.Core.Entity;
 
 namespace VELVERO.Admin.Core.SqlSugar;
 
 /// <summary>
-/// 本地 SQLite 数据库（Admin.NET.db）初始化：缺表时建表
+/// 本地 SQLite 数据库（Admin.NET.db）初始化：缺表时建表，菜单表为空时写入程序自带菜单（SeedData/sys_menu.json）
 /// </summary>
 public static class SqlSugarSetup
 {
@@ -37,6 +38,17 @@ public static class SqlSugarSetup
         foreach (var table in UserLinkTables)
         {
             db.Ado.ExecuteCommandAsync($"CREATE TABLE IF NOT EXISTS {table} (id INTEGER PRIMARY KEY, user_id INTEGER NOT NULL DEFAULT 0)").GetAwaiter().GetResult();
+        }
+
+        if (!db.Queryable<SysMenu>().AnyAsync().GetAwaiter().GetResult())
+        {
+            using var stream = typeof(SqlSugarSetup).Assembly.GetManifestResourceStream("VELVERO.Admin.Core.SeedData.sys_menu.json")!;
+            var menus = JsonSerializer.Deserialize<List<SysMenu>>(stream, new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+            foreach (var menu in menus)
+            {
+                menu.CreateTime = DateTime.Now;
+                db.Insertable(menu).ExecuteCommandAsync().GetAwaiter().GetResult();
+            }
         }
 
         return db;
