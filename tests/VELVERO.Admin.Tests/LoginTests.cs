@@ -1,6 +1,8 @@
 extern alias backend;
 using JeecgStore = backend::JeecgBackend.Store.JeecgStore;
 using Microsoft.Extensions.DependencyInjection;
+using Prism.Events;
+using VELVERO.Admin.Core.Events;
 using VELVERO.Admin.Core;
 using VELVERO.Admin.Core.Session;
 using VELVERO.Admin.FluentValidation;
@@ -116,6 +118,29 @@ public class LoginTests
         var rows = logs.Snapshot();
         Assert.Contains(rows, l => l.Username == "admin" && l.Success == true && l.RequestType == "WS");
         Assert.Contains(rows, l => l.Username == "zhangsan" && l.Success == false && l.RequestType == "POST");
+    }
+
+    [Fact]
+    public async Task UserChangedSignal_PullsBackendUsersIntoTheMirror()
+    {
+        var (backend, settings) = await TestHost.StartBackendAsync();
+        await using var _ = backend;
+        using var host = new TestHost(settings);
+        var coordinator = host.Resolve<IJeecgUserSyncCoordinator>();
+        coordinator.Start();
+        try
+        {
+            host.Resolve<IEventAggregator>().GetEvent<RemoteCommandReceivedEvent>()
+                .Publish(new RemoteCommandPayload { CommandJson = "{\"cmd\":\"SCADA_USER_CHANGED\",\"action\":\"edit\"}" });
+
+            var expected = backend.Services.GetRequiredService<JeecgStore>().Users.Count;
+            await WaitUntilAsync(() => host.Db.Queryable<JeecgSysUser>().CountAsync().GetAwaiter().GetResult() == expected);
+            Assert.Equal(expected, await host.Db.Queryable<JeecgSysUser>().CountAsync());
+        }
+        finally
+        {
+            coordinator.Stop();
+        }
     }
 
     private static IEnumerable<JeecgCategoryTreeNodeDto> Flatten(JeecgCategoryTreeNodeDto node) =>
