@@ -1,8 +1,9 @@
 extern alias backend;
 using JeecgStore = backend::JeecgBackend.Store.JeecgStore;
 using Microsoft.Extensions.DependencyInjection;
-using Prism.Events;
-using VELVERO.Admin.Core.Events;
+using VELVERO.Admin.Core.Services;
+using ScadaSyncHub = backend::JeecgBackend.Realtime.ScadaSyncHub;
+using BackendUser = backend::JeecgBackend.Store.SysUser;
 using VELVERO.Admin.Core;
 using VELVERO.Admin.Core.Session;
 using VELVERO.Admin.FluentValidation;
@@ -121,33 +122,40 @@ public class LoginTests
     }
 
     [Fact]
-    public async Task UserChangedSignal_PullsBackendUsersIntoTheMirror()
+    public async Task UserAddedOnBackend_ReachesTheMirror_OverTheDeviceChannel()
     {
         var (backend, settings) = await TestHost.StartBackendAsync();
         await using var _ = backend;
         using var host = new TestHost(settings);
         var coordinator = host.Resolve<IJeecgUserSyncCoordinator>();
+        var channel = host.Resolve<ISignalRService>();
+        var hub = backend.Services.GetRequiredService<ScadaSyncHub>();
         coordinator.Start();
+        await channel.ConnectUnifiedDeviceChannelAsync(CancellationToken.None);
         try
         {
-            host.Resolve<IEventAggregator>().GetEvent<RemoteCommandReceivedEvent>()
-                .Publish(new RemoteCommandPayload { CommandJson = "{\"cmd\":\"SCADA_USER_CHANGED\",\"action\":\"edit\"}" });
+            // 开机入队的全量拉取完成后，后端新增用户 → 推送 SCADA_USER_CHANGED → 入队拉取 → 本地镜像
+            var users = backend.Services.GetRequiredService<JeecgStore>().Users;
+            await WaitUntilAsync(() => hub.ConnectionCount > 0 && MirrorCount(host) == users.Count);
+            users.Add(new BackendUser { Id = "1300000000000000009", Username = "lisi", Realname = "李四", CreateTime = DateTime.Now, UpdateTime = DateTime.Now, LoginTenantId = 1002 });
 
-            var expected = backend.Services.GetRequiredService<JeecgStore>().Users.Count;
-            await WaitUntilAsync(() => host.Db.Queryable<JeecgSysUser>().CountAsync().GetAwaiter().GetResult() == expected);
-            Assert.Equal(expected, await host.Db.Queryable<JeecgSysUser>().CountAsync());
+            await WaitUntilAsync(() => MirrorCount(host) == users.Count);
+            Assert.Contains(await host.Db.Queryable<JeecgSysUser>().ToListAsync(), u => u.Username == "lisi");
         }
         finally
         {
+            await channel.DisconnectAsync();
             coordinator.Stop();
         }
     }
+
+    private static int MirrorCount(TestHost host) => host.Db.Queryable<JeecgSysUser>().CountAsync().GetAwaiter().GetResult();
 
     private static IEnumerable<JeecgCategoryTreeNodeDto> Flatten(JeecgCategoryTreeNodeDto node) =>
         new[] { node }.Concat(node.Children.SelectMany(Flatten));
 
     private static async Task WaitUntilAsync(Func<bool> condition)
     {
-        for (var i = 0; i < 50 && !condition(); i++) await Task.Delay(100);
+        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(100);
     }
 }

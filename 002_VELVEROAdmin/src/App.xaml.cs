@@ -1,0 +1,46 @@
+using System.Windows;
+using Prism.Ioc;
+using Prism.Unity;
+using VELVERO.Admin.EventBus;
+using VELVERO.Admin.Filter;
+using VELVERO.Admin.Services;
+using VELVERO.Admin.ViewModels;
+using VELVERO.Admin.Views;
+using VELVERO.Admin.Views.Control;
+using VELVERO.Admin.Views.SysManage;
+
+namespace VELVERO.Admin;
+
+/// <summary>
+/// 程序入口：注册服务、导航视图与对话框，以登录窗口为外壳；登录成功后由 LoginWindowViewModel 打开主窗口
+/// </summary>
+public partial class App : PrismApplication
+{
+    protected override void RegisterTypes(IContainerRegistry containerRegistry)
+    {
+        // 配置（Configuration/appsettings.json）、HttpClient、本地数据库与全部单例服务
+        ServiceRegistration.RegisterServices(containerRegistry);
+
+        // 客户端自身的服务与窗口
+        containerRegistry.RegisterSingleton<IErrorHandler, ErrorHandler>();
+        containerRegistry.RegisterSingleton<GlobalExceptionHandler>();
+        containerRegistry.Register<LoginWindow, LoginWindow>();
+        containerRegistry.Register<MainWindow, MainWindow>();
+
+        // 导航视图（以类名注册）
+        containerRegistry.RegisterForNavigation<MenuTreeView>();
+        containerRegistry.RegisterForNavigation<NotFoundView>();
+        containerRegistry.RegisterForNavigation<DashboardView>();
+        containerRegistry.RegisterForNavigation<LoginSettingsView>();
+
+        // 对话框
+        containerRegistry.RegisterDialog<ServerSettingsDialog, ServerSettingsDialogViewModel>("ServerSettingsDialog");
+    }
+
+    protected override Window CreateShell()
+    {
+        // 全局异常处理：构造时挂接 UI 线程、应用程序域与未观察任务的异常，须先于任何窗口创建
+        Container.Resolve<GlobalExceptionHandler>();
+        return Container.Resolve<LoginWindow>();
+    }
+}
