@@ -26,6 +26,8 @@ public sealed class TestHost : IDisposable
     {
         Directory.CreateDirectory(Folder);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
+        // 用户增量拉取水位记在程序目录（Configuration/jeecg-sync-state.json），每个测试从头开始
+        File.Delete(Path.Combine(AppContext.BaseDirectory, "Configuration", "jeecg-sync-state.json"));
         var container = new UnityContainerExtension();
         ContainerLocator.SetContainerExtension(container);
         container.RegisterSingleton<IEventAggregator, EventAggregator>();
@@ -36,7 +38,7 @@ public sealed class TestHost : IDisposable
     }
 
     /// <summary>
-    /// 在本机空闲端口上启动 JeecgBoot 替身，返回指向它的客户端配置（与 appsettings.json 的推荐值一致）
+    /// 在本机空闲端口上启动 JeecgBoot 替身，返回指向它的客户端配置（覆盖程序 appsettings.json 中的地址）
     /// </summary>
     public static async Task<(WebApplication Backend, Dictionary<string, string?> Settings)> StartBackendAsync()
     {
@@ -45,6 +47,7 @@ public sealed class TestHost : IDisposable
         {
             ["JeecgIntegration:Enabled"] = "true",
             ["JeecgIntegration:BaseUrl"] = JeecgBackendHost.BaseUrlOf(backend),
+            ["JeecgIntegration:WebSocketUrl"] = JeecgBackendHost.WebSocketUrlOf(backend),
             ["JeecgIntegration:UserListPath"] = "/sys/user/scada/queryUser",
             ["JeecgIntegration:SyncAllUsersOnJeecgLogin"] = "true",
             ["JeecgIntegration:DefaultTenantId"] = "1002",
