@@ -69,4 +69,20 @@ public class MenuServiceTests
         Assert.Equal(new[] { "角色管理", "用户管理" }, root.Children.Select(c => c.Title));
         Assert.All(root.Children, c => Assert.Empty(c.Children));
     }
+
+    [Fact]
+    public void MenuAndStatusVocabularies_AgreeInValue_AndListEachValueOnce()
+    {
+        Assert.Equal(MenuTypeEnum.Btn, MenuType.Button);
+        Assert.Equal(StatusEnum.Enable, DefStatus.Enable);
+        Assert.Equal(StatusEnum.Enable, StatusEnum.启用);
+        Assert.Equal(StatusEnum.Enable, StatusEnum.正常);
+        Assert.Equal(MenuTypeEnum.Directory, MenuTypeEnum.目录);
+        Assert.Equal(GenderEnum.Male, GenderEnum.男);
+
+        // 菜单、用户、租户管理页的下拉框由 Enum.GetValues 生成
+        Assert.Equal(new[] { 1, 2 }, Enum.GetValues<StatusEnum>().Select(e => (int)e));
+        Assert.Equal(new[] { 1, 2, 3 }, Enum.GetValues<MenuTypeEnum>().Select(e => (int)e));
+        Assert.Equal(3, Enum.GetValues<GenderEnum>().Length);
+    }
 }
