@@ -120,6 +120,8 @@ public static class Growl
                 SizeToContent = SizeToContent.WidthAndHeight,
                 Content = new StackPanel { Width = 380 }
             };
+            // 被关闭（例如退出登录时关闭其它窗口）后下次重建
+            _fallbackWindow.Closed += (_, _) => _fallbackWindow = null;
         }
         var area = SystemParameters.WorkArea;
         _fallbackWindow.Left = area.Right - 390;
