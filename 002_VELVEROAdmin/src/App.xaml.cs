@@ -41,6 +41,8 @@ public partial class App : PrismApplication
     {
         // 全局异常处理：构造时挂接 UI 线程、应用程序域与未观察任务的异常，须先于任何窗口创建
         Container.Resolve<GlobalExceptionHandler>();
+        // 网络监测、轮询、同步协调器与统一设备通道
+        ServiceRegistration.StartSyncServices(Container);
         return Container.Resolve<LoginWindow>();
     }
 }

@@ -122,31 +122,21 @@ public class LoginTests
     }
 
     [Fact]
-    public async Task UserAddedOnBackend_ReachesTheMirror_OverTheDeviceChannel()
+    public async Task UserAddedOnBackend_ReachesTheMirror_OverTheDeviceChannel_StartedWithTheProgram()
     {
         var (backend, settings) = await TestHost.StartBackendAsync();
         await using var _ = backend;
         using var host = new TestHost(settings);
-        var coordinator = host.Resolve<IJeecgUserSyncCoordinator>();
-        var channel = host.Resolve<ISignalRService>();
         var hub = backend.Services.GetRequiredService<ScadaSyncHub>();
-        coordinator.Start();
-        await channel.ConnectUnifiedDeviceChannelAsync(CancellationToken.None);
-        try
-        {
-            // 开机入队的全量拉取完成后，后端新增用户 → 推送 SCADA_USER_CHANGED → 入队拉取 → 本地镜像
-            var users = backend.Services.GetRequiredService<JeecgStore>().Users;
-            await WaitUntilAsync(() => hub.ConnectionCount > 0 && MirrorCount(host) == users.Count);
-            users.Add(new BackendUser { Id = "1300000000000000009", Username = "lisi", Realname = "李四", CreateTime = DateTime.Now, UpdateTime = DateTime.Now, LoginTenantId = 1002 });
+        host.StartSyncServices();
 
-            await WaitUntilAsync(() => MirrorCount(host) == users.Count);
-            Assert.Contains(await host.Db.Queryable<JeecgSysUser>().ToListAsync(), u => u.Username == "lisi");
-        }
-        finally
-        {
-            await channel.DisconnectAsync();
-            coordinator.Stop();
-        }
+        // 开机入队的全量拉取完成后，后端新增用户 → 推送 SCADA_USER_CHANGED → 入队拉取 → 本地镜像
+        var users = backend.Services.GetRequiredService<JeecgStore>().Users;
+        await WaitUntilAsync(() => hub.ConnectionCount > 0 && MirrorCount(host) == users.Count);
+        users.Add(new BackendUser { Id = "1300000000000000009", Username = "lisi", Realname = "李四", CreateTime = DateTime.Now, UpdateTime = DateTime.Now, LoginTenantId = 1002 });
+
+        await WaitUntilAsync(() => MirrorCount(host) == users.Count);
+        Assert.Contains(await host.Db.Queryable<JeecgSysUser>().ToListAsync(), u => u.Username == "lisi");
     }
 
     private static int MirrorCount(TestHost host) => host.Db.Queryable<JeecgSysUser>().CountAsync().GetAwaiter().GetResult();

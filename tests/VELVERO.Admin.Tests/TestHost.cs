@@ -6,8 +6,10 @@ using Prism.Container.Unity;
 using Prism.Events;
 using Prism.Ioc;
 using SqlSugar;
+using VELVERO.Admin.Core.Services;
 using VELVERO.Admin.Core.Session;
 using VELVERO.Admin.Services;
+using VELVERO.Admin.Services.Service.Jeecg;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -57,10 +59,26 @@ public sealed class TestHost : IDisposable
 
     public T Resolve<T>() => Container.Resolve<T>();
 
+    /// <summary>程序启动的第 3 步：网络监测、轮询、同步协调器与设备通道（Dispose 时停止）</summary>
+    public void StartSyncServices()
+    {
+        _started = true;
+        ServiceRegistration.StartSyncServices(Container);
+    }
+
+    private bool _started;
+
     public ISqlSugarClient Db => Resolve<ISqlSugarClient>();
 
     public void Dispose()
     {
+        if (_started)
+        {
+            Resolve<ISignalRService>().DisconnectAsync().Wait();
+            Resolve<IJeecgUserSyncCoordinator>().Stop();
+            ((UnityContainerExtension)Container).Instance.Dispose();
+        }
+
         AppSession.CurrentUser = null;
         ContainerLocator.ResetContainer();
     }

@@ -3,8 +3,14 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Prism.Ioc;
 using VELVERO.Admin.Core;
+using VELVERO.Admin.Core.Services;
 using VELVERO.Admin.Core.SqlSugar;
 using VELVERO.Admin.Core.Util;
+using VELVERO.Admin.Services.Service.Jeecg;
+using VELVERO.Admin.Services.Service.MixerMaterial;
+using VELVERO.Admin.Services.Service.RawMaterialCard;
+using VELVERO.Admin.Services.Service.RawMaterialEntry;
+using VELVERO.Admin.Services.Service.WarehouseArea;
 
 namespace VELVERO.Admin.Services;
 
@@ -56,5 +62,36 @@ public static class ServiceRegistration
         }
 
         return configuration;
+    }
+
+    /// <summary>
+    /// 程序启动后才运行的同步部件（除自身外无人创建）：每新增一个协调器加在这里
+    /// </summary>
+    private static readonly Type[] SyncCoordinatorTypes =
+    {
+        typeof(MixerMaterialSyncCoordinator),
+        typeof(WarehouseAreaSyncCoordinator),
+        typeof(RawMaterialCardSyncCoordinator),
+        typeof(RawMaterialEntrySyncCoordinator),
+    };
+
+    /// <summary>
+    /// 启动后台同步（程序启动与测试共用）：网络监测、轮询调度、各同步协调器、Jeecg 用户同步，
+    /// 未设置断开连接时连接统一设备通道（WebSocket，收到的命令以 RemoteCommandReceivedEvent 发布）
+    /// </summary>
+    public static void StartSyncServices(IContainerProvider container)
+    {
+        container.Resolve<INetworkMonitor>();
+        container.Resolve<SyncPollManager>();
+        foreach (var type in SyncCoordinatorTypes)
+        {
+            container.Resolve(type);
+        }
+
+        container.Resolve<IJeecgUserSyncCoordinator>().Start();
+        if (!container.Resolve<IConfiguration>().GetValue<bool>("JeecgIntegration:DisconnectConnection"))
+        {
+            _ = container.Resolve<ISignalRService>().ConnectUnifiedDeviceChannelAsync(CancellationToken.None);
+        }
     }
 }
