@@ -32,6 +32,11 @@ public partial class App : PrismApplication
         containerRegistry.RegisterForNavigation<NotFoundView>();
         containerRegistry.RegisterForNavigation<DashboardView>();
         containerRegistry.RegisterForNavigation<LoginSettingsView>();
+        containerRegistry.RegisterForNavigation<RoleManagementView>();
+        containerRegistry.RegisterForNavigation<MenuManagementView>();
+        containerRegistry.RegisterForNavigation<TenantManagementView>();
+        containerRegistry.RegisterForNavigation<DataDictionaryManagementView>();
+        containerRegistry.RegisterForNavigation<CategoryDictionaryManagementView>();
 
         // 对话框
         containerRegistry.RegisterDialog<ServerSettingsDialog, ServerSettingsDialogViewModel>("ServerSettingsDialog");
