@@ -1,12 +1,15 @@
 using System.Windows;
+using Microsoft.Extensions.Configuration;
 using Prism.Ioc;
 using Prism.Unity;
 using VELVERO.Admin.EventBus;
 using VELVERO.Admin.Filter;
 using VELVERO.Admin.Services;
+using VELVERO.Admin.Services.Service.AutoUpdate;
 using VELVERO.Admin.ViewModels;
 using VELVERO.Admin.Views;
 using VELVERO.Admin.Views.Control;
+using VELVERO.Admin.Views.Print;
 using VELVERO.Admin.Views.SysManage;
 
 namespace VELVERO.Admin;
@@ -32,6 +35,9 @@ public partial class App : PrismApplication
         containerRegistry.RegisterForNavigation<NotFoundView>();
         containerRegistry.RegisterForNavigation<DashboardView>();
         containerRegistry.RegisterForNavigation<LoginSettingsView>();
+        containerRegistry.RegisterForNavigation<PrintSettingsView>();
+        containerRegistry.RegisterForNavigation<PrintTemplateListView>();
+        containerRegistry.RegisterForNavigation<PrintBizTemplateBindListView>();
 
         // 对话框
         containerRegistry.RegisterDialog<ServerSettingsDialog, ServerSettingsDialogViewModel>("ServerSettingsDialog");
@@ -43,6 +49,19 @@ public partial class App : PrismApplication
         Container.Resolve<GlobalExceptionHandler>();
         // 网络监测、轮询、同步协调器与统一设备通道
         ServiceRegistration.StartSyncServices(Container);
+        _ = CheckForUpdatesAsync();
         return Container.Resolve<LoginWindow>();
+    }
+
+    /// <summary>
+    /// 自动更新：更新 XML（AutoUpdate:RemoteConfigUrl）提供更新的版本时交给 AutoUpdater 下载
+    /// </summary>
+    private async Task CheckForUpdatesAsync()
+    {
+        var updater = Container.Resolve<IAutoUpdateService>();
+        if (await updater.CheckForUpdatesAsync())
+        {
+            updater.StartUpdate(Container.Resolve<IConfiguration>()["AutoUpdate:RemoteConfigUrl"]!);
+        }
     }
 }

@@ -6,6 +6,7 @@ using VELVERO.Admin.Core;
 using VELVERO.Admin.Core.Services;
 using VELVERO.Admin.Core.SqlSugar;
 using VELVERO.Admin.Core.Util;
+using VELVERO.Admin.Services.Service.AutoUpdate;
 using VELVERO.Admin.Services.Service.Jeecg;
 using VELVERO.Admin.Services.Service.MixerMaterial;
 using VELVERO.Admin.Services.Service.RawMaterialCard;
@@ -60,6 +61,9 @@ public static class ServiceRegistration
                 .ToArray();
             containerRegistry.RegisterManySingleton(type, serviceTypes);
         }
+
+        // 5) 自动更新（读 AutoUpdate:RemoteConfigUrl 的更新 XML）
+        containerRegistry.RegisterSingleton<IAutoUpdateService, AutoUpdateService>();
 
         return configuration;
     }

@@ -18,6 +18,9 @@ public sealed class SeedData
     public List<SysDict>? Dicts { get; init; }
     public List<SysDictItem>? DictItems { get; init; }
     public List<SysLog>? LoginLogs { get; init; }
+    public List<PrintTemplateRow>? PrintTemplates { get; init; }
+    public List<PrintBizTemplateBindRow>? PrintBizTemplateBinds { get; init; }
+    public ClientVersion? ClientVersion { get; init; }
 }
 
 public sealed class JeecgStore
@@ -39,6 +42,8 @@ public sealed class JeecgStore
         Dicts = new EntityTable<SysDict>("sys_dict", _gate, d => d.Id, new ChangeSpec<SysDict>("SYS_DICT_CHANGED", "dictId", d => d.Id), Notify);
         DictItems = new EntityTable<SysDictItem>("sys_dict_item", _gate, i => i.Id, new ChangeSpec<SysDictItem>("SYS_DICT_CHANGED", "dictId", i => i.DictId), Notify);
         LoginLogs = new EntityTable<SysLog>("sys_log", _gate, l => l.Id, null, Notify);
+        PrintTemplates = new EntityTable<PrintTemplateRow>("print_template", _gate, t => t.Id, null, Notify);
+        PrintBizTemplateBinds = new EntityTable<PrintBizTemplateBindRow>("print_biz_template_bind", _gate, b => b.Id, new ChangeSpec<PrintBizTemplateBindRow>("PRINT_BIZ_TEMPLATE_BIND_CHANGED", "bindId", b => b.Id), Notify);
     }
 
     public EntityTable<SysTenant> Tenants { get; }
@@ -51,6 +56,11 @@ public sealed class JeecgStore
     public EntityTable<SysDict> Dicts { get; }
     public EntityTable<SysDictItem> DictItems { get; }
     public EntityTable<SysLog> LoginLogs { get; }
+    public EntityTable<PrintTemplateRow> PrintTemplates { get; }
+    public EntityTable<PrintBizTemplateBindRow> PrintBizTemplateBinds { get; }
+
+    /// <summary>客户端最新版本（/sys/scada/version.xml 的内容；测试可替换）</summary>
+    public ClientVersion ClientVersion { get; set; } = new();
 
     /// <summary>任何表经 Add/Update/Remove 改动后触发（在锁外触发）</summary>
     public event Action<ChangeNotice>? Changed;
@@ -98,6 +108,9 @@ public sealed class JeecgStore
         Dicts.Load(seed.Dicts);
         DictItems.Load(seed.DictItems);
         LoginLogs.Load(seed.LoginLogs);
+        PrintTemplates.Load(seed.PrintTemplates);
+        PrintBizTemplateBinds.Load(seed.PrintBizTemplateBinds);
+        ClientVersion = seed.ClientVersion ?? new ClientVersion();
         lock (_gate) _tokens.Clear();
     }
 
