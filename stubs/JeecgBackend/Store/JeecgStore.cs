@@ -18,6 +18,10 @@ public sealed class SeedData
     public List<SysDict>? Dicts { get; init; }
     public List<SysDictItem>? DictItems { get; init; }
     public List<SysLog>? LoginLogs { get; init; }
+    public List<MesXslWarehouse>? Warehouses { get; init; }
+    public List<MesXslWarehouseArea>? WarehouseAreas { get; init; }
+    public List<MesXslRawMaterialCard>? RawMaterialCards { get; init; }
+    public List<MesMixerMaterial>? MixerMaterials { get; init; }
 }
 
 public sealed class JeecgStore
@@ -39,6 +43,10 @@ public sealed class JeecgStore
         Dicts = new EntityTable<SysDict>("sys_dict", _gate, d => d.Id, new ChangeSpec<SysDict>("SYS_DICT_CHANGED", "dictId", d => d.Id), Notify);
         DictItems = new EntityTable<SysDictItem>("sys_dict_item", _gate, i => i.Id, new ChangeSpec<SysDictItem>("SYS_DICT_CHANGED", "dictId", i => i.DictId), Notify);
         LoginLogs = new EntityTable<SysLog>("sys_log", _gate, l => l.Id, null, Notify);
+        Warehouses = new EntityTable<MesXslWarehouse>("mes_xsl_warehouse", _gate, w => w.Id!, null, Notify);
+        WarehouseAreas = new EntityTable<MesXslWarehouseArea>("mes_xsl_warehouse_area", _gate, a => a.Id!, new ChangeSpec<MesXslWarehouseArea>("MES_WAREHOUSE_AREA_CHANGED", "warehouseAreaId", a => a.Id), Notify);
+        RawMaterialCards = new EntityTable<MesXslRawMaterialCard>("mes_xsl_raw_material_card", _gate, c => c.Id!, new ChangeSpec<MesXslRawMaterialCard>("RAW_MATERIAL_CARD_CHANGED", "cardId", c => c.Id), Notify);
+        MixerMaterials = new EntityTable<MesMixerMaterial>("mes_mixer_material", _gate, m => m.Id!, new ChangeSpec<MesMixerMaterial>("MIXER_MATERIAL_CHANGED", "mixerMaterialId", m => m.Id), Notify);
     }
 
     public EntityTable<SysTenant> Tenants { get; }
@@ -51,6 +59,10 @@ public sealed class JeecgStore
     public EntityTable<SysDict> Dicts { get; }
     public EntityTable<SysDictItem> DictItems { get; }
     public EntityTable<SysLog> LoginLogs { get; }
+    public EntityTable<MesXslWarehouse> Warehouses { get; }
+    public EntityTable<MesXslWarehouseArea> WarehouseAreas { get; }
+    public EntityTable<MesXslRawMaterialCard> RawMaterialCards { get; }
+    public EntityTable<MesMixerMaterial> MixerMaterials { get; }
 
     /// <summary>任何表经 Add/Update/Remove 改动后触发（在锁外触发）</summary>
     public event Action<ChangeNotice>? Changed;
@@ -98,6 +110,10 @@ public sealed class JeecgStore
         Dicts.Load(seed.Dicts);
         DictItems.Load(seed.DictItems);
         LoginLogs.Load(seed.LoginLogs);
+        Warehouses.Load(seed.Warehouses);
+        WarehouseAreas.Load(seed.WarehouseAreas);
+        RawMaterialCards.Load(seed.RawMaterialCards);
+        MixerMaterials.Load(seed.MixerMaterials);
         lock (_gate) _tokens.Clear();
     }
 

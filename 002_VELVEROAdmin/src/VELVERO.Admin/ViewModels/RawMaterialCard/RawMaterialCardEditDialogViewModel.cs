@@ -85,8 +85,8 @@ public class RawMaterialCardEditDialogViewModel : BaseViewModel, IDialogResultab
     {
         try
         {
-            var statusOpts = await _dictSyncService.GetDictOptionsAsync("xslmes_card_status", includeNone: false);
-            var testResultOpts = await _dictSyncService.GetDictOptionsAsync("xslmes_test_result", includeNone: false);
+            var statusOpts = await _dictSyncService.GetDictOptionsAsync("xslmes_card_status", includeAll: false);
+            var testResultOpts = await _dictSyncService.GetDictOptionsAsync("xslmes_test_result", includeAll: false);
 
             StatusOptions.Clear();
             foreach (var item in statusOpts) StatusOptions.Add(item);

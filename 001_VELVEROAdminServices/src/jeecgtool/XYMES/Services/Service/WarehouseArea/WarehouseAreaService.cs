@@ -715,7 +715,7 @@ public class WarehouseAreaService : IWarehouseAreaService, ISingletonDependency
 
         public override void Write(Utf8JsonWriter writer, DateTime? value, JsonSerializerOptions options)
         {
-            if (value.HasValue) writer.WriteStringValue(value.Value.ToString("yyyy-MM-dd"));
+            if (value.HasValue) writer.WriteStringValue(value.Value.ToString("yyyy-MM-dd HH:mm:ss"));
             else writer.WriteNullValue();
         }
     }

@@ -95,6 +95,7 @@ namespace VELVERO.Admin.ViewModels.WarehouseArea
                 Remark = area.Remark,
                 Status = area.Status,
                 TenantId = area.TenantId,
+                UpdateTime = area.UpdateTime,
             };
             RaisePropertyChanged(nameof(IsAddMode));
             RaisePropertyChanged(nameof(DialogTitle));
