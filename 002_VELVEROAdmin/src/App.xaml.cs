@@ -43,6 +43,8 @@ public partial class App : PrismApplication
         containerRegistry.RegisterForNavigation<PrintSettingsView>();
         containerRegistry.RegisterForNavigation<PrintTemplateListView>();
         containerRegistry.RegisterForNavigation<PrintBizTemplateBindListView>();
+        containerRegistry.RegisterForNavigation<Views.WarehouseArea.WarehouseAreaListView>();
+        containerRegistry.RegisterForNavigation<Views.MixerMaterial.MixerMaterialListView>();
 
         // 对话框
         containerRegistry.RegisterDialog<ServerSettingsDialog, ServerSettingsDialogViewModel>("ServerSettingsDialog");

@@ -89,6 +89,7 @@ public static class JeecgBackendHost
         app.MapSysCategory();
         app.MapSysLog();
         app.MapPrintUpdate();
+        app.MapMesWarehouseMaterial();
 
         app.Map(ScadaSyncHub.Path, async (HttpContext ctx, ScadaSyncHub hub) =>
         {

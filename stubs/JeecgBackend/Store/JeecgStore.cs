@@ -21,6 +21,10 @@ public sealed class SeedData
     public List<PrintTemplateRow>? PrintTemplates { get; init; }
     public List<PrintBizTemplateBindRow>? PrintBizTemplateBinds { get; init; }
     public ClientVersion? ClientVersion { get; init; }
+    public List<MesXslWarehouse>? Warehouses { get; init; }
+    public List<MesXslWarehouseArea>? WarehouseAreas { get; init; }
+    public List<MesXslRawMaterialCard>? RawMaterialCards { get; init; }
+    public List<MesMixerMaterial>? MixerMaterials { get; init; }
 }
 
 public sealed class JeecgStore
@@ -44,6 +48,10 @@ public sealed class JeecgStore
         LoginLogs = new EntityTable<SysLog>("sys_log", _gate, l => l.Id, null, Notify);
         PrintTemplates = new EntityTable<PrintTemplateRow>("print_template", _gate, t => t.Id, null, Notify);
         PrintBizTemplateBinds = new EntityTable<PrintBizTemplateBindRow>("print_biz_template_bind", _gate, b => b.Id, new ChangeSpec<PrintBizTemplateBindRow>("PRINT_BIZ_TEMPLATE_BIND_CHANGED", "bindId", b => b.Id), Notify);
+        Warehouses = new EntityTable<MesXslWarehouse>("mes_xsl_warehouse", _gate, w => w.Id!, null, Notify);
+        WarehouseAreas = new EntityTable<MesXslWarehouseArea>("mes_xsl_warehouse_area", _gate, a => a.Id!, new ChangeSpec<MesXslWarehouseArea>("MES_WAREHOUSE_AREA_CHANGED", "warehouseAreaId", a => a.Id), Notify);
+        RawMaterialCards = new EntityTable<MesXslRawMaterialCard>("mes_xsl_raw_material_card", _gate, c => c.Id!, new ChangeSpec<MesXslRawMaterialCard>("RAW_MATERIAL_CARD_CHANGED", "cardId", c => c.Id), Notify);
+        MixerMaterials = new EntityTable<MesMixerMaterial>("mes_mixer_material", _gate, m => m.Id!, new ChangeSpec<MesMixerMaterial>("MIXER_MATERIAL_CHANGED", "mixerMaterialId", m => m.Id), Notify);
     }
 
     public EntityTable<SysTenant> Tenants { get; }
@@ -61,6 +69,10 @@ public sealed class JeecgStore
 
     /// <summary>客户端最新版本（/sys/scada/version.xml 的内容；测试可替换）</summary>
     public ClientVersion ClientVersion { get; set; } = new();
+    public EntityTable<MesXslWarehouse> Warehouses { get; }
+    public EntityTable<MesXslWarehouseArea> WarehouseAreas { get; }
+    public EntityTable<MesXslRawMaterialCard> RawMaterialCards { get; }
+    public EntityTable<MesMixerMaterial> MixerMaterials { get; }
 
     /// <summary>任何表经 Add/Update/Remove 改动后触发（在锁外触发）</summary>
     public event Action<ChangeNotice>? Changed;
@@ -111,6 +123,10 @@ public sealed class JeecgStore
         PrintTemplates.Load(seed.PrintTemplates);
         PrintBizTemplateBinds.Load(seed.PrintBizTemplateBinds);
         ClientVersion = seed.ClientVersion ?? new ClientVersion();
+        Warehouses.Load(seed.Warehouses);
+        WarehouseAreas.Load(seed.WarehouseAreas);
+        RawMaterialCards.Load(seed.RawMaterialCards);
+        MixerMaterials.Load(seed.MixerMaterials);
         lock (_gate) _tokens.Clear();
     }
 
