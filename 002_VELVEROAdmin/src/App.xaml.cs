@@ -32,6 +32,9 @@ public partial class App : PrismApplication
         containerRegistry.RegisterForNavigation<NotFoundView>();
         containerRegistry.RegisterForNavigation<DashboardView>();
         containerRegistry.RegisterForNavigation<LoginSettingsView>();
+        containerRegistry.RegisterForNavigation<Views.Supplier.SupplierListView>();
+        containerRegistry.RegisterForNavigation<Views.Customer.CustomerListView>();
+        containerRegistry.RegisterForNavigation<Views.Vehicle.VehicleListView>();
 
         // 对话框
         containerRegistry.RegisterDialog<ServerSettingsDialog, ServerSettingsDialogViewModel>("ServerSettingsDialog");

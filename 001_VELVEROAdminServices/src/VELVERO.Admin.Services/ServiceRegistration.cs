@@ -73,6 +73,8 @@ public static class ServiceRegistration
         typeof(WarehouseAreaSyncCoordinator),
         typeof(RawMaterialCardSyncCoordinator),
         typeof(RawMaterialEntrySyncCoordinator),
+        typeof(Service.Supplier.SupplierSyncCoordinator),
+        typeof(Service.Vehicle.VehicleSyncCoordinator),
     };
 
     /// <summary>

@@ -18,6 +18,9 @@ public sealed class SeedData
     public List<SysDict>? Dicts { get; init; }
     public List<SysDictItem>? DictItems { get; init; }
     public List<SysLog>? LoginLogs { get; init; }
+    public List<MesXslSupplier>? Suppliers { get; init; }
+    public List<MesXslCustomer>? Customers { get; init; }
+    public List<MesXslVehicle>? Vehicles { get; init; }
 }
 
 public sealed class JeecgStore
@@ -39,6 +42,9 @@ public sealed class JeecgStore
         Dicts = new EntityTable<SysDict>("sys_dict", _gate, d => d.Id, new ChangeSpec<SysDict>("SYS_DICT_CHANGED", "dictId", d => d.Id), Notify);
         DictItems = new EntityTable<SysDictItem>("sys_dict_item", _gate, i => i.Id, new ChangeSpec<SysDictItem>("SYS_DICT_CHANGED", "dictId", i => i.DictId), Notify);
         LoginLogs = new EntityTable<SysLog>("sys_log", _gate, l => l.Id, null, Notify);
+        Suppliers = new EntityTable<MesXslSupplier>("mes_xsl_supplier", _gate, r => r.Id, new ChangeSpec<MesXslSupplier>("MES_SUPPLIER_CHANGED", "supplierId", r => r.Id), Notify);
+        Customers = new EntityTable<MesXslCustomer>("mes_xsl_customer", _gate, r => r.Id, new ChangeSpec<MesXslCustomer>("MES_CUSTOMER_CHANGED", "customerId", r => r.Id), Notify);
+        Vehicles = new EntityTable<MesXslVehicle>("mes_xsl_vehicle", _gate, r => r.Id, new ChangeSpec<MesXslVehicle>("MES_VEHICLE_CHANGED", "vehicleId", r => r.Id), Notify);
     }
 
     public EntityTable<SysTenant> Tenants { get; }
@@ -51,6 +57,9 @@ public sealed class JeecgStore
     public EntityTable<SysDict> Dicts { get; }
     public EntityTable<SysDictItem> DictItems { get; }
     public EntityTable<SysLog> LoginLogs { get; }
+    public EntityTable<MesXslSupplier> Suppliers { get; }
+    public EntityTable<MesXslCustomer> Customers { get; }
+    public EntityTable<MesXslVehicle> Vehicles { get; }
 
     /// <summary>任何表经 Add/Update/Remove 改动后触发（在锁外触发）</summary>
     public event Action<ChangeNotice>? Changed;
@@ -98,6 +107,9 @@ public sealed class JeecgStore
         Dicts.Load(seed.Dicts);
         DictItems.Load(seed.DictItems);
         LoginLogs.Load(seed.LoginLogs);
+        Suppliers.Load(seed.Suppliers);
+        Customers.Load(seed.Customers);
+        Vehicles.Load(seed.Vehicles);
         lock (_gate) _tokens.Clear();
     }
 

@@ -110,10 +110,23 @@ public interface IRawMaterialEntryService
 }
 
 /// <summary>
-/// 供应商服务
+/// 供应商服务（离线缓存 + 待推送队列；重连推送由 SupplierSyncCoordinator 触发）
 /// </summary>
 public interface ISupplierService
 {
+    Task<SupplierPageResult> PageAsync(int pageNo, int pageSize, string? supplierCode = null, string? supplierName = null,
+        string? supplierShortName = null, string? erpCode = null, string? status = null, CancellationToken ct = default);
+
+    Task<MesXslSupplier?> GetByIdAsync(string id, CancellationToken ct = default);
+
+    Task<bool> AddAsync(MesXslSupplier supplier, CancellationToken ct = default);
+
+    Task<bool> EditAsync(MesXslSupplier supplier, CancellationToken ct = default);
+
+    Task<bool> DeleteAsync(string id, CancellationToken ct = default);
+
+    Task<bool> UpdateStatusAsync(string id, string newStatus, CancellationToken ct = default);
+
     /// <summary>网络恢复后推送本地待同步操作</summary>
     Task<PushPendingResult> PushPendingOnReconnectAsync(CancellationToken ct = default);
 }
