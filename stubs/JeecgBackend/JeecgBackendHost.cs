@@ -90,6 +90,7 @@ public static class JeecgBackendHost
         app.MapSysLog();
         app.MapPrintUpdate();
         app.MapMesWarehouseMaterial();
+        app.MapXslPartners();
 
         app.Map(ScadaSyncHub.Path, async (HttpContext ctx, ScadaSyncHub hub) =>
         {

@@ -77,6 +77,10 @@ public static class ServiceRegistration
         typeof(WarehouseAreaSyncCoordinator),
         typeof(RawMaterialCardSyncCoordinator),
         typeof(RawMaterialEntrySyncCoordinator),
+        typeof(Service.Supplier.SupplierSyncCoordinator),
+        typeof(Service.Vehicle.VehicleSyncCoordinator),
+        // 客户没有协调器：由服务自身在恢复联网时推送待上传操作、把 MES_CUSTOMER_CHANGED 转为 CustomerChangedEvent
+        typeof(Service.Customer.CustomerService),
     };
 
     /// <summary>

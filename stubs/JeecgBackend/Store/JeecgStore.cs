@@ -25,6 +25,9 @@ public sealed class SeedData
     public List<MesXslWarehouseArea>? WarehouseAreas { get; init; }
     public List<MesXslRawMaterialCard>? RawMaterialCards { get; init; }
     public List<MesMixerMaterial>? MixerMaterials { get; init; }
+    public List<MesXslSupplier>? Suppliers { get; init; }
+    public List<MesXslCustomer>? Customers { get; init; }
+    public List<MesXslVehicle>? Vehicles { get; init; }
 }
 
 public sealed class JeecgStore
@@ -52,6 +55,9 @@ public sealed class JeecgStore
         WarehouseAreas = new EntityTable<MesXslWarehouseArea>("mes_xsl_warehouse_area", _gate, a => a.Id!, new ChangeSpec<MesXslWarehouseArea>("MES_WAREHOUSE_AREA_CHANGED", "warehouseAreaId", a => a.Id), Notify);
         RawMaterialCards = new EntityTable<MesXslRawMaterialCard>("mes_xsl_raw_material_card", _gate, c => c.Id!, new ChangeSpec<MesXslRawMaterialCard>("RAW_MATERIAL_CARD_CHANGED", "cardId", c => c.Id), Notify);
         MixerMaterials = new EntityTable<MesMixerMaterial>("mes_mixer_material", _gate, m => m.Id!, new ChangeSpec<MesMixerMaterial>("MIXER_MATERIAL_CHANGED", "mixerMaterialId", m => m.Id), Notify);
+        Suppliers = new EntityTable<MesXslSupplier>("mes_xsl_supplier", _gate, r => r.Id, new ChangeSpec<MesXslSupplier>("MES_SUPPLIER_CHANGED", "supplierId", r => r.Id), Notify);
+        Customers = new EntityTable<MesXslCustomer>("mes_xsl_customer", _gate, r => r.Id, new ChangeSpec<MesXslCustomer>("MES_CUSTOMER_CHANGED", "customerId", r => r.Id), Notify);
+        Vehicles = new EntityTable<MesXslVehicle>("mes_xsl_vehicle", _gate, r => r.Id, new ChangeSpec<MesXslVehicle>("MES_VEHICLE_CHANGED", "vehicleId", r => r.Id), Notify);
     }
 
     public EntityTable<SysTenant> Tenants { get; }
@@ -73,6 +79,9 @@ public sealed class JeecgStore
     public EntityTable<MesXslWarehouseArea> WarehouseAreas { get; }
     public EntityTable<MesXslRawMaterialCard> RawMaterialCards { get; }
     public EntityTable<MesMixerMaterial> MixerMaterials { get; }
+    public EntityTable<MesXslSupplier> Suppliers { get; }
+    public EntityTable<MesXslCustomer> Customers { get; }
+    public EntityTable<MesXslVehicle> Vehicles { get; }
 
     /// <summary>任何表经 Add/Update/Remove 改动后触发（在锁外触发）</summary>
     public event Action<ChangeNotice>? Changed;
@@ -127,6 +136,9 @@ public sealed class JeecgStore
         WarehouseAreas.Load(seed.WarehouseAreas);
         RawMaterialCards.Load(seed.RawMaterialCards);
         MixerMaterials.Load(seed.MixerMaterials);
+        Suppliers.Load(seed.Suppliers);
+        Customers.Load(seed.Customers);
+        Vehicles.Load(seed.Vehicles);
         lock (_gate) _tokens.Clear();
     }
 
