@@ -32,6 +32,8 @@ public partial class App : PrismApplication
         containerRegistry.RegisterForNavigation<NotFoundView>();
         containerRegistry.RegisterForNavigation<DashboardView>();
         containerRegistry.RegisterForNavigation<LoginSettingsView>();
+        containerRegistry.RegisterForNavigation<Views.WeightRecord.WeightRecordListView>();
+        containerRegistry.RegisterForNavigation<Views.WeightRecord.WeightRecordOperationView>();
 
         // 对话框
         containerRegistry.RegisterDialog<ServerSettingsDialog, ServerSettingsDialogViewModel>("ServerSettingsDialog");

@@ -88,6 +88,7 @@ public static class JeecgBackendHost
         app.MapSysTenant();
         app.MapSysCategory();
         app.MapSysLog();
+        app.MapMesWeightRecord();
 
         app.Map(ScadaSyncHub.Path, async (HttpContext ctx, ScadaSyncHub hub) =>
         {

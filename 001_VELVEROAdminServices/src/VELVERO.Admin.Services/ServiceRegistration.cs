@@ -73,6 +73,7 @@ public static class ServiceRegistration
         typeof(WarehouseAreaSyncCoordinator),
         typeof(RawMaterialCardSyncCoordinator),
         typeof(RawMaterialEntrySyncCoordinator),
+        typeof(Service.WeightRecord.WeightRecordSyncCoordinator),
     };
 
     /// <summary>

@@ -18,6 +18,7 @@ public sealed class SeedData
     public List<SysDict>? Dicts { get; init; }
     public List<SysDictItem>? DictItems { get; init; }
     public List<SysLog>? LoginLogs { get; init; }
+    public List<MesXslWeightRecord>? WeightRecords { get; init; }
 }
 
 public sealed class JeecgStore
@@ -39,6 +40,7 @@ public sealed class JeecgStore
         Dicts = new EntityTable<SysDict>("sys_dict", _gate, d => d.Id, new ChangeSpec<SysDict>("SYS_DICT_CHANGED", "dictId", d => d.Id), Notify);
         DictItems = new EntityTable<SysDictItem>("sys_dict_item", _gate, i => i.Id, new ChangeSpec<SysDictItem>("SYS_DICT_CHANGED", "dictId", i => i.DictId), Notify);
         LoginLogs = new EntityTable<SysLog>("sys_log", _gate, l => l.Id, null, Notify);
+        WeightRecords = new EntityTable<MesXslWeightRecord>("mes_xsl_weight_record", _gate, r => r.Id, new ChangeSpec<MesXslWeightRecord>("MES_WEIGHT_RECORD_CHANGED", "weightRecordId", r => r.Id), Notify);
     }
 
     public EntityTable<SysTenant> Tenants { get; }
@@ -51,6 +53,7 @@ public sealed class JeecgStore
     public EntityTable<SysDict> Dicts { get; }
     public EntityTable<SysDictItem> DictItems { get; }
     public EntityTable<SysLog> LoginLogs { get; }
+    public EntityTable<MesXslWeightRecord> WeightRecords { get; }
 
     /// <summary>任何表经 Add/Update/Remove 改动后触发（在锁外触发）</summary>
     public event Action<ChangeNotice>? Changed;
@@ -98,6 +101,7 @@ public sealed class JeecgStore
         Dicts.Load(seed.Dicts);
         DictItems.Load(seed.DictItems);
         LoginLogs.Load(seed.LoginLogs);
+        WeightRecords.Load(seed.WeightRecords);
         lock (_gate) _tokens.Clear();
     }
 
