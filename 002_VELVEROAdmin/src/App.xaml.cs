@@ -48,6 +48,8 @@ public partial class App : PrismApplication
         containerRegistry.RegisterForNavigation<Views.Supplier.SupplierListView>();
         containerRegistry.RegisterForNavigation<Views.Customer.CustomerListView>();
         containerRegistry.RegisterForNavigation<Views.Vehicle.VehicleListView>();
+        containerRegistry.RegisterForNavigation<Views.WeightRecord.WeightRecordListView>();
+        containerRegistry.RegisterForNavigation<Views.WeightRecord.WeightRecordOperationView>();
 
         // 对话框
         containerRegistry.RegisterDialog<ServerSettingsDialog, ServerSettingsDialogViewModel>("ServerSettingsDialog");

@@ -91,6 +91,7 @@ public static class JeecgBackendHost
         app.MapPrintUpdate();
         app.MapMesWarehouseMaterial();
         app.MapXslPartners();
+        app.MapMesWeightRecord();
 
         app.Map(ScadaSyncHub.Path, async (HttpContext ctx, ScadaSyncHub hub) =>
         {

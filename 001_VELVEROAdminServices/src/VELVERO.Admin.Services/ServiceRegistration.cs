@@ -81,6 +81,7 @@ public static class ServiceRegistration
         typeof(Service.Vehicle.VehicleSyncCoordinator),
         // 客户没有协调器：由服务自身在恢复联网时推送待上传操作、把 MES_CUSTOMER_CHANGED 转为 CustomerChangedEvent
         typeof(Service.Customer.CustomerService),
+        typeof(Service.WeightRecord.WeightRecordSyncCoordinator),
     };
 
     /// <summary>

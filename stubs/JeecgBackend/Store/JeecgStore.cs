@@ -28,6 +28,7 @@ public sealed class SeedData
     public List<MesXslSupplier>? Suppliers { get; init; }
     public List<MesXslCustomer>? Customers { get; init; }
     public List<MesXslVehicle>? Vehicles { get; init; }
+    public List<MesXslWeightRecord>? WeightRecords { get; init; }
 }
 
 public sealed class JeecgStore
@@ -58,6 +59,7 @@ public sealed class JeecgStore
         Suppliers = new EntityTable<MesXslSupplier>("mes_xsl_supplier", _gate, r => r.Id, new ChangeSpec<MesXslSupplier>("MES_SUPPLIER_CHANGED", "supplierId", r => r.Id), Notify);
         Customers = new EntityTable<MesXslCustomer>("mes_xsl_customer", _gate, r => r.Id, new ChangeSpec<MesXslCustomer>("MES_CUSTOMER_CHANGED", "customerId", r => r.Id), Notify);
         Vehicles = new EntityTable<MesXslVehicle>("mes_xsl_vehicle", _gate, r => r.Id, new ChangeSpec<MesXslVehicle>("MES_VEHICLE_CHANGED", "vehicleId", r => r.Id), Notify);
+        WeightRecords = new EntityTable<MesXslWeightRecord>("mes_xsl_weight_record", _gate, r => r.Id, new ChangeSpec<MesXslWeightRecord>("MES_WEIGHT_RECORD_CHANGED", "weightRecordId", r => r.Id), Notify);
     }
 
     public EntityTable<SysTenant> Tenants { get; }
@@ -82,6 +84,7 @@ public sealed class JeecgStore
     public EntityTable<MesXslSupplier> Suppliers { get; }
     public EntityTable<MesXslCustomer> Customers { get; }
     public EntityTable<MesXslVehicle> Vehicles { get; }
+    public EntityTable<MesXslWeightRecord> WeightRecords { get; }
 
     /// <summary>任何表经 Add/Update/Remove 改动后触发（在锁外触发）</summary>
     public event Action<ChangeNotice>? Changed;
@@ -139,6 +142,7 @@ public sealed class JeecgStore
         Suppliers.Load(seed.Suppliers);
         Customers.Load(seed.Customers);
         Vehicles.Load(seed.Vehicles);
+        WeightRecords.Load(seed.WeightRecords);
         lock (_gate) _tokens.Clear();
     }
 
