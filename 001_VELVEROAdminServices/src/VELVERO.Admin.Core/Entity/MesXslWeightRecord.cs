@@ -3,7 +3,7 @@ namespace VELVERO.Admin.Core.Entity;
 /// <summary>
 /// 磅单（/xslmes/mesXslWeightRecord）。单号、单据状态、净重、已入场重量由服务端填写
 /// </summary>
-public class MesXslWeightRecord
+public class MesXslWeightRecord : IMesSyncEntity
 {
     public string? Id { get; set; }
 
@@ -65,4 +65,7 @@ public class MesXslWeightRecord
     public DateTime? CreateTime { get; set; }
 
     public DateTime? UpdateTime { get; set; }
+
+    /// <summary>磅单没有启停状态</summary>
+    string? IMesSyncEntity.Status { get => null; set { } }
 }

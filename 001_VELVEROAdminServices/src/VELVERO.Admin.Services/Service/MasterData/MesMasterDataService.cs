@@ -13,7 +13,7 @@ using VELVERO.Admin.Core.Services;
 namespace VELVERO.Admin.Services.Service.MasterData;
 
 /// <summary>
-/// 基础档案服务（供应商、客户、车辆）的共用部分，与 WarehouseAreaService 同一模式：
+/// 基础档案服务（供应商、客户、车辆）与磅单服务的共用部分，与 WarehouseAreaService 同一模式：
 /// 远端优先；本地 JSON 缓存；离线时操作写入待推送队列（新增用 "local-…" 临时 Id），
 /// 重连后按顺序重放，以 updateTime 锚点（车辆另有 version）判断冲突，冲突时保留服务器版本。
 /// </summary>
@@ -85,12 +85,17 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
     /// <summary>发布本实体的变更事件（*ChangedEvent）</summary>
     protected abstract void PublishChanged(string action, string? id);
 
+    /// <summary>重放修改/删除前，锚点为空（记录从未修改过）时是否也比对服务器的 updateTime</summary>
+    protected virtual bool CheckEmptyAnchor => false;
+
     #region 增删改查（子类的接口实现）
 
     /// <summary>
-    /// 分页：在线时先全量拉取刷新缓存，失败或离线用本地缓存；叠加待推送操作后过滤、按创建时间倒序分页
+    /// 分页：在线时先全量拉取刷新缓存，失败或离线用本地缓存；叠加待推送操作后过滤、倒序分页
     /// </summary>
-    protected async Task<(List<T> Records, int Total)> PageCoreAsync(int pageNo, int pageSize, Func<T, bool> filter, CancellationToken ct)
+    /// <param name="orderKey">倒序排序键；为空时按创建时间</param>
+    protected async Task<(List<T> Records, int Total)> PageCoreAsync(int pageNo, int pageSize, Func<T, bool> filter, CancellationToken ct,
+        Func<T, object?>? orderKey = null)
     {
         List<T>? remote = null;
         if (_networkMonitor.IsOnline)
@@ -110,7 +115,7 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
 
         List<T> all;
         lock (_cacheLock) all = ApplyPendingOpsSnapshotUnsafe(remote ?? _localCache);
-        var filtered = all.Where(filter).OrderByDescending(v => v.CreateTime ?? DateTime.MinValue).ToList();
+        var filtered = all.Where(filter).OrderByDescending(orderKey ?? (v => v.CreateTime ?? DateTime.MinValue)).ToList();
         return (filtered.Skip(Math.Max(0, (pageNo - 1) * pageSize)).Take(pageSize).ToList(), filtered.Count);
     }
 
@@ -156,8 +161,9 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
         {
             try
             {
-                var (ok, _) = await SendAsync(HttpMethod.Post, "add", "", WithoutTempId(local), ct).ConfigureAwait(false);
-                // 服务端分配正式 Id，列表下次拉取即得，不把临时 Id 写入缓存
+                var (ok, _, saved) = await SendAsync(HttpMethod.Post, "add", "", WithoutTempId(local), ct).ConfigureAwait(false);
+                // 服务端分配正式 Id：返回了保存后的记录则写入缓存，否则下次拉取即得；不把临时 Id 写入缓存
+                if (saved != null) UpsertLocalCache(saved);
                 if (ok) return true;
                 _logger.Warning($"[{_entityName}新增] 远端返回失败");
                 return false;
@@ -186,8 +192,8 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
         {
             try
             {
-                var (ok, isConflict) = await SendAsync(HttpMethod.Post, "edit", "", local, ct).ConfigureAwait(false);
-                if (ok) { UpsertLocalCache(local); return true; }
+                var (ok, isConflict, saved) = await SendAsync(HttpMethod.Post, "edit", "", local, ct).ConfigureAwait(false);
+                if (ok) { UpsertLocalCache(saved ?? local); return true; }
                 _logger.Warning(isConflict ? $"[{_entityName}修改] 数据已被他人修改 id={local.Id}" : $"[{_entityName}修改] 远端返回失败 id={local.Id}");
                 return false;
             }
@@ -221,7 +227,7 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
         {
             try
             {
-                var (ok, _) = await SendAsync(HttpMethod.Delete, "delete", $"id={Uri.EscapeDataString(id)}&", null, ct).ConfigureAwait(false);
+                var (ok, _, _) = await SendAsync(HttpMethod.Delete, "delete", $"id={Uri.EscapeDataString(id)}&", null, ct).ConfigureAwait(false);
                 if (ok) RemoveFromLocalCache(id);
                 return ok;
             }
@@ -295,8 +301,8 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
     private async Task<bool> RemoteUpdateStatusAsync(string id, string newStatus, CancellationToken ct)
         => (await SendAsync(HttpMethod.Post, "updateStatus", $"id={Uri.EscapeDataString(id)}&status={newStatus}&", null, ct).ConfigureAwait(false)).Ok;
 
-    /// <summary>发送增删改请求：有 code 时 code==200 为成功；失败且 message 含“已被他人修改”为版本冲突</summary>
-    private async Task<(bool Ok, bool IsConflict)> SendAsync(HttpMethod method, string action, string query, T? body, CancellationToken ct)
+    /// <summary>发送增删改请求：有 code 时 code==200 为成功；失败且 message 含“已被他人修改”为版本冲突；成功且 result 为对象时为服务端保存后的记录</summary>
+    private async Task<(bool Ok, bool IsConflict, T? Saved)> SendAsync(HttpMethod method, string action, string query, T? body, CancellationToken ct)
     {
         var url = Url(action, query);
         using var request = new HttpRequestMessage(method, url);
@@ -304,7 +310,7 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
         else if (method == HttpMethod.Post) request.Content = new StringContent(string.Empty);
         using var client = CreateClient();
         var resp = await client.SendAsync(request, ct).ConfigureAwait(false);
-        if (!resp.IsSuccessStatusCode) { _logger.Warning($"[{_entityName}] {method} {url} HTTP {(int)resp.StatusCode}"); return (false, false); }
+        if (!resp.IsSuccessStatusCode) { _logger.Warning($"[{_entityName}] {method} {url} HTTP {(int)resp.StatusCode}"); return (false, false, null); }
         try
         {
             using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
@@ -312,9 +318,12 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
             var ok = root.TryGetProperty("code", out var codeEl) ? codeEl.GetInt32() == 200
                 : !root.TryGetProperty("success", out var successEl) || successEl.GetBoolean();
             var isConflict = !ok && root.TryGetProperty("message", out var msgEl) && (msgEl.GetString() ?? "").Contains("已被他人修改");
-            return (ok, isConflict);
+            var saved = ok && root.TryGetProperty("result", out var resultEl) && resultEl.ValueKind == JsonValueKind.Object
+                ? resultEl.Deserialize<T>(_jsonOpts)
+                : null;
+            return (ok, isConflict, saved);
         }
-        catch { return (true, false); }
+        catch { return (true, false, null); }
     }
 
     #endregion
@@ -422,7 +431,7 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
                         RemoveFromLocalCache(op.EntityId);
                         return ReplayResult.Conflict;
                     }
-                    if (op.AnchorUpdateTime != null && remote.UpdateTime != op.AnchorUpdateTime)
+                    if ((op.AnchorUpdateTime != null || CheckEmptyAnchor) && remote.UpdateTime != op.AnchorUpdateTime)
                     {
                         UpsertLocalCache(remote);
                         return ReplayResult.Conflict;
@@ -432,7 +441,7 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
                         return (await SendAsync(HttpMethod.Delete, "delete", $"id={Uri.EscapeDataString(op.EntityId)}&", null, ct).ConfigureAwait(false)).Ok
                             ? ReplayResult.Done : ReplayResult.Failed;
                     }
-                    var (editOk, editConflict) = await SendAsync(HttpMethod.Post, "edit", "", op.Entity, ct).ConfigureAwait(false);
+                    var (editOk, editConflict, _) = await SendAsync(HttpMethod.Post, "edit", "", op.Entity, ct).ConfigureAwait(false);
                     if (editConflict)
                     {
                         UpsertLocalCache(remote);
