@@ -45,6 +45,7 @@ public partial class App : PrismApplication
         containerRegistry.RegisterForNavigation<PrintBizTemplateBindListView>();
         containerRegistry.RegisterForNavigation<Views.WarehouseArea.WarehouseAreaListView>();
         containerRegistry.RegisterForNavigation<Views.MixerMaterial.MixerMaterialListView>();
+        containerRegistry.RegisterForNavigation<Views.RawMaterialCard.RawMaterialCardListView>();
         containerRegistry.RegisterForNavigation<Views.Supplier.SupplierListView>();
         containerRegistry.RegisterForNavigation<Views.Customer.CustomerListView>();
         containerRegistry.RegisterForNavigation<Views.Vehicle.VehicleListView>();

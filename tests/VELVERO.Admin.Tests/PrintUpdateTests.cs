@@ -63,7 +63,7 @@ public class PrintUpdateTests
     }
 
     [Fact]
-    public async Task CardTemplate_RenderedWithItsValues_AndSentToTheAgentAsAJob()
+    public async Task CardPrintData_RenderedWithTheCardsValues_AndSentToTheAgentAsAJob()
     {
         var (backend, settings) = await TestHost.StartBackendAsync();
         await using var _ = backend;
@@ -71,21 +71,27 @@ public class PrintUpdateTests
         var jobs = Path.Combine(host.Folder, "jobs");
         await using var agent = await PrintDotAgentHost.StartAsync("http://127.0.0.1:0", jobs);
         PrintDotSettings.Current.WsUrl = PrintDotAgentHost.WsUrlOf(agent);
+        var cards = host.Resolve<IRawMaterialCardService>();
 
-        var template = (await host.Resolve<IPrintTemplateService>().ListAsync()).Single(t => t.TemplateCode == CardTemplateCode);
-        var card = new JsonObject { ["barcode"] = "RM20260301-0007", ["materialName"] = "天然橡胶 SCR10", ["batchNo"] = "B20260301", ["totalWeight"] = 1250.5 };
-        var html = NativePrintRenderService.RenderToHtml(template.TemplateJson!, card);
-        Assert.Contains("left:4mm;top:12mm;width:62mm;height:6mm;\">物料：天然橡胶 SCR10</div>", html);
-        Assert.Contains("重量：1250.5 kg", html);
-        Assert.Contains("data-value=\"RM20260301-0007\"", html);
+        var (templateJson, printDataJson, error) = await cards.PrepareNativePrintAsync("1820000000000000001");
+        Assert.Null(error);
+        var html = NativePrintRenderService.RenderToHtml(templateJson, JsonNode.Parse(printDataJson)!.AsObject());
+        Assert.Contains("left:4mm;top:12mm;width:62mm;height:6mm;\">物料：天然橡胶 SMR20</div>", html);
+        Assert.Contains("重量：1000 kg    库区：A01", html);
+        Assert.Contains("data-value=\"SMR20-20260110-001\"", html);
 
-        var pdf = MinimalPdf("RM20260301-0007 B20260301 1250.5 kg");
+        var pdf = MinimalPdf("SMR20-20260110-001 1000 kg");
         var dot = host.Resolve<IPrintDotService>();
-        await dot.PrintAsync(PrintDotAgentHost.Printers[0], Convert.ToBase64String(pdf), template.TemplateName!, 1);
+        await dot.PrintAsync(PrintDotAgentHost.Printers[0], Convert.ToBase64String(pdf), "原材料卡片", 1);
         Assert.Equal(pdf, await File.ReadAllBytesAsync(Assert.Single(Directory.GetFiles(jobs, "*.pdf"))));
 
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => dot.PrintAsync("不存在的打印机", Convert.ToBase64String(pdf), "卡片", 1));
         Assert.Contains("找不到打印机", refused.Message);
+
+        // 没有 raw-material-card 绑定时服务端不给模板，客户端提示去配置绑定
+        var binds = backend.Services.GetRequiredService<JeecgStore>().PrintBizTemplateBinds;
+        binds.Remove(binds.Snapshot().Single().Id);
+        Assert.Contains("业务打印绑定", (await cards.PrepareNativePrintAsync("1820000000000000001")).error);
     }
 
     [Fact]
