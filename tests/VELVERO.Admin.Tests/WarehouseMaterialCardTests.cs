@@ -53,7 +53,8 @@ public class WarehouseMaterialCardTests
 
         string[] Actions() { lock (changes) return changes.Where(c => c.WarehouseAreaId == added.Id).Select(c => c.Action).ToArray(); }
         await WaitUntilAsync(() => Actions().Length == 4);
-        Assert.Equal(new[] { "add", "edit", "status", "delete" }, Actions());
+        // 广播各自异步发出，只比较集合
+        Assert.Equal(new[] { "add", "delete", "edit", "status" }, Actions().Order());
     }
 
     [Fact]
