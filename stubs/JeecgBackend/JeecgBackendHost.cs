@@ -84,9 +84,11 @@ public static class JeecgBackendHost
     {
         app.MapSysLogin();
         app.MapSysUser();
+        app.MapSysUserScadaWrite();
         app.MapSysPermission();
         app.MapSysTenant();
         app.MapSysCategory();
+        app.MapSysDict();
         app.MapSysLog();
         app.MapPrintUpdate();
         app.MapMesWarehouseMaterial();

@@ -165,7 +165,7 @@ public sealed record SysCategory
     public int? TenantId { get; init; }
 }
 
-/// <summary>sys_dict（本轮只入库，接口在后续轮次）</summary>
+/// <summary>sys_dict（delFlag 1 为已删除）</summary>
 public sealed record SysDict
 {
     public string Id { get; init; } = string.Empty;

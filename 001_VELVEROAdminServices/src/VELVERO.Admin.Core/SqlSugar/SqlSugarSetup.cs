@@ -14,6 +14,7 @@ public static class SqlSugarSetup
     [
         typeof(SysUser), typeof(SysOrg), typeof(SysRole), typeof(SysUserRole), typeof(SysMenu), typeof(SysRoleMenu),
         typeof(SysTenant), typeof(SysTenantMenu), typeof(SysConfig), typeof(JeecgSysUser), typeof(JeecgSysCategoryItem),
+        typeof(JeecgSysDict), typeof(JeecgSysDictItem),
     ];
 
     /// <summary>无实体、但用户主键迁移（UPDATE … SET user_id）会更新的表</summary>
