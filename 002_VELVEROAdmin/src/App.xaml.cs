@@ -35,6 +35,7 @@ public partial class App : PrismApplication
         containerRegistry.RegisterForNavigation<NotFoundView>();
         containerRegistry.RegisterForNavigation<DashboardView>();
         containerRegistry.RegisterForNavigation<LoginSettingsView>();
+        containerRegistry.RegisterForNavigation<UserManagementView>();
         containerRegistry.RegisterForNavigation<RoleManagementView>();
         containerRegistry.RegisterForNavigation<MenuManagementView>();
         containerRegistry.RegisterForNavigation<TenantManagementView>();

@@ -82,6 +82,9 @@ public static class ServiceRegistration
         // 客户没有协调器：由服务自身在恢复联网时推送待上传操作、把 MES_CUSTOMER_CHANGED 转为 CustomerChangedEvent
         typeof(Service.Customer.CustomerService),
         typeof(Service.WeightRecord.WeightRecordSyncCoordinator),
+        typeof(Service.Dict.DictSyncCoordinator),
+        // 用户回写：开机推送上次未上传的本地用户变更，之后在网络恢复与轮询时重试
+        typeof(Infrastructure.Sync.OutboxProcessor),
     };
 
     /// <summary>

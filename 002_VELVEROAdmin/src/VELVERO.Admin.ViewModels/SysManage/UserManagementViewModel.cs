@@ -271,7 +271,7 @@ namespace VELVERO.Admin.ViewModels.SysManage
         /// <returns></returns>
         private async Task<(IEnumerable<UserOutput> Data, int TotalCount)> FetchUsersAsync()
         {
-            if (UserInput.EndTime != null && UserInput.EndTime != null && UserInput.EndTime < UserInput.BeginTime!)
+            if (UserInput.BeginTime != null && UserInput.EndTime != null && UserInput.EndTime < UserInput.BeginTime!)
             {
                 HandyControl.Controls.MessageBox.Error("开始时间不能大于结束时间！");
                 throw new OperationCanceledException("时间条件不合法，取消查询");
