@@ -50,6 +50,8 @@ public partial class App : PrismApplication
         containerRegistry.RegisterForNavigation<Views.Vehicle.VehicleListView>();
         containerRegistry.RegisterForNavigation<Views.WeightRecord.WeightRecordListView>();
         containerRegistry.RegisterForNavigation<Views.WeightRecord.WeightRecordOperationView>();
+        containerRegistry.RegisterForNavigation<Views.RawMaterialEntry.RawMaterialEntryListView>();
+        containerRegistry.RegisterForNavigation<Views.RawMaterialEntry.RawMaterialEntryOperationView>();
 
         // 对话框
         containerRegistry.RegisterDialog<ServerSettingsDialog, ServerSettingsDialogViewModel>("ServerSettingsDialog");

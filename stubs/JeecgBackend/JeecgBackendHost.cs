@@ -92,6 +92,7 @@ public static class JeecgBackendHost
         app.MapMesWarehouseMaterial();
         app.MapXslPartners();
         app.MapMesWeightRecord();
+        app.MapMesRawMaterialEntry();
 
         app.Map(ScadaSyncHub.Path, async (HttpContext ctx, ScadaSyncHub hub) =>
         {

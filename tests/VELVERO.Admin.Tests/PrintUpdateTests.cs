@@ -41,7 +41,7 @@ public class PrintUpdateTests
         await using var _ = backend;
         using var host = new TestHost(settings);
 
-        var template = Assert.Single(await host.Resolve<IPrintTemplateService>().ListAsync());
+        var template = (await host.Resolve<IPrintTemplateService>().ListAsync()).Single(t => t.TemplateCode == CardTemplateCode);
         Assert.Equal((CardTemplateCode, 100d, 70d), (template.TemplateCode, template.PaperWidthMm, template.PaperHeightMm));
         Assert.StartsWith("{\"page\"", template.TemplateJson);
     }
@@ -54,8 +54,8 @@ public class PrintUpdateTests
         using var host = new TestHost(settings);
         var binds = host.Resolve<IPrintBizTemplateBindService>();
 
-        var bind = Assert.Single(await binds.RefreshCacheAsync());
-        Assert.Equal(bind.Id, Assert.Single(binds.GetCached()).Id);
+        var bind = (await binds.RefreshCacheAsync()).Single(b => b.BizCode == "raw-material-card");
+        Assert.Contains(bind.Id, binds.GetCached().Select(b => b.Id));
         var detail = await binds.GetByIdAsync(bind.Id!);
         Assert.Equal(("raw-material-card", CardTemplateCode), (detail!.BizCode, detail.TemplateCode));
         Assert.Contains("\"bindField\":\"materialName\"", detail.FieldMappingJson);

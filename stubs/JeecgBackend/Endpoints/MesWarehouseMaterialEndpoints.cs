@@ -65,7 +65,7 @@ public static class MesWarehouseMaterialEndpoints
     }
 
     /// <summary>list / queryById / add / edit / delete。validate 返回错误信息或 null；filter 为列表的额外条件</summary>
-    private static void MapCrud<T>(IEndpointRouteBuilder app, string prefix, Func<JeecgStore, EntityTable<T>> tableOf,
+    internal static void MapCrud<T>(IEndpointRouteBuilder app, string prefix, Func<JeecgStore, EntityTable<T>> tableOf,
         Func<JeecgStore, T, string?>? validate, Func<HttpContext, T, bool>? filter = null) where T : MesRow
     {
         // 客户端一次取 pageSize=10000 再在本地过滤分页

@@ -17,12 +17,13 @@ public static class MesWeightRecordEndpoints
             var tenantId = Q.Int(http, "tenantId", 0);
             var rows = store.WeightRecords.Where(r => tenantId == 0 || r.TenantId == tenantId)
                 .OrderByDescending(r => r.CreateTime)
+                .Select(r => WithEnteredWeight(store, r))
                 .ToList();
             return Jr.Ok(Jr.Page(rows, Q.Int(http, "pageNo", 1), Q.Int(http, "pageSize", 10)), "");
         });
 
         // 找不到时 result 为 null
-        app.MapGet(Prefix + "/queryById", (HttpContext http, JeecgStore store) => Jr.Ok(store.WeightRecords.Find(Q.Str(http, "id")), ""));
+        app.MapGet(Prefix + "/queryById", (HttpContext http, JeecgStore store) => Jr.Ok(store.WeightRecords.Find(Q.Str(http, "id")) is { } r ? WithEnteredWeight(store, r) : null, ""));
 
         // 新增：服务端分配 id 与单号（BD+日期+4 位流水），返回保存后的磅单
         app.MapPost(Prefix + "/add", async (HttpContext http, JeecgStore store) =>
@@ -65,6 +66,10 @@ public static class MesWeightRecordEndpoints
         app.MapDelete(Prefix + "/delete", (HttpContext http, JeecgStore store)
             => store.WeightRecords.Remove(Q.Str(http, "id") ?? "") is null ? Jr.Error("未找到对应数据") : Jr.Ok(null, "删除成功!"));
     }
+
+    /// <summary>已入场重量 = 该磅单各入场记录总重之和</summary>
+    private static MesXslWeightRecord WithEnteredWeight(JeecgStore store, MesXslWeightRecord r)
+        => r with { EnteredWeight = store.RawMaterialEntries.Where(e => e.WeightRecordId == r.Id).Sum(e => e.TotalWeight ?? 0) };
 
     /// <summary>单据状态：只有毛重 1、只有皮重 3、两者都有 2；净重 = 毛重 − 皮重</summary>
     private static MesXslWeightRecord Computed(MesXslWeightRecord r) => r with

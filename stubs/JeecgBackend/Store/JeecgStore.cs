@@ -29,6 +29,7 @@ public sealed class SeedData
     public List<MesXslCustomer>? Customers { get; init; }
     public List<MesXslVehicle>? Vehicles { get; init; }
     public List<MesXslWeightRecord>? WeightRecords { get; init; }
+    public List<MesXslRawMaterialEntry>? RawMaterialEntries { get; init; }
 }
 
 public sealed class JeecgStore
@@ -60,6 +61,7 @@ public sealed class JeecgStore
         Customers = new EntityTable<MesXslCustomer>("mes_xsl_customer", _gate, r => r.Id, new ChangeSpec<MesXslCustomer>("MES_CUSTOMER_CHANGED", "customerId", r => r.Id), Notify);
         Vehicles = new EntityTable<MesXslVehicle>("mes_xsl_vehicle", _gate, r => r.Id, new ChangeSpec<MesXslVehicle>("MES_VEHICLE_CHANGED", "vehicleId", r => r.Id), Notify);
         WeightRecords = new EntityTable<MesXslWeightRecord>("mes_xsl_weight_record", _gate, r => r.Id, new ChangeSpec<MesXslWeightRecord>("MES_WEIGHT_RECORD_CHANGED", "weightRecordId", r => r.Id), Notify);
+        RawMaterialEntries = new EntityTable<MesXslRawMaterialEntry>("mes_xsl_raw_material_entry", _gate, e => e.Id!, new ChangeSpec<MesXslRawMaterialEntry>("MES_RAW_MATERIAL_ENTRY_CHANGED", "entryId", e => e.Id), Notify);
     }
 
     public EntityTable<SysTenant> Tenants { get; }
@@ -85,6 +87,7 @@ public sealed class JeecgStore
     public EntityTable<MesXslCustomer> Customers { get; }
     public EntityTable<MesXslVehicle> Vehicles { get; }
     public EntityTable<MesXslWeightRecord> WeightRecords { get; }
+    public EntityTable<MesXslRawMaterialEntry> RawMaterialEntries { get; }
 
     /// <summary>任何表经 Add/Update/Remove 改动后触发（在锁外触发）</summary>
     public event Action<ChangeNotice>? Changed;
@@ -143,6 +146,7 @@ public sealed class JeecgStore
         Customers.Load(seed.Customers);
         Vehicles.Load(seed.Vehicles);
         WeightRecords.Load(seed.WeightRecords);
+        RawMaterialEntries.Load(seed.RawMaterialEntries);
         lock (_gate) _tokens.Clear();
     }
 

@@ -17,6 +17,9 @@ public sealed class AppSettings
     /// <summary>默认皮肤</summary>
     public SkinType SkinType { get; set; } = SkinType.Default;
 
+    /// <summary>原料入场作业页右侧今日面板的宽度</summary>
+    public double RawMaterialEntryRightPanelWidth { get; set; } = 420;
+
     /// <summary>
     /// 保存到文件
     /// </summary>
