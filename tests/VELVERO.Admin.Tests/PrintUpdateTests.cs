@@ -90,7 +90,7 @@ public class PrintUpdateTests
 
         // 没有 raw-material-card 绑定时服务端不给模板，客户端提示去配置绑定
         var binds = backend.Services.GetRequiredService<JeecgStore>().PrintBizTemplateBinds;
-        binds.Remove(binds.Snapshot().Single().Id);
+        binds.Remove(binds.Snapshot().Single(b => b.BizCode == "raw-material-card").Id);
         Assert.Contains("业务打印绑定", (await cards.PrepareNativePrintAsync("1820000000000000001")).error);
     }
 

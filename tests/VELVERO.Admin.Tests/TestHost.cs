@@ -6,6 +6,7 @@ using Prism.Container.Unity;
 using Prism.Events;
 using Prism.Ioc;
 using SqlSugar;
+using VELVERO.Admin.Core;
 using VELVERO.Admin.Core.Services;
 using VELVERO.Admin.Core.Session;
 using VELVERO.Admin.Services;
@@ -76,7 +77,8 @@ public sealed class TestHost : IDisposable
         {
             Resolve<ISignalRService>().DisconnectAsync().Wait();
             Resolve<IJeecgUserSyncCoordinator>().Stop();
-            ((UnityContainerExtension)Container).Instance.Dispose();
+            Resolve<NetworkMonitor>().Dispose();
+            Resolve<SyncPollManager>().Dispose();
         }
 
         AppSession.CurrentUser = null;

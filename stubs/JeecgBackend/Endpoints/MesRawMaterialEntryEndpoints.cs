@@ -29,9 +29,7 @@ public static class MesRawMaterialEntryEndpoints
         });
 
         // 业务打印绑定 raw-material-entry 的模板 + 按字段映射取出的入场记录数据
-        app.MapGet(Prefix + "/anon/prepareNativePrint", (HttpContext http, JeecgStore store) =>
-            store.RawMaterialEntries.Find(Q.Str(http, "id")) is { } entry
-                ? NativePrint.Prepare(store, "raw-material-entry", entry)
-                : Jr.Error("未找到对应数据"));
+        app.MapGet(Prefix + "/anon/prepareNativePrint", (HttpContext http, JeecgStore store)
+            => PrintUpdateEndpoints.PrepareNativePrint(http, store, store.RawMaterialEntries.Find(Q.Str(http, "id")), "raw-material-entry"));
     }
 }
