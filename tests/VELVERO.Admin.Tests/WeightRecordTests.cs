@@ -56,28 +56,32 @@ public class WeightRecordTests
     }
 
     [Fact]
-    public async Task OperationPage_GrossThenTare_CompletesTheBillWithNetWeightAndMixerMaterials_ForTheEntryPicker()
+    public async Task OperationPage_VehicleMatchedByPlate_GrossThenTare_CompletesTheBillWithNetWeightAndMixerMaterials_ForTheEntryPicker()
     {
         var (backend, settings) = await TestHost.StartBackendAsync();
         await using var _ = backend;
         using var host = new TestHost(settings);
         var service = host.Resolve<IWeightRecordService>();
 
+        // 车牌匹配车辆档案（操作页 LookupVehicleByPlateAsync 的调用）：供应商车辆带出司机与发货单位
+        var vehicle = Assert.Single((await host.Resolve<IVehicleService>().PageAsync(pageNo: 1, pageSize: 1, plateNumber: "苏E12345", vehicleBelong: null, status: null)).Records);
+        Assert.Equal(("2", "王师傅", "华盛橡胶"), (vehicle.VehicleBelong, vehicle.DriverName, vehicle.SupplierShortName));
+
         // 第一次过磅（进厂采毛重），选了两种密炼物料
         Assert.True(await service.AddAsync(new MesXslWeightRecord
         {
-            WeighDate = DateTime.Today, InoutDirection = "1", PlateNumber = "苏E30001", ReceiverUnit = "VELVERO 密炼工厂",
-            GrossWeight = 36000.5, DriverName = "孙师傅", MixerMaterialIds = "m1；m2", MixerMaterialNames = "天然橡胶；炭黑N330", MaterialType = "1"
+            WeighDate = DateTime.Today, InoutDirection = "1", PlateNumber = vehicle.PlateNumber, SenderUnit = vehicle.SupplierShortName, ReceiverUnit = "VELVERO 密炼工厂",
+            GrossWeight = 36000.5, DriverName = vehicle.DriverName, MixerMaterialIds = "m1；m2", MixerMaterialNames = "天然橡胶；炭黑N330", MaterialType = "1"
         }));
-        var first = Assert.Single((await service.PageAsync(pageNo: 1, pageSize: 100, orderBy: null, plateNumber: "苏E30001",
-            inoutDirection: null, startDate: null, endDate: null)).Records);
+        var first = (await service.PageAsync(pageNo: 1, pageSize: 100, orderBy: null, plateNumber: "苏E12345",
+            inoutDirection: null, startDate: null, endDate: null)).Records.Single(r => r.GrossWeight == 36000.5);
         Assert.Equal("1", first.BillType);
 
         // 第二次过磅：带入该单补皮重（操作页自己算净重，服务端以毛重 − 皮重为准）
         Assert.True(await service.EditAsync(new MesXslWeightRecord
         {
-            Id = first.Id, BillNo = first.BillNo, WeighDate = first.WeighDate, InoutDirection = "1", PlateNumber = "苏E30001",
-            ReceiverUnit = first.ReceiverUnit, GrossWeight = 36000.5, TareWeight = 15000, NetWeight = 21000.5, DriverName = "孙师傅",
+            Id = first.Id, BillNo = first.BillNo, WeighDate = first.WeighDate, InoutDirection = "1", PlateNumber = first.PlateNumber, SenderUnit = first.SenderUnit,
+            ReceiverUnit = first.ReceiverUnit, GrossWeight = 36000.5, TareWeight = 15000, NetWeight = 21000.5, DriverName = first.DriverName,
             MixerMaterialIds = first.MixerMaterialIds, MixerMaterialNames = first.MixerMaterialNames, MaterialType = "1"
         }));
 
@@ -86,6 +90,7 @@ public class WeightRecordTests
         Assert.Equal(21000.5, picked.NetWeight);
         Assert.Equal("天然橡胶；炭黑N330", picked.MixerMaterialNames);
         Assert.Equal("m1；m2", picked.MixerMaterialIds);
+        Assert.Equal(("王师傅", "华盛橡胶"), (picked.DriverName, picked.SenderUnit));
     }
 
     [Fact]
