@@ -106,11 +106,8 @@ public class PartnerVehicleTests
         var customers = host.Resolve<ICustomerService>();
         var vehicles = host.Resolve<IVehicleService>();
         var vehicle = (await vehicles.GetByIdAsync("1500000000000000201"))!;
-        var monitor = host.Resolve<INetworkMonitor>();
 
-        var baseUrl = JeecgBackendHost.BaseUrlOf(backend);
-        await backend.DisposeAsync();
-        await SyncStartTests.WaitUntilAsync(() => !monitor.IsOnline);
+        var baseUrl = await host.StopBackendAsync(backend);
         Assert.True(await suppliers.AddAsync(new MesXslSupplier { SupplierCode = "GYS900", SupplierName = "离线供应商" }));
         Assert.True(await customers.UpdateStatusAsync("1500000000000000101", "1"));
         vehicle.DriverName = "离线司机";

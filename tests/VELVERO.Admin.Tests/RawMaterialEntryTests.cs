@@ -104,12 +104,9 @@ public class RawMaterialEntryTests
         settings["JeecgIntegration:NetworkProbeIntervalSeconds"] = "1";
         using var host = new TestHost(settings);
         var entries = host.Resolve<IRawMaterialEntryService>();
-        var monitor = host.Resolve<INetworkMonitor>();
         host.StartSyncServices();
 
-        var baseUrl = JeecgBackendHost.BaseUrlOf(backend);
-        await backend.DisposeAsync();
-        await WaitUntilAsync(() => !monitor.IsOnline);
+        var baseUrl = await host.StopBackendAsync(backend);
         Assert.True(await entries.AddAsync(new MesXslRawMaterialEntry
         {
             EntryTime = DateTime.Now, BillNo = SeededBillNo, MaterialId = "1830000000000000004", MaterialName = "一段母胶 MB-01",

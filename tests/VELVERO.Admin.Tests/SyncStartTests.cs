@@ -28,9 +28,7 @@ public class SyncStartTests
         host.StartSyncServices();
         var monitor = host.Resolve<INetworkMonitor>();
 
-        var baseUrl = JeecgBackendHost.BaseUrlOf(backend);
-        await backend.DisposeAsync();
-        await WaitUntilAsync(() => !monitor.IsOnline);
+        var baseUrl = await host.StopBackendAsync(backend);
         Assert.False(monitor.IsOnline);
 
         await using var restarted = await JeecgBackendHost.StartAsync(baseUrl);

@@ -60,6 +60,15 @@ public sealed class TestHost : IDisposable
 
     public T Resolve<T>() => Container.Resolve<T>();
 
+    /// <summary>停掉后端替身并等到网络监测转为离线，返回它的地址（供同址重启）</summary>
+    public async Task<string> StopBackendAsync(WebApplication backend)
+    {
+        var baseUrl = JeecgBackendHost.BaseUrlOf(backend);
+        await backend.DisposeAsync();
+        await SyncStartTests.WaitUntilAsync(() => !Resolve<INetworkMonitor>().IsOnline);
+        return baseUrl;
+    }
+
     /// <summary>程序启动的第 3 步：网络监测、轮询、同步协调器与设备通道（Dispose 时停止）</summary>
     public void StartSyncServices()
     {

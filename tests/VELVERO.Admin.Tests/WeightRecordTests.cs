@@ -115,12 +115,9 @@ public class WeightRecordTests
         settings["JeecgIntegration:NetworkProbeIntervalSeconds"] = "1";
         using var host = new TestHost(settings);
         var service = host.Resolve<IWeightRecordService>();
-        var monitor = host.Resolve<INetworkMonitor>();
         host.StartSyncServices();
 
-        var baseUrl = JeecgBackendHost.BaseUrlOf(backend);
-        await backend.DisposeAsync();
-        await SyncStartTests.WaitUntilAsync(() => !monitor.IsOnline);
+        var baseUrl = await host.StopBackendAsync(backend);
         Assert.True(await service.AddAsync(new MesXslWeightRecord { WeighDate = DateTime.Today, InoutDirection = "1", PlateNumber = "苏E40001", GrossWeight = 33000 }));
         Assert.StartsWith("local-", Assert.Single((await ListPageAsync(service, plate: "苏E40001")).Records).Id);
 
