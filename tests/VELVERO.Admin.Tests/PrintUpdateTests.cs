@@ -2,6 +2,7 @@ extern alias backend;
 using System.Text;
 using System.Text.Json.Nodes;
 using backend::JeecgBackend;
+using AutoUpdaterDotNET;
 using Microsoft.Extensions.DependencyInjection;
 using PrintDotAgent;
 using VELVERO.Admin.Core.Services;
@@ -95,11 +96,11 @@ public class PrintUpdateTests
     }
 
     [Fact]
-    public async Task UpdateCheck_TrueForANewerVersion_FalseForTheSame()
+    public async Task UpdateCheck_TrueForANewerVersion_FalseForTheSame_AndTheNewerPackageIsDownloaded()
     {
         var (backend, settings) = await TestHost.StartBackendAsync();
         await using var _ = backend;
-        settings["AutoUpdate:RemoteConfigUrl"] = JeecgBackendHost.BaseUrlOf(backend) + "/sys/scada/version.xml";
+        var versionXml = settings["AutoUpdate:RemoteConfigUrl"] = JeecgBackendHost.BaseUrlOf(backend) + "/sys/scada/version.xml";
         using var host = new TestHost(settings);
         var updater = host.Resolve<IAutoUpdateService>();
         var store = backend.Services.GetRequiredService<JeecgStore>();
@@ -109,6 +110,14 @@ public class PrintUpdateTests
         Assert.False(await updater.CheckForUpdatesAsync());
         store.ClientVersion = store.ClientVersion with { Version = new Version(current.Major + 1, 0, 0, 0).ToString() };
         Assert.True(await updater.CheckForUpdatesAsync());
+
+        // 与 App 一样把更新 XML 交给 AutoUpdater：安装包下载完成后才触发退出事件
+        var downloaded = new TaskCompletionSource();
+        ApplicationExitEventHandler exit = () => downloaded.TrySetResult();
+        AutoUpdater.ApplicationExitEvent += exit;
+        updater.StartUpdate(versionXml);
+        await downloaded.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        AutoUpdater.ApplicationExitEvent -= exit;
     }
 
     /// <summary>一页、一行文字的最小 PDF（测试里代替 WebView2 的 PrintToPdf）</summary>

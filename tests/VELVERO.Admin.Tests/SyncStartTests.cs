@@ -8,12 +8,13 @@ using BackendDictItem = backend::JeecgBackend.Store.SysDictItem;
 using Prism.Events;
 using VELVERO.Admin.Core.Events;
 using VELVERO.Admin.Core.Services;
+using VELVERO.Admin.Services.Service.Category;
 using Xunit;
 
 namespace VELVERO.Admin.Tests;
 
 /// <summary>
-/// 程序启动的同步部件：网络监测、数据字典协调器
+/// 程序启动的同步部件：网络监测、数据字典与分类字典协调器
 /// </summary>
 public class SyncStartTests
 {
@@ -54,6 +55,30 @@ public class SyncStartTests
         await WaitUntilAsync(Received);
         Assert.True(Received());
         Assert.Contains(new KeyValuePair<string, string>("维修中", "9"), await host.Resolve<IJeecgDictSyncService>().GetDictOptionsAsync("xslmes_vehicle_status"));
+    }
+
+    [Fact]
+    public async Task Categories_FilledByTheStartStep_AndACategoryAddedOnBackend_PublishesCategoryChangedEvent()
+    {
+        var (backend, settings) = await TestHost.StartBackendAsync();
+        await using var _ = backend;
+        using var host = new TestHost(settings);
+        var published = new List<CategoryChangedPayload>();
+        host.Resolve<IEventAggregator>().GetEvent<CategoryChangedEvent>().Subscribe(p => { lock (published) published.Add(p); });
+        host.StartSyncServices();
+        var categories = host.Resolve<IJeecgCategorySyncService>();
+        bool Published(string action) { lock (published) return published.Any(p => p.Action == action); }
+        await WaitUntilAsync(() => Published("startup") && backend.Services.GetRequiredService<ScadaSyncHub>().ConnectionCount > 0);
+
+        // 分类页的树与密炼物料页的大类选项都来自开机同步的本地副本
+        Assert.Equal("密炼物料分类", Assert.Single(await categories.LoadTreeAsync()).Name);
+        Assert.Equal(new[] { "原材料", "母胶", "终炼胶" }, (await host.Resolve<IMixerMaterialService>().GetMajorCategoryOptionsAsync()).Select(o => o.Key));
+
+        // 后端新增大类 → SYS_CATEGORY_CHANGED → CategorySyncCoordinator 拉取并发布 CategoryChangedEvent
+        backend.Services.GetRequiredService<JeecgStore>().Categories.Add(new SysCategory { Id = "1700000000000000014", Pid = "1700000000000000001", Name = "再生胶", Code = "XSLMES_MATERIAL_A04" });
+        await WaitUntilAsync(() => Published("add"));
+        lock (published) Assert.Contains(published, p => p is { Action: "add", CategoryId: "1700000000000000014" });
+        Assert.Contains(Assert.Single(await categories.LoadTreeAsync()).Children, n => n.Name == "再生胶");
     }
 
     internal static async Task WaitUntilAsync(Func<bool> condition)

@@ -164,6 +164,13 @@ public class WarehouseMaterialCardTests
         Assert.True(await cards.DeleteAsync(added.Id!));
         Assert.Null(rows.Find(added.Id));
 
+        // 编辑弹窗发出的卡片不带 splitDetailId：后端保留原值，按拆分明细仍能找到
+        var split = (await cards.PageAsync(1, 20)).Records.Single(c => c.SplitDetailId == "sd-20260110-0001");
+        split.SplitDetailId = null;
+        split.RemainingWeight = 10;
+        Assert.True(await cards.EditAsync(split));
+        Assert.Equal(10, rows.Find(split.Id)!.RemainingWeight);
+
         var splitIds = new[] { "sd-20260110-0001", "sd-20260110-0002", "sd-unknown" };
         Assert.Equal(2, await cards.DeleteBySplitDetailIdsAsync(splitIds, dryRun: true));
         Assert.Equal(3, rows.Count);

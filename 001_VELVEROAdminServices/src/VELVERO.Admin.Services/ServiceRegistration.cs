@@ -83,6 +83,7 @@ public static class ServiceRegistration
         typeof(Service.Customer.CustomerService),
         typeof(Service.WeightRecord.WeightRecordSyncCoordinator),
         typeof(Service.Dict.DictSyncCoordinator),
+        typeof(Service.Category.CategorySyncCoordinator),
         // 用户回写：开机推送上次未上传的本地用户变更，之后在网络恢复与轮询时重试
         typeof(Infrastructure.Sync.OutboxProcessor),
     };

@@ -48,11 +48,11 @@ public static class MesWeightRecordEndpoints
             return Jr.Ok(row, "添加成功！");
         });
 
-        // 编辑：单号、已入场重量、租户与创建时间保留服务端的值
+        // 编辑：单号、已入场重量、租户与创建时间保留服务端的值；没带的字段先取原值，再算单据状态与净重
         app.MapPost(Prefix + "/edit", async (HttpContext http, JeecgStore store) =>
         {
             var body = await http.Request.ReadFromJsonAsync<MesXslWeightRecord>(JeecgJson.Options, http.RequestAborted);
-            var updated = body is null ? null : store.WeightRecords.Update(body.Id, old => Computed(body with
+            var updated = body is null ? null : store.WeightRecords.Update(body.Id, old => Computed(EntityTable<MesXslWeightRecord>.KeepStored(old, body) with
             {
                 BillNo = old.BillNo,
                 EnteredWeight = old.EnteredWeight,

@@ -1,4 +1,4 @@
-// JeecgBoot 后端替身：打印模板与业务打印绑定（只读，匿名）、原材料卡片的打印数据、客户端自动更新 XML（backend.md §3.3、§3.10、§5）
+// JeecgBoot 后端替身：打印模板与业务打印绑定（只读，匿名）、原材料卡片的打印数据、客户端自动更新 XML 与安装包（backend.md §3.3、§3.10、§5）
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
@@ -37,7 +37,13 @@ public static class PrintUpdateEndpoints
                 new XElement("mandatory", v.Mandatory ? "true" : "false"));
             return Results.Text(xml.ToString(), "application/xml; charset=utf-8");
         });
+
+        // 更新 XML 的 url（相对 version.xml）指向的安装包：替身给一个空 zip 占位，本机不安装
+        app.MapGet("/sys/scada/VELVERO.Admin.zip", () => Results.File(EmptyZip, "application/zip", "VELVERO.Admin.zip"));
     }
+
+    /// <summary>只有中央目录结束记录的空 zip</summary>
+    private static readonly byte[] EmptyZip = [0x50, 0x4B, 0x05, 0x06, .. new byte[18]];
 
     /// <summary>
     /// 按业务编码找本租户的绑定与其模板，按 fieldMappingJson（[{bindField, field}]）从记录取值组成 printData；

@@ -80,7 +80,7 @@ public sealed class EntityTable<T> where T : class
         return row;
     }
 
-    /// <summary>整行替换；返回新行，找不到返回 null。action 可传 "status" 等</summary>
+    /// <summary>整行替换（同 JeecgBoot updateById：新行里为 null 的字段保留库中原值）；返回新行，找不到返回 null。action 可传 "status" 等</summary>
     public T? Update(string id, Func<T, T> change, string action = "edit")
     {
         T updated;
@@ -88,7 +88,7 @@ public sealed class EntityTable<T> where T : class
         {
             var index = _rows.FindIndex(r => string.Equals(_keyOf(r), id, StringComparison.Ordinal));
             if (index < 0) return null;
-            updated = change(_rows[index]);
+            updated = KeepStored(_rows[index], change(_rows[index]));
             if (!string.Equals(_keyOf(updated), id, StringComparison.Ordinal))
             {
                 throw new InvalidOperationException($"{Name} 不允许修改主键：{id}");
@@ -99,6 +99,17 @@ public sealed class EntityTable<T> where T : class
 
         Raise(action, updated);
         return updated;
+    }
+
+    /// <summary>编辑请求没带（为 null）的字段取库中原值，如卡片编辑弹窗不带的 splitDetailId</summary>
+    public static T KeepStored(T stored, T incoming)
+    {
+        foreach (var property in typeof(T).GetProperties().Where(p => p.CanWrite && p.GetValue(incoming) is null))
+        {
+            property.SetValue(incoming, property.GetValue(stored));
+        }
+
+        return incoming;
     }
 
     /// <summary>按主键删除；返回被删行</summary>

@@ -141,6 +141,7 @@ namespace VELVERO.Admin.ViewModels.Vehicle
                 DriverPhone = vehicle.DriverPhone,
                 Status = vehicle.Status,
                 TenantId = vehicle.TenantId,
+                Version = vehicle.Version,
             };
             RaisePropertyChanged(nameof(IsAddMode));
             RaisePropertyChanged(nameof(DialogTitle));

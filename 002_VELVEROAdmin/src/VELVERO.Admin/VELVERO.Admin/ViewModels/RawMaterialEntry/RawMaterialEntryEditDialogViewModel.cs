@@ -430,7 +430,8 @@ namespace VELVERO.Admin.ViewModels.RawMaterialEntry
                 SpecialAdoptionReason = entry.SpecialAdoptionReason,
                 Status = entry.Status,
                 Remark = entry.Remark,
-                TenantId = entry.TenantId
+                TenantId = entry.TenantId,
+                UpdateTime = entry.UpdateTime
             };
 
             InitializeSplitCodeDetailsFromEntry();
