@@ -6,6 +6,7 @@ using ScadaSyncHub = backend::JeecgBackend.Realtime.ScadaSyncHub;
 using BackendUser = backend::JeecgBackend.Store.SysUser;
 using VELVERO.Admin.Core;
 using VELVERO.Admin.Core.Session;
+using VELVERO.Admin.Core.Util;
 using VELVERO.Admin.FluentValidation;
 using VELVERO.Admin.Services;
 using VELVERO.Admin.Services.Service.Auth;
@@ -49,6 +50,36 @@ public class LoginTests
 
         var empty = new LoginInputValidator().Validate(new LoginInput { Username = "", Password = "123456" });
         Assert.Equal("用户名不能为空", Assert.Single(empty.Errors).ErrorMessage);
+    }
+
+    [Fact]
+    public async Task FirstOnlineLogin_ProvisionsTheLocalUserInItsOwnTenant_AndBackendNullNumbersAreAccepted()
+    {
+        var (backend, settings) = await TestHost.StartBackendAsync();
+        await using var _ = backend;
+        using var host = new TestHost(settings);
+        var auth = host.Resolve<ISysAuthService>();
+        var users = backend.Services.GetRequiredService<JeecgStore>().Users;
+        BackendUser NewUser(string id, string username, int? tenantId) => new()
+        {
+            Id = id, Username = username, Realname = username, Salt = "Qw3rTy7u", CreateTime = DateTime.Now, UpdateTime = DateTime.Now,
+            Password = JeecgPasswordUtil.Encrypt(username, "Pw@2026", "Qw3rTy7u", System.Text.Encoding.UTF8),
+            LoginTenantId = tenantId, RelTenantIds = tenantId?.ToString(), SignEnable = null, Sort = null
+        };
+        users.Add(NewUser("1300000000000000010", "wangwu", 1003));
+        users.Add(NewUser("1300000000000000011", "zhaoliu", null));
+
+        // 其他租户的用户首次登录：落在自己的租户，是普通用户；没有登录租户的用户落默认租户
+        foreach (var (account, tenantId, accountType) in new[] { ("wangwu", 1003L, AccountTypeEnum.NormalUser), ("zhaoliu", 1002L, AccountTypeEnum.SysAdmin) })
+        {
+            var login = await auth.LoginAsync(new LoginInput { Username = account, Password = "Pw@2026" });
+            Assert.True(login.Success, login.Message);
+            var local = await host.Db.Queryable<SysUser>().Where(u => u.Account == account).FirstAsync();
+            Assert.Equal((tenantId, accountType), (local.TenantId, local.AccountType));
+        }
+
+        Assert.True((await auth.SyncJeecgUsersToLocalFromLoginScreenAsync()).ok);
+        Assert.Equal(users.Count, await host.Db.Queryable<JeecgSysUser>().CountAsync());
     }
 
     [Fact]

@@ -98,13 +98,16 @@ public class RawMaterialEntryTests
     }
 
     [Fact]
-    public async Task OfflineEntry_IsQueuedWithALocalId_AndPushedWhenTheBackendComesBack()
+    public async Task OfflineEntries_AreQueuedWithALocalId_AndPushedWhenTheBackendComesBack_WithEveryLaterChangeKept()
     {
         var (backend, settings) = await TestHost.StartBackendAsync();
         settings["JeecgIntegration:NetworkProbeIntervalSeconds"] = "1";
         using var host = new TestHost(settings);
         var entries = host.Resolve<IRawMaterialEntryService>();
+        var reports = new List<SyncConflictPayload>();
+        host.Resolve<IEventAggregator>().GetEvent<SyncConflictEvent>().Subscribe(p => { lock (reports) reports.Add(p); });
         host.StartSyncServices();
+        var seeded = (await entries.PageAsync(1, 20)).Records;
 
         var baseUrl = await host.StopBackendAsync(backend);
         Assert.True(await entries.AddAsync(new MesXslRawMaterialEntry
@@ -112,12 +115,32 @@ public class RawMaterialEntryTests
             EntryTime = DateTime.Now, BillNo = SeededBillNo, MaterialId = "1830000000000000004", MaterialName = "一段母胶 MB-01",
             SupplierName = "华东橡胶", UnloadOperator = "王五", TotalWeight = 500
         }));
-        Assert.StartsWith("local-", Assert.Single((await entries.PageAsync(1, 20, materialName: "MB-01")).Records).Id);
+        var added = Assert.Single((await entries.PageAsync(1, 20, materialName: "MB-01")).Records);
+        Assert.StartsWith("local-", added.Id);
+
+        // 离线新增后再改；误录一条又删掉；已有记录连改两次；另一条改后删除
+        added.TotalWeight = 520;
+        Assert.True(await entries.EditAsync(added));
+        Assert.True(await entries.AddAsync(new MesXslRawMaterialEntry { MaterialName = "误录", TotalWeight = 1 }));
+        Assert.True(await entries.DeleteAsync(Assert.Single((await entries.PageAsync(1, 20, materialName: "误录")).Records).Id!));
+        var (smr, n330) = (seeded.Single(e => e.MaterialName == "天然橡胶 SMR20"), seeded.Single(e => e.MaterialName == "炭黑 N330"));
+        foreach (var remark in new[] { "一改", "二改" })
+        {
+            smr.Remark = remark;
+            Assert.True(await entries.EditAsync(smr));
+        }
+        n330.Remark = "改后删除";
+        Assert.True(await entries.EditAsync(n330));
+        Assert.True(await entries.DeleteAsync(n330.Id!));
 
         await using var restarted = await JeecgBackendHost.StartAsync(baseUrl);
-        var rows = restarted.Services.GetRequiredService<JeecgStore>().RawMaterialEntries;
-        await WaitUntilAsync(() => rows.Count == 3);
-        Assert.Equal(500d, Assert.Single(rows.Where(e => e.MaterialName == "一段母胶 MB-01")).TotalWeight);
+        await WaitUntilAsync(() => { lock (reports) return reports.Any(r => r.EntityName == "原料入场"); });
+        var report = Assert.Single(reports, r => r.EntityName == "原料入场");
+        Assert.Equal((2, 0, 1), (report.PushedCount, report.ConflictCount, report.NewRecordsPushed));
+        var rows = restarted.Services.GetRequiredService<JeecgStore>().RawMaterialEntries.Snapshot();
+        Assert.Equal(520d, Assert.Single(rows, e => e.MaterialName == "一段母胶 MB-01").TotalWeight);
+        Assert.Equal("二改", rows.Single(e => e.Id == smr.Id).Remark);
+        Assert.Equal(2, rows.Count);
     }
 
     /// <summary>磅单选择对话框的查询（按单号，只要进厂且称重完成的磅单）</summary>

@@ -85,11 +85,20 @@ public class WarehouseMaterialCardTests
         var cached = (await areas.PageAsync(1, 20)).Records;
         Assert.True(await areas.CheckAreaCodeAsync("C01", null));
         Assert.True(await areas.AddAsync(new MesXslWarehouseArea { AreaCode = "C01", AreaName = "C01", Status = "0" }));
-        foreach (var area in cached.Where(a => a.AreaCode is "A01" or "A02").OrderBy(a => a.AreaCode))
+        foreach (var area in cached.Where(a => a.AreaCode is "A01" or "A02" or "B01").OrderBy(a => a.AreaCode))
         {
             area.AreaName += "（改）";
             Assert.True(await areas.EditAsync(area));
         }
+
+        // 新增的 C01 停用、误建的 C02 删掉、A01 再改一次、改过的 B01 删掉：都不能变成冲突或把临时 ID 推给后端
+        Assert.True(await areas.UpdateStatusAsync(Assert.Single((await areas.PageAsync(1, 20, "C01")).Records).Id!, "1"));
+        Assert.True(await areas.AddAsync(new MesXslWarehouseArea { AreaCode = "C02", AreaName = "C02", Status = "0" }));
+        Assert.True(await areas.DeleteAsync(Assert.Single((await areas.PageAsync(1, 20, "C02")).Records).Id!));
+        var a01 = cached.Single(a => a.AreaCode == "A01");
+        a01.Remark = "再改";
+        Assert.True(await areas.EditAsync(a01));
+        Assert.True(await areas.DeleteAsync(cached.Single(a => a.AreaCode == "B01").Id!));
 
         // 后端恢复时 A02 已被别人改过
         var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))!;
@@ -100,11 +109,13 @@ public class WarehouseMaterialCardTests
         await WaitUntilAsync(() => { lock (reports) return reports.Count > 0; });
 
         var report = Assert.Single(reports);
-        Assert.Equal(("库区", 1, 1, 1), (report.EntityName, report.PushedCount, report.ConflictCount, report.NewRecordsPushed));
+        Assert.Equal(("库区", 2, 1, 1), (report.EntityName, report.PushedCount, report.ConflictCount, report.NewRecordsPushed));
         var rows = restarted.Services.GetRequiredService<JeecgStore>().WarehouseAreas;
-        Assert.Equal("原料仓A区（改）", rows.Find("1810000000000000001")!.AreaName);
+        Assert.Equal(("原料仓A区（改）", "再改"), (rows.Find("1810000000000000001")!.AreaName, rows.Find("1810000000000000001")!.Remark));
         Assert.Equal("原料仓B区", rows.Find("1810000000000000002")!.AreaName);
-        Assert.NotNull(rows.FirstOrDefault(a => a.AreaCode == "C01"));
+        Assert.Equal("1", rows.FirstOrDefault(a => a.AreaCode == "C01")?.Status);
+        Assert.Null(rows.Find("1810000000000000003"));
+        Assert.Equal(3, rows.Count);
     }
 
     [Fact]
@@ -176,5 +187,48 @@ public class WarehouseMaterialCardTests
         Assert.Equal(3, rows.Count);
         Assert.Equal(2, await cards.DeleteBySplitDetailIdsAsync(splitIds));
         Assert.Equal("N330-20260111-001", Assert.Single(rows.Snapshot()).Barcode);
+    }
+
+    [Fact]
+    public async Task RawMaterialCards_ChangedOffline_ArePushedOnReconnect_WithEveryLaterChangeToTheSameCardKept()
+    {
+        var (backend, settings) = await TestHost.StartBackendAsync();
+        settings["JeecgIntegration:NetworkProbeIntervalSeconds"] = "1";
+        using var host = new TestHost(settings);
+        var cards = host.Resolve<IRawMaterialCardService>();
+        var reports = new List<SyncConflictPayload>();
+        host.Resolve<IEventAggregator>().GetEvent<SyncConflictEvent>().Subscribe(p => { lock (reports) reports.Add(p); });
+        host.StartSyncServices();
+        var seeded = (await cards.PageAsync(1, 20)).Records;
+        var baseUrl = await host.StopBackendAsync(backend);
+
+        // 离线新增后改重量、设优先出库；误建一张又删掉；已有卡片连改两次再设优先出库；另一张改后删除
+        Assert.True(await cards.AddAsync(new MesXslRawMaterialCard { Barcode = "ZNO-1", MaterialName = "氧化锌", Status = "1", PriorityPickup = "0" }));
+        var added = Assert.Single((await cards.PageAsync(1, 20, "ZNO-1")).Records);
+        added.RemainingWeight = 20;
+        Assert.True(await cards.EditAsync(added));
+        Assert.True(await cards.UpdatePriorityAsync(added.Id!, "1"));
+        Assert.True(await cards.AddAsync(new MesXslRawMaterialCard { Barcode = "WRONG-1" }));
+        Assert.True(await cards.DeleteAsync(Assert.Single((await cards.PageAsync(1, 20, "WRONG-1")).Records).Id!));
+        var (first, last) = (seeded.Single(c => c.Barcode == "SMR20-20260110-001"), seeded.Single(c => c.Barcode == "N330-20260111-001"));
+        foreach (var weight in new double[] { 900, 800 })
+        {
+            first.RemainingWeight = weight;
+            Assert.True(await cards.EditAsync(first));
+        }
+        Assert.True(await cards.UpdatePriorityAsync(first.Id!, "1"));
+        Assert.Equal("1", (await cards.PageAsync(1, 20, "SMR20-20260110-001")).Records.Single().PriorityPickup);
+        last.RemainingWeight = 0;
+        Assert.True(await cards.EditAsync(last));
+        Assert.True(await cards.DeleteAsync(last.Id!));
+
+        await using var restarted = await JeecgBackendHost.StartAsync(baseUrl);
+        await WaitUntilAsync(() => { lock (reports) return reports.Any(r => r.EntityName == "原材料卡片"); });
+        var report = Assert.Single(reports, r => r.EntityName == "原材料卡片");
+        Assert.Equal((3, 0, 1), (report.PushedCount, report.ConflictCount, report.NewRecordsPushed));
+        var rows = restarted.Services.GetRequiredService<JeecgStore>().RawMaterialCards.Snapshot();
+        Assert.Equal(((double?)20, "1"), rows.Where(c => c.Barcode == "ZNO-1").Select(c => (c.RemainingWeight, c.PriorityPickup)).Single());
+        Assert.Equal(((double?)800, "1"), rows.Where(c => c.Id == first.Id).Select(c => (c.RemainingWeight, c.PriorityPickup)).Single());
+        Assert.Equal(3, rows.Count);
     }
 }

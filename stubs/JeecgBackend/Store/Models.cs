@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace JeecgBackend.Store;
 
-/// <summary>sys_user。数字字段（sex/status/loginTenantId/signEnable/sort…）必须是 JSON 数字，文本字段必须是字符串或 null</summary>
+/// <summary>sys_user。数字字段（sex/status…）是 JSON 数字，loginTenantId/signEnable/sort 是 Jeecg 的 Integer，可为 null；文本字段是字符串或 null</summary>
 public sealed record SysUser
 {
     public string Id { get; init; } = string.Empty;
@@ -49,15 +49,15 @@ public sealed record SysUser
     /// <summary>逗号分隔的租户 id</summary>
     public string? RelTenantIds { get; init; }
     public string? ClientId { get; init; }
-    /// <summary>当前登录租户（必须是 JSON 数字，客户端直接 TryGetInt64）</summary>
-    public int LoginTenantId { get; init; }
+    /// <summary>当前登录租户（未选租户的用户为 null）</summary>
+    public int? LoginTenantId { get; init; }
     public string? BpmStatus { get; init; }
     public DateTime? LastPwdUpdateTime { get; init; }
     public string? Sign { get; init; }
-    public int SignEnable { get; init; }
+    public int? SignEnable { get; init; }
     public string? MainDepPostId { get; init; }
     public string? PositionType { get; init; }
-    public int Sort { get; init; }
+    public int? Sort { get; init; }
     public string? IzHideContact { get; init; } = "0";
 
     /// <summary>对外输出用：去掉密码与盐（Jeecg 的 WRITE_ONLY 字段）</summary>

@@ -500,6 +500,7 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
                     remoteStatus = ResolveUserStatus(statusEl);
                 }
                 if (userInfoEl.TryGetProperty("loginTenantId", out var tenantIdEl) &&
+                    tenantIdEl.ValueKind == JsonValueKind.Number &&
                     tenantIdEl.TryGetInt64(out var tenantId))
                 {
                     remoteLoginTenantId = tenantId;
@@ -546,7 +547,8 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
                     .FirstAsync();
 
                 var defaultTenantId = _configuration.GetValue<long?>("JeecgIntegration:DefaultTenantId");
-                var targetTenantId = defaultTenantId ?? remoteLoginTenantId ?? templateUser?.TenantId ?? 1300000000001L;
+                // 与用户同步一致：先取用户自己的登录租户，没有才落默认租户（默认租户下的账号才是系统管理员）
+                var targetTenantId = remoteLoginTenantId is > 0 ? remoteLoginTenantId.Value : defaultTenantId ?? templateUser?.TenantId ?? 1300000000001L;
                 var newUser = new SysUser
                 {
                     Account = remoteUsername,
@@ -1791,11 +1793,11 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
             mirror.ClientId = userEl.TryGetProperty("clientId", out var clientIdEl) ? clientIdEl.GetString() : mirror.ClientId;
             mirror.BpmStatus = userEl.TryGetProperty("bpmStatus", out var bpmStatusEl) ? bpmStatusEl.GetString() : mirror.BpmStatus;
             mirror.Sign = userEl.TryGetProperty("sign", out var signEl) ? signEl.GetString() : mirror.Sign;
-            mirror.SignEnable = userEl.TryGetProperty("signEnable", out var signEn) && signEn.TryGetInt32(out var signEnableVal) ? signEnableVal : mirror.SignEnable;
+            mirror.SignEnable = userEl.TryGetProperty("signEnable", out var signEn) && signEn.ValueKind == JsonValueKind.Number && signEn.TryGetInt32(out var signEnableVal) ? signEnableVal : mirror.SignEnable;
             mirror.MainDepPostId = userEl.TryGetProperty("mainDepPostId", out var mb) ? mb.GetString() : mirror.MainDepPostId;
             mirror.PositionType = userEl.TryGetProperty("positionType", out var pt) ? pt.GetString() : mirror.PositionType;
             mirror.LastPwdUpdateTime = userEl.TryGetProperty("lastPwdUpdateTime", out var lp) ? TryParseJeecgRemoteDateTime(lp) : mirror.LastPwdUpdateTime;
-            mirror.Sort = userEl.TryGetProperty("sort", out var so) && so.TryGetInt32(out var sortVal) ? sortVal : mirror.Sort;
+            mirror.Sort = userEl.TryGetProperty("sort", out var so) && so.ValueKind == JsonValueKind.Number && so.TryGetInt32(out var sortVal) ? sortVal : mirror.Sort;
             mirror.IzHideContact = userEl.TryGetProperty("izHideContact", out var iz) ? iz.GetString() : mirror.IzHideContact;
 
             var newUsername = mirror.Username;

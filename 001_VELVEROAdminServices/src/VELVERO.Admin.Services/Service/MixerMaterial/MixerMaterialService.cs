@@ -100,14 +100,15 @@ public class MixerMaterialService : IMixerMaterialService, ISingletonDependency
                 var resp = await client.GetAsync(url, ct).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode)
                 {
-                    _logger.Warning($"[密炼物料] 同步请求失败，状态码：{(int)resp.StatusCode}");
-                    break;
+                    // 中途某页失败：不拿残缺结果覆盖整份缓存
+                    _logger.Warning($"[密炼物料] 同步请求失败，状态码：{(int)resp.StatusCode}，保留原缓存");
+                    return;
                 }
                 var json = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
                 using var doc = JsonDocument.Parse(json);
                 if (!doc.RootElement.TryGetProperty("result", out var resultEl))
                 {
-                    break;
+                    return;
                 }
                 var records = resultEl.TryGetProperty("records", out var recEl)
                     ? JsonSerializer.Deserialize<List<MesMixerMaterial>>(recEl, _jsonOpts) ?? new()

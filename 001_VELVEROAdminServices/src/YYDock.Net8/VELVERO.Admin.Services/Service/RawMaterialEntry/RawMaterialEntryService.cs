@@ -218,6 +218,18 @@ public class RawMaterialEntryService : IRawMaterialEntryService, ISingletonDepen
 
         var local = Clone(entry);
 
+        // 离线新增尚未推送（临时 ID 服务端不认识）：修改并入待推新增
+        if (IsLocalTempId(local.Id))
+        {
+            if (!TryMergeIntoPendingOp(local))
+                EnqueuePendingOperation(new EntryPendingOperation
+                {
+                    OpType = EntryOpType.Add, EntryId = local.Id, Entry = local, CreatedAt = DateTime.UtcNow
+                });
+            UpsertLocalCache(local);
+            return true;
+        }
+
         if (_networkMonitor.IsOnline)
         {
             try
@@ -236,6 +248,13 @@ public class RawMaterialEntryService : IRawMaterialEntryService, ISingletonDepen
             }
         }
 
+        // 同一记录已有未推送的修改：并入它（沿用最早的锚点），否则先推的修改会让后一次被判冲突丢弃
+        if (TryMergeIntoPendingOp(local))
+        {
+            UpsertLocalCache(local);
+            return true;
+        }
+
         EnqueuePendingOperation(new EntryPendingOperation
         {
             OpType            = EntryOpType.Edit,
@@ -252,6 +271,14 @@ public class RawMaterialEntryService : IRawMaterialEntryService, ISingletonDepen
 
     public async Task<bool> DeleteAsync(string id, CancellationToken ct = default)
     {
+        // 离线新增尚未推送：撤掉它的待推操作即可，服务端没有这条记录
+        if (IsLocalTempId(id))
+        {
+            RemovePendingOpsByEntryId(id);
+            RemoveFromLocalCache(id);
+            return true;
+        }
+
         if (_networkMonitor.IsOnline)
         {
             try
@@ -275,6 +302,8 @@ public class RawMaterialEntryService : IRawMaterialEntryService, ISingletonDepen
         {
             anchor = _localCache.FirstOrDefault(e => string.Equals(e.Id, id, StringComparison.OrdinalIgnoreCase))?.UpdateTime;
         }
+        // 之前未推送的修改被删除取代；先推修改会改掉服务端更新时间，删除就被判冲突
+        RemovePendingOpsByEntryId(id);
         EnqueuePendingOperation(new EntryPendingOperation
         {
             OpType           = EntryOpType.Delete,
@@ -663,13 +692,14 @@ public class RawMaterialEntryService : IRawMaterialEntryService, ISingletonDepen
             var url = $"{BaseUrl}/xslmes/mesXslRawMaterialEntry/anon/queryById?id={Uri.EscapeDataString(id)}&tenantId={DefaultTenantId}";
             using var client = CreateClient();
             var resp = await client.GetAsync(url, ct).ConfigureAwait(false);
-            if (!resp.IsSuccessStatusCode) return null;
+            resp.EnsureSuccessStatusCode();
             var json = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             using var doc = JsonDocument.Parse(json);
             if (!doc.RootElement.TryGetProperty("result", out var resultEl)) return null;
             return JsonSerializer.Deserialize<MesXslRawMaterialEntry>(resultEl.GetRawText(), _jsonOpts);
         }
-        catch { return null; }
+        // 只有服务端应答了才算「查无此记录」；网络或 HTTP 失败向上抛，待推操作按失败重试，不能当成已删除
+        catch (JsonException) { return null; }
     }
 
     // ===============================================================
@@ -726,6 +756,21 @@ public class RawMaterialEntryService : IRawMaterialEntryService, ISingletonDepen
         {
             _pendingOps.Add(op);
             SavePendingOpsToDiskUnsafe();
+        }
+    }
+
+    /// <summary>并入同一记录最近一笔未推送的新增或修改（保留其锚点）；没有则返回 false</summary>
+    private bool TryMergeIntoPendingOp(MesXslRawMaterialEntry local)
+    {
+        lock (_cacheLock)
+        {
+            var target = _pendingOps.LastOrDefault(x =>
+                x.OpType is EntryOpType.Add or EntryOpType.Edit
+                && string.Equals(x.EntryId, local.Id, StringComparison.OrdinalIgnoreCase));
+            if (target == null) return false;
+            target.Entry = Clone(local);
+            SavePendingOpsToDiskUnsafe();
+            return true;
         }
     }
 

@@ -185,6 +185,18 @@ public class RawMaterialCardService : IRawMaterialCardService, ISingletonDepende
 
         var localCard = Clone(card);
 
+        // 离线新增尚未推送（临时 ID 服务端不认识）：修改并入待推新增
+        if (IsLocalTempId(localCard.Id))
+        {
+            if (!TryMergeIntoPendingOp(localCard))
+                EnqueuePendingOperation(new RawMaterialCardPendingOperation
+                {
+                    OpType = RawMaterialCardOperationType.Add, CardId = localCard.Id, Card = localCard, CreatedAt = DateTime.UtcNow
+                });
+            UpsertLocalCache(localCard);
+            return true;
+        }
+
         if (_networkMonitor.IsOnline)
         {
             try
@@ -204,6 +216,13 @@ public class RawMaterialCardService : IRawMaterialCardService, ISingletonDepende
             }
         }
 
+        // 同一卡片已有未推送的修改：并入它（沿用最早的锚点），否则先推的修改会让后一次被判冲突丢弃
+        if (TryMergeIntoPendingOp(localCard))
+        {
+            UpsertLocalCache(localCard);
+            return true;
+        }
+
         EnqueuePendingOperation(new RawMaterialCardPendingOperation
         {
             OpType = RawMaterialCardOperationType.Edit,
@@ -218,6 +237,14 @@ public class RawMaterialCardService : IRawMaterialCardService, ISingletonDepende
 
     public async Task<bool> DeleteAsync(string id, CancellationToken ct = default)
     {
+        // 离线新增尚未推送：撤掉它的待推操作即可，服务端没有这张卡片
+        if (IsLocalTempId(id))
+        {
+            RemovePendingOpsByCardId(id);
+            RemoveFromLocalCache(id);
+            return true;
+        }
+
         if (_networkMonitor.IsOnline)
         {
             try
@@ -241,6 +268,8 @@ public class RawMaterialCardService : IRawMaterialCardService, ISingletonDepende
         {
             anchor = _localCache.FirstOrDefault(c => string.Equals(c.Id, id, StringComparison.OrdinalIgnoreCase))?.UpdateTime;
         }
+        // 之前未推送的修改被删除取代；先推修改会改掉服务端更新时间，删除就被判冲突
+        RemovePendingOpsByCardId(id);
         EnqueuePendingOperation(new RawMaterialCardPendingOperation
         {
             OpType = RawMaterialCardOperationType.Delete,
@@ -376,6 +405,18 @@ public class RawMaterialCardService : IRawMaterialCardService, ISingletonDepende
         }
 
         UpdateLocalPriority(id, priorityPickup);
+        // 离线：入队待推；卡片本身是未推送的离线新增时直接改进新增里
+        lock (_cacheLock)
+        {
+            var pendingAdd = _pendingOps.LastOrDefault(x => x.OpType == RawMaterialCardOperationType.Add
+                && string.Equals(x.CardId, id, StringComparison.OrdinalIgnoreCase));
+            if (pendingAdd?.Card != null) pendingAdd.Card.PriorityPickup = priorityPickup;
+            else _pendingOps.Add(new RawMaterialCardPendingOperation
+            {
+                OpType = RawMaterialCardOperationType.UpdatePriority, CardId = id, PriorityPickup = priorityPickup, CreatedAt = DateTime.UtcNow
+            });
+            SavePendingOpsToDiskUnsafe();
+        }
         return true;
     }
 
@@ -405,15 +446,16 @@ public class RawMaterialCardService : IRawMaterialCardService, ISingletonDepende
             var url = $"{BaseUrl}/xslmes/mesXslRawMaterialCard/anon/queryById?id={Uri.EscapeDataString(id)}&tenantId={DefaultTenantId}";
             using var client = CreateClient();
             var resp = await client.GetAsync(url, ct).ConfigureAwait(false);
-            if (!resp.IsSuccessStatusCode) return null;
+            resp.EnsureSuccessStatusCode();
             var json = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             using var doc = JsonDocument.Parse(json);
             return doc.RootElement.TryGetProperty("result", out var resultEl)
                 ? JsonSerializer.Deserialize<MesXslRawMaterialCard>(resultEl, _jsonOpts)
                 : null;
         }
-        catch
+        catch (JsonException)
         {
+            // 只有服务端应答了才算「查无此卡」；网络或 HTTP 失败向上抛，待推操作按失败重试，不能当成已删除
             return null;
         }
     }
@@ -634,6 +676,18 @@ public class RawMaterialCardService : IRawMaterialCardService, ISingletonDepende
                     var ok = await RemoteDeleteAsync(id, ct).ConfigureAwait(false);
                     return ok ? new PendingReplayResult(true, false, id) : new PendingReplayResult(false, false, null);
                 }
+                case RawMaterialCardOperationType.UpdatePriority:
+                {
+                    if (string.IsNullOrWhiteSpace(op.CardId) || op.PriorityPickup == null)
+                        return new PendingReplayResult(false, false, null);
+                    var url = $"{BaseUrl}/xslmes/mesXslRawMaterialCard/updatePriority" +
+                              $"?id={Uri.EscapeDataString(op.CardId)}&priorityPickup={Uri.EscapeDataString(op.PriorityPickup)}" +
+                              $"&tenantId={DefaultTenantId}";
+                    using var client = CreateClient();
+                    var resp = await client.PutAsync(url, null, ct).ConfigureAwait(false);
+                    var ok = resp.IsSuccessStatusCode && await IsSuccessResultAsync(resp, ct).ConfigureAwait(false);
+                    return ok ? new PendingReplayResult(true, false, op.CardId) : new PendingReplayResult(false, false, null);
+                }
                 default:
                     return new PendingReplayResult(true, false, null);
             }
@@ -661,6 +715,21 @@ public class RawMaterialCardService : IRawMaterialCardService, ISingletonDepende
     private void EnqueuePendingOperation(RawMaterialCardPendingOperation op)
     {
         lock (_cacheLock) { _pendingOps.Add(op); SavePendingOpsToDiskUnsafe(); }
+    }
+
+    /// <summary>并入同一卡片最近一笔未推送的新增或修改（保留其锚点）；没有则返回 false</summary>
+    private bool TryMergeIntoPendingOp(MesXslRawMaterialCard local)
+    {
+        lock (_cacheLock)
+        {
+            var target = _pendingOps.LastOrDefault(x =>
+                x.OpType is RawMaterialCardOperationType.Add or RawMaterialCardOperationType.Edit
+                && string.Equals(x.CardId, local.Id, StringComparison.OrdinalIgnoreCase));
+            if (target == null) return false;
+            target.Card = Clone(local);
+            SavePendingOpsToDiskUnsafe();
+            return true;
+        }
     }
 
     private void UpsertLocalCache(MesXslRawMaterialCard card)
@@ -710,6 +779,9 @@ public class RawMaterialCardService : IRawMaterialCardService, ISingletonDepende
                     break;
                 case RawMaterialCardOperationType.Delete:
                     if (!string.IsNullOrWhiteSpace(op.CardId)) dict.Remove(op.CardId!);
+                    break;
+                case RawMaterialCardOperationType.UpdatePriority:
+                    if (!string.IsNullOrWhiteSpace(op.CardId) && dict.TryGetValue(op.CardId!, out var c)) c.PriorityPickup = op.PriorityPickup;
                     break;
             }
         }
@@ -829,7 +901,7 @@ public class RawMaterialCardService : IRawMaterialCardService, ISingletonDepende
         }
     }
 
-    private enum RawMaterialCardOperationType { Add = 1, Edit = 2, Delete = 3 }
+    private enum RawMaterialCardOperationType { Add = 1, Edit = 2, Delete = 3, UpdatePriority = 4 }
 
     private sealed class RawMaterialCardPendingOperation
     {
@@ -839,6 +911,7 @@ public class RawMaterialCardService : IRawMaterialCardService, ISingletonDepende
         public MesXslRawMaterialCard? Card { get; set; }
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
         public DateTime? AnchorUpdateTime { get; set; }
+        public string? PriorityPickup { get; set; }
         public int RetryCount { get; set; } = 0;
     }
 }

@@ -187,6 +187,8 @@ public class WarehouseAreaService : IWarehouseAreaService, ISingletonDependency
             catch (Exception ex) { _logger.Warning($"[库区修改] 远端异常，转离线入队：{ex.Message}"); }
         }
 
+        // 同一库区已有未推送的修改：并入它（沿用最早的锚点），否则先推的修改会让后一次被判冲突丢弃
+        if (TryMergeIntoPendingAdd(local)) { UpsertLocalCache(local); return true; }
         EnqueuePendingOperation(new WarehouseAreaPendingOperation
         {
             OpType = WarehouseAreaOperationType.Edit,
@@ -201,6 +203,8 @@ public class WarehouseAreaService : IWarehouseAreaService, ISingletonDependency
     public async Task<bool> DeleteAsync(string id, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(id)) return false;
+        // 离线新增尚未推送：撤掉它的待推操作即可，服务端没有这条库区
+        if (IsLocalTempId(id)) { RemovePendingOpsByEntityId(id); RemoveFromLocalCache(id); return true; }
         if (_networkMonitor.IsOnline)
         {
             try
@@ -214,6 +218,8 @@ public class WarehouseAreaService : IWarehouseAreaService, ISingletonDependency
 
         DateTime? anchor;
         lock (_cacheLock) { anchor = _localCache.FirstOrDefault(v => string.Equals(v.Id, id, StringComparison.OrdinalIgnoreCase))?.UpdateTime; }
+        // 之前未推送的修改、状态切换被删除取代；先推修改会改掉服务端更新时间，删除就被判冲突
+        RemovePendingOpsByEntityId(id);
         EnqueuePendingOperation(new WarehouseAreaPendingOperation
         {
             OpType = WarehouseAreaOperationType.Delete,
@@ -250,10 +256,17 @@ public class WarehouseAreaService : IWarehouseAreaService, ISingletonDependency
             catch (Exception ex) { _logger.Warning($"[库区状态] 远端异常，转离线入队：{ex.Message}"); }
         }
 
-        EnqueuePendingOperation(new WarehouseAreaPendingOperation
+        lock (_cacheLock)
         {
-            OpType = WarehouseAreaOperationType.UpdateStatus, AreaId = id, NewStatus = newStatus
-        });
+            // 离线新增尚未推送（临时 ID 服务端不认识）：状态直接改进待推新增
+            var pendingAdd = _pendingOps.LastOrDefault(x => x.OpType == WarehouseAreaOperationType.Add && string.Equals(x.AreaId, id, StringComparison.OrdinalIgnoreCase));
+            if (pendingAdd?.Entity != null) { pendingAdd.Entity.Status = newStatus; SavePendingOpsToDiskUnsafe(); }
+            else
+                EnqueuePendingOperation(new WarehouseAreaPendingOperation
+                {
+                    OpType = WarehouseAreaOperationType.UpdateStatus, AreaId = id, NewStatus = newStatus
+                });
+        }
         lock (_cacheLock)
         {
             var cached = _localCache.FirstOrDefault(v => string.Equals(v.Id, id, StringComparison.OrdinalIgnoreCase));
@@ -313,6 +326,20 @@ public class WarehouseAreaService : IWarehouseAreaService, ISingletonDependency
         using var doc = JsonDocument.Parse(json);
         var result = doc.RootElement.GetProperty("result");
         return result.GetProperty("records").Deserialize<List<MesXslWarehouseArea>>(_jsonOpts) ?? [];
+    }
+
+    /// <summary>只查服务端：查无此库区返回 null；网络或 HTTP 失败向上抛（不回退本地缓存，待推删除不能据此判成已删除）</summary>
+    private async Task<MesXslWarehouseArea?> FetchRemoteSingleAsync(string id, CancellationToken ct)
+    {
+        var url = $"{BaseUrl}/xslmes/mesXslWarehouseArea/anon/queryById?id={Uri.EscapeDataString(id)}&tenantId={DefaultTenantId}";
+        using var client = CreateClient();
+        var resp = await client.GetAsync(url, ct).ConfigureAwait(false);
+        resp.EnsureSuccessStatusCode();
+        var json = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+        using var doc = JsonDocument.Parse(json);
+        return doc.RootElement.TryGetProperty("result", out var resultEl) && resultEl.ValueKind != JsonValueKind.Null
+            ? resultEl.Deserialize<MesXslWarehouseArea>(_jsonOpts)
+            : null;
     }
 
     private async Task<bool> RemoteAddAsync(MesXslWarehouseArea entity, CancellationToken ct)
@@ -500,7 +527,7 @@ public class WarehouseAreaService : IWarehouseAreaService, ISingletonDependency
                 case WarehouseAreaOperationType.Delete:
                     if (string.IsNullOrWhiteSpace(op.AreaId)) return new PendingReplayResult(false, false, null);
                     var id = op.AreaId;
-                    var remoteDel = await GetByIdAsync(id, ct).ConfigureAwait(false);
+                    var remoteDel = await FetchRemoteSingleAsync(id, ct).ConfigureAwait(false);
                     if (remoteDel == null) return new PendingReplayResult(true, false, id);
                     if (op.AnchorUpdateTime != null && remoteDel.UpdateTime != op.AnchorUpdateTime)
                     {
@@ -576,12 +603,13 @@ public class WarehouseAreaService : IWarehouseAreaService, ISingletonDependency
         lock (_cacheLock) { _pendingOps.Add(op); SavePendingOpsToDiskUnsafe(); }
     }
 
+    /// <summary>并入同一库区最近一笔未推送的新增（临时 ID）或修改（保留其锚点）；没有则返回 false</summary>
     private bool TryMergeIntoPendingAdd(MesXslWarehouseArea local)
     {
         if (string.IsNullOrWhiteSpace(local.Id)) return false;
         lock (_cacheLock)
         {
-            var target = _pendingOps.Where(x => x.OpType == WarehouseAreaOperationType.Add)
+            var target = _pendingOps.Where(x => x.OpType is WarehouseAreaOperationType.Add or WarehouseAreaOperationType.Edit)
                 .OrderByDescending(x => x.CreatedAt)
                 .FirstOrDefault(x => string.Equals(x.AreaId, local.Id, StringComparison.OrdinalIgnoreCase) || string.Equals(x.Entity?.Id, local.Id, StringComparison.OrdinalIgnoreCase));
             if (target == null) return false;
