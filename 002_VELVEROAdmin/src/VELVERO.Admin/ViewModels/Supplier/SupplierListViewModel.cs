@@ -109,6 +109,11 @@ public class SupplierListViewModel : BaseViewModel
         {
             FilterSupplierCode = FilterSupplierName = FilterSupplierShortName = FilterErpCode = FilterStatus = null;
             PageNo = 1;
+            RaisePropertyChanged(nameof(FilterSupplierCode));
+            RaisePropertyChanged(nameof(FilterSupplierName));
+            RaisePropertyChanged(nameof(FilterSupplierShortName));
+            RaisePropertyChanged(nameof(FilterErpCode));
+            RaisePropertyChanged(nameof(FilterStatus));
             RaisePropertyChanged(nameof(PageNo));
             await LoadAsync();
         });

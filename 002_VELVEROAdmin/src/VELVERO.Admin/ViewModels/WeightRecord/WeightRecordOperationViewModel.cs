@@ -27,6 +27,7 @@ public class WeightRecordOperationViewModel : BaseViewModel
     private string? _lastLookedUpPlate;
     private string _vehicleLookupStatus = "None";
     private bool _isApplyingSelectedRecord;
+    private int _recentLoadSeq;
 
     public string VehicleLookupStatus
     {
@@ -898,6 +899,7 @@ public class WeightRecordOperationViewModel : BaseViewModel
 
     private async Task LoadRecentWeightRecordsAsync(string? plateNumber)
     {
+        var loadSeq = ++_recentLoadSeq;
         try
         {
             var plate = (plateNumber ?? string.Empty).Trim();
@@ -916,6 +918,8 @@ public class WeightRecordOperationViewModel : BaseViewModel
                 inoutDirection: null,
                 startDate: null,
                 endDate: null);
+            // 等待期间车牌或方向又变了：只保留最后一次加载的结果，避免重复或串车
+            if (loadSeq != _recentLoadSeq) return;
             var today = DateTime.Today;
             var isOutbound = InoutDirection == "2";
 

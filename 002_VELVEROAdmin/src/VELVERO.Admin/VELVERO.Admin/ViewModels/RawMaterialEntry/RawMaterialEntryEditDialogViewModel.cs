@@ -243,8 +243,14 @@ namespace VELVERO.Admin.ViewModels.RawMaterialEntry
                 {
                     var match = MaterialOptions.FirstOrDefault(m =>
                         string.Equals(m.Id, _pendingMaterialId, StringComparison.OrdinalIgnoreCase));
+                    // 编辑时只回显物料，不走属性的 setter（它会按今天重算保质期、改写厂家物料名）
                     if (match != null)
-                        SelectedMaterial = match;
+                    {
+                        _selectedMaterial = match;
+                        RaisePropertyChanged(nameof(SelectedMaterial));
+                        RaisePropertyChanged(nameof(SelectedMaterialDisplay));
+                        RaisePropertyChanged(nameof(HasSelectedMaterial));
+                    }
                     _pendingMaterialId = null;
                 }
             }
@@ -827,10 +833,11 @@ namespace VELVERO.Admin.ViewModels.RawMaterialEntry
                 return Array.Empty<string>();
             }
 
+            // 按位置拆（空段保留），只去掉结尾的「/」
             return value
-                .Split('/', StringSplitOptions.RemoveEmptyEntries)
+                .TrimEnd('/')
+                .Split('/')
                 .Select(x => x.Trim())
-                .Where(x => x.Length > 0)
                 .ToArray();
         }
 
@@ -962,13 +969,13 @@ namespace VELVERO.Admin.ViewModels.RawMaterialEntry
 
         private string JoinSplitValue(Func<RawMaterialSplitDetailItem, string?> selector, bool withTrailingSlash)
         {
+            // 空值也占位（"a//c/"），否则重新打开时后面行的值会前移到空着的行上
             var values = SplitCodeDetails
                 .Select(selector)
-                .Where(x => !string.IsNullOrWhiteSpace(x))
-                .Select(x => x!.Trim())
+                .Select(x => x?.Trim() ?? string.Empty)
                 .ToList();
 
-            if (values.Count == 0)
+            if (values.All(x => x.Length == 0))
             {
                 return string.Empty;
             }
