@@ -30,9 +30,9 @@ public partial class PrintBizTemplateBindDetailWindow : Window
         }
         else
             TxtMappingJson.Text = "[]";
-        var c = model.CreateTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? "-";
-        var u = model.UpdateTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? "-";
-        TxtMeta.Text = $"创建：{c}    更新：{u}    创建人：{model.CreateBy ?? "-"}    更新人：{model.UpdateBy ?? "-"}";
+        var createTime = model.CreateTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? "-";
+        var updateTime = model.UpdateTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? "-";
+        TxtMeta.Text = $"创建：{createTime}    更新：{updateTime}    创建人：{model.CreateBy ?? "-"}    更新人：{model.UpdateBy ?? "-"}";
     }
 
     private void OnCloseClick(object sender, RoutedEventArgs e) => Close();
