@@ -148,7 +148,7 @@ namespace VELVERO.Admin.Views.Print
             try
             {
                 var root = JsonNode.Parse(templateJson);
-                var obj = new JsonObject();
+                var mockData = new JsonObject();
                 var elements = root?["elements"]?.AsArray() ?? new JsonArray();
                 var bindFields = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -159,7 +159,7 @@ namespace VELVERO.Admin.Views.Print
                     if (type is "table" or "detailTable")
                     {
                         var arrayKey = (element["source"]?.ToString() ?? "mainTable").Trim();
-                        if (!obj.ContainsKey(arrayKey))
+                        if (!mockData.ContainsKey(arrayKey))
                         {
                             var columns = element["columns"]?.AsArray() ?? new JsonArray();
                             var colList = columns.OfType<JsonObject>().ToList();
@@ -224,7 +224,7 @@ namespace VELVERO.Admin.Views.Print
                                 prevRow = row;
                             }
 
-                            obj[arrayKey] = rows;
+                            mockData[arrayKey] = rows;
                         }
                     }
 
@@ -234,26 +234,26 @@ namespace VELVERO.Admin.Views.Print
                         bindFields.Add(bind);
                     }
 
-                    if (!string.IsNullOrWhiteSpace(bind) && !obj.ContainsKey(bind))
+                    if (!string.IsNullOrWhiteSpace(bind) && !mockData.ContainsKey(bind))
                     {
                         switch (type)
                         {
                             case "barcode":
-                                obj[bind] = BuildBarcodeMockValue(bind, rng);
+                                mockData[bind] = BuildBarcodeMockValue(bind, rng);
                                 break;
                             case "qrcode":
-                                obj[bind] = BuildQrcodeMockValue(bind, rng);
+                                mockData[bind] = BuildQrcodeMockValue(bind, rng);
                                 break;
                             case "image":
-                                obj[bind] = "https://picsum.photos/seed/" + Uri.EscapeDataString(bind) + "/260/120";
+                                mockData[bind] = "https://picsum.photos/seed/" + Uri.EscapeDataString(bind) + "/260/120";
                                 break;
                             case "date":
-                                obj[bind] = "2026-01-01";
+                                mockData[bind] = "2026-01-01";
                                 break;
                         }
                     }
 
-                    CollectCellsMock(element["cells"], obj, bindFields, rng);
+                    CollectCellsMock(element["cells"], mockData, bindFields, rng);
 
                     var text = element["text"]?.ToString() ?? string.Empty;
                     foreach (Match match in Regex.Matches(text, @"\{\{\s*([\w\.]+)\s*\}\}"))
@@ -274,13 +274,13 @@ namespace VELVERO.Admin.Views.Print
                         continue;
                     }
 
-                    if (!obj.ContainsKey(fieldName))
+                    if (!mockData.ContainsKey(fieldName))
                     {
-                        obj[fieldName] = fieldName + "_示例值";
+                        mockData[fieldName] = fieldName + "_示例值";
                     }
                 }
 
-                return obj.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+                return mockData.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
             }
             catch
             {
@@ -317,7 +317,7 @@ namespace VELVERO.Admin.Views.Print
             return $"QR_{sanitized}_{rng.Next(100000, 999999)}";
         }
 
-        private static void CollectCellsMock(JsonNode? node, JsonObject obj, ISet<string> fields, Random rng)
+        private static void CollectCellsMock(JsonNode? node, JsonObject mockData, ISet<string> fields, Random rng)
         {
             if (node == null)
             {
@@ -330,19 +330,19 @@ namespace VELVERO.Admin.Views.Print
                 if (!string.IsNullOrWhiteSpace(bindField))
                 {
                     fields.Add(bindField);
-                    if (!obj.ContainsKey(bindField))
+                    if (!mockData.ContainsKey(bindField))
                     {
                         var cType = (cell["contentType"]?.ToString() ?? "text").Trim().ToLowerInvariant();
                         switch (cType)
                         {
                             case "barcode":
-                                obj[bindField] = BuildBarcodeMockValue(bindField, rng);
+                                mockData[bindField] = BuildBarcodeMockValue(bindField, rng);
                                 break;
                             case "qrcode":
-                                obj[bindField] = BuildQrcodeMockValue(bindField, rng);
+                                mockData[bindField] = BuildQrcodeMockValue(bindField, rng);
                                 break;
                             case "image":
-                                obj[bindField] = "https://picsum.photos/seed/" + Uri.EscapeDataString(bindField) + "/260/120";
+                                mockData[bindField] = "https://picsum.photos/seed/" + Uri.EscapeDataString(bindField) + "/260/120";
                                 break;
                         }
                     }
@@ -350,7 +350,7 @@ namespace VELVERO.Admin.Views.Print
 
                 foreach (var child in cell)
                 {
-                    CollectCellsMock(child.Value, obj, fields, rng);
+                    CollectCellsMock(child.Value, mockData, fields, rng);
                 }
 
                 return;
@@ -360,7 +360,7 @@ namespace VELVERO.Admin.Views.Print
             {
                 foreach (var item in arr)
                 {
-                    CollectCellsMock(item, obj, fields, rng);
+                    CollectCellsMock(item, mockData, fields, rng);
                 }
             }
         }
