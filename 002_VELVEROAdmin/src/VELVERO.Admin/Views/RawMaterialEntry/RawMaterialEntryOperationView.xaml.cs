@@ -126,8 +126,8 @@ public partial class RawMaterialEntryOperationView : UserControl
             return;
         if (e.Canceled)
             return;
-        var w = RightPaneCol.ActualWidth;
-        if (w >= 120)
-            vm.CommitRightPanelWidthFromView(w);
+        var width = RightPaneCol.ActualWidth;
+        if (width >= 120)
+            vm.CommitRightPanelWidthFromView(width);
     }
 }
