@@ -166,7 +166,7 @@ public class WarehouseAreaService : IWarehouseAreaService, ISingletonDependency
 
         if (IsLocalTempId(local.Id))
         {
-            if (TryMergeIntoPendingAdd(local)) { UpsertLocalCache(local); return true; }
+            if (TryMergeIntoPendingOp(local)) { UpsertLocalCache(local); return true; }
             EnqueuePendingOperation(new WarehouseAreaPendingOperation
             {
                 OpType = WarehouseAreaOperationType.Add, AreaId = local.Id, Entity = local
@@ -188,7 +188,7 @@ public class WarehouseAreaService : IWarehouseAreaService, ISingletonDependency
         }
 
         // 同一库区已有未推送的修改：并入它（沿用最早的锚点），否则先推的修改会让后一次被判冲突丢弃
-        if (TryMergeIntoPendingAdd(local)) { UpsertLocalCache(local); return true; }
+        if (TryMergeIntoPendingOp(local)) { UpsertLocalCache(local); return true; }
         EnqueuePendingOperation(new WarehouseAreaPendingOperation
         {
             OpType = WarehouseAreaOperationType.Edit,
@@ -604,7 +604,7 @@ public class WarehouseAreaService : IWarehouseAreaService, ISingletonDependency
     }
 
     /// <summary>并入同一库区最近一笔未推送的新增（临时 ID）或修改（保留其锚点）；没有则返回 false</summary>
-    private bool TryMergeIntoPendingAdd(MesXslWarehouseArea local)
+    private bool TryMergeIntoPendingOp(MesXslWarehouseArea local)
     {
         if (string.IsNullOrWhiteSpace(local.Id)) return false;
         lock (_cacheLock)
