@@ -69,33 +69,33 @@ public class WarehouseAreaService : IWarehouseAreaService, ISingletonDependency
     public async Task<WarehouseAreaPageResult> PageAsync(int pageNo, int pageSize, string? areaCode = null,
         string? areaName = null, string? warehouseId = null, string? status = null, CancellationToken ct = default)
     {
-        List<MesXslWarehouseArea>? remote = null;
+        List<MesXslWarehouseArea>? source = null;
         if (_networkMonitor.IsOnline)
         {
             try
             {
-                remote = await FetchRemoteListAsync(ct).ConfigureAwait(false);
+                source = await FetchRemoteListAsync(ct).ConfigureAwait(false);
                 lock (_cacheLock)
                 {
-                    _localCache = remote.Select(Clone).ToList();
+                    _localCache = source.Select(Clone).ToList();
                     SaveCacheToDiskUnsafe();
                 }
-                _logger.Information($"[库区列表] 远端拉取成功 count={remote.Count}");
+                _logger.Information($"[库区列表] 远端拉取成功 count={source.Count}");
             }
             catch (Exception ex)
             {
-                remote = null;
+                source = null;
                 _logger.Warning($"[库区列表] 远端拉取失败，回退本地缓存：{ex.Message}");
             }
         }
 
         lock (_cacheLock)
         {
-            if (remote == null) remote = _localCache.Select(Clone).ToList();
-            remote = ApplyPendingOpsSnapshotUnsafe(remote);
+            if (source == null) source = _localCache.Select(Clone).ToList();
+            source = ApplyPendingOpsSnapshotUnsafe(source);
         }
 
-        var filtered = ApplyFilters(remote, areaCode, areaName, warehouseId, status);
+        var filtered = ApplyFilters(source, areaCode, areaName, warehouseId, status);
         var total = filtered.Count;
         var records = filtered.Skip(Math.Max(0, (pageNo - 1) * pageSize)).Take(pageSize).ToList();
         return new WarehouseAreaPageResult(records, total, pageNo, pageSize);
