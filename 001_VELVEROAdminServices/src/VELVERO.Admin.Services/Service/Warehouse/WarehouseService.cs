@@ -121,7 +121,7 @@ public class WarehouseService : IWarehouseService, ISingletonDependency
                 long total = 0;
                 if (resultEl.TryGetProperty("total", out var totalEl)) total = totalEl.GetInt64();
 
-                if (result.Count >= total || resultEl.TryGetProperty("records", out var r2) && r2.GetArrayLength() < pageSize)
+                if (result.Count >= total || resultEl.TryGetProperty("records", out var pageRecordsEl) && pageRecordsEl.GetArrayLength() < pageSize)
                     break;
 
                 pageNo++;
