@@ -887,7 +887,7 @@ public class RawMaterialCardService : IRawMaterialCardService, ISingletonDepende
                 if (string.IsNullOrWhiteSpace(str)) return null;
                 if (DateTime.TryParseExact(str, SupportedFormats, System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.AssumeLocal, out var dt)) return dt;
-                if (DateTime.TryParse(str, out var dt2)) return dt2;
+                if (DateTime.TryParse(str, out var fallback)) return fallback;
             }
             throw new JsonException($"无法将 JSON 值转换为 DateTime?，token={reader.TokenType}");
         }
