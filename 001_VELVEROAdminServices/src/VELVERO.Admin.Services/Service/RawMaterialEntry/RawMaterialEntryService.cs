@@ -323,8 +323,7 @@ public class RawMaterialEntryService : IRawMaterialEntryService, ISingletonDepen
         var allSuccess = true;
         foreach (var id in idList)
         {
-            var success = await DeleteAsync(id, ct).ConfigureAwait(false);
-            allSuccess &= success;
+            allSuccess &= await DeleteAsync(id, ct).ConfigureAwait(false);
         }
         return allSuccess;
     }
@@ -733,8 +732,7 @@ public class RawMaterialEntryService : IRawMaterialEntryService, ISingletonDepen
 
         foreach (var op in _pendingOps.OrderBy(x => x.CreatedAt))
         {
-            var opType = op.OpType;
-            switch (opType)
+            switch (op.OpType)
             {
                 case EntryOpType.Add:
                 case EntryOpType.Edit:
