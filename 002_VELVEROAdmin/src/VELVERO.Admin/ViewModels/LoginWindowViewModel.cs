@@ -84,13 +84,13 @@ public class LoginWindowViewModel : BaseViewModel
 		ISysAuthService authService,
 		IDialogService dialogService,
 		IJeecgLoginLogReportService loginLogReportService,
-		IContainerExtension _container,
-		IRegionManager regionManager) : base(_container, regionManager)
+		IContainerExtension container,
+		IRegionManager regionManager) : base(container, regionManager)
 	{
 		_authService = authService;
 		_dialogService = dialogService;
 		_loginLogReportService = loginLogReportService;
-		_configuration = _container.Resolve<Microsoft.Extensions.Configuration.IConfiguration>();
+		_configuration = container.Resolve<Microsoft.Extensions.Configuration.IConfiguration>();
 		_loginLogReportService.StartBackgroundSync();
 
 		Title = "系统登录";

@@ -178,15 +178,15 @@ namespace VELVERO.Admin.ViewModels
             IDialogService dialogService,
             IJeecgLoginLogReportService loginLogReportService,
             IJeecgUserSyncCoordinator jeecgUserSyncCoordinator,
-            ISysMenuService sysMenuService, IContainerExtension _container, IRegionManager regionManager)
-                : base(_container, regionManager)
+            ISysMenuService sysMenuService, IContainerExtension container, IRegionManager regionManager)
+                : base(container, regionManager)
         {
             LoadAppSettings();
             _authService = authService;
             _dialogService = dialogService;
             _loginLogReportService = loginLogReportService;
             _jeecgUserSyncCoordinator = jeecgUserSyncCoordinator;
-            _configuration = _container.Resolve<IConfiguration>();
+            _configuration = container.Resolve<IConfiguration>();
             _loginLogReportService.StartBackgroundSync();
             // 初始化时加载当前用户
             _currentUser = _authService.CurrentUser;

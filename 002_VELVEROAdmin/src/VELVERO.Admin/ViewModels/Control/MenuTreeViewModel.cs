@@ -150,7 +150,7 @@ namespace VELVERO.Admin.ViewModels.Control
             ["printBizBind"] = "PrintBizTemplateBindListView"
         };
 
-        public MenuTreeViewModel(ISysMenuService sysMenuService, IContainerExtension _container, IRegionManager regionManager) : base(_container, regionManager)
+        public MenuTreeViewModel(ISysMenuService sysMenuService, IContainerExtension container, IRegionManager regionManager) : base(container, regionManager)
         {
             _sysMenuService = sysMenuService;
             LoadMenuAsync();
