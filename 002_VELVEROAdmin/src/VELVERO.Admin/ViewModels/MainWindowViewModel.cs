@@ -54,9 +54,9 @@ namespace VELVERO.Admin.ViewModels
                     if (value != null)
                     {
                         EventAggregator.GetEvent<TabSelectedEvent>().Publish(value);
-                        var manager = _regionManager.Regions["MenuRegion"];
-                        var realViews = manager.ActiveViews.Where(it => it.GetType().Name != "MenuTreeView").Any();
-                        if (value.TabSource is MenuItem menu && !realViews)
+                        var menuRegion = _regionManager.Regions["MenuRegion"];
+                        var hasOtherActiveView = menuRegion.ActiveViews.Where(it => it.GetType().Name != "MenuTreeView").Any();
+                        if (value.TabSource is MenuItem menu && !hasOtherActiveView)
                         {
                             var navItem = NavItems?.Where(it => it.ViewName == "MenuTreeView").FirstOrDefault();
                             if (navItem != null)
@@ -412,8 +412,8 @@ namespace VELVERO.Admin.ViewModels
 
                 if (OpenTabs.Count < 2)
                 {
-                    var manager = _regionManager.Regions["MenuRegion"];
-                    var activeView = manager.ActiveViews.FirstOrDefault();// 查找对应的导航项
+                    var menuRegion = _regionManager.Regions["MenuRegion"];
+                    var activeView = menuRegion.ActiveViews.FirstOrDefault();// 查找对应的导航项
                     if (activeView != null)
                     {
                         var navItem = NavItems?.Where(it => it.ViewName == activeView.GetType().Name).FirstOrDefault();
