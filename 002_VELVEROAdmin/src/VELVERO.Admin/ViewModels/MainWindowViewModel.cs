@@ -496,7 +496,7 @@ namespace VELVERO.Admin.ViewModels
                 }
                 var json = System.IO.File.ReadAllText(filePath);
                 var settings = JsonConvert.DeserializeObject<Core.Model.AppSettings>(json);
-                this.AppSettingsViewModel = (settings as object).Adapt<AppSettingsViewModel>();
+                this.AppSettingsViewModel = settings.Adapt<AppSettingsViewModel>();
                 AppSettingsViewModel.SkinType = AppSettingsViewModel.SyncWithSystem ? AppSettingsViewModel.GetSkinTypeBySystem() : AppSettingsViewModel.SkinType;
                 AppSettingsViewModel.UpdateSkin(AppSettingsViewModel.SkinType.Value);
                 AppSettingsViewModel.UpdateAppSettings();
