@@ -156,9 +156,9 @@ namespace VELVERO.Admin.ViewModels.Control
             LoadMenuAsync();
             NavigateCommand = new DelegateCommand<MenuItem>(OpenOrActivateTab);
 
-            tabSelectedToken = ea.GetEvent<TabSelectedEvent>().Subscribe(OnTabSelected);
-            tabClosedToken = ea.GetEvent<TabClosedEvent>().Subscribe(OnTabClosed);
-            _menuStructureToken = ea.GetEvent<MenuStructureChangedEvent>().Subscribe(async _ => await ReloadMenusAsync(), ThreadOption.UIThread);
+            tabSelectedToken = EventAggregator.GetEvent<TabSelectedEvent>().Subscribe(OnTabSelected);
+            tabClosedToken = EventAggregator.GetEvent<TabClosedEvent>().Subscribe(OnTabClosed);
+            _menuStructureToken = EventAggregator.GetEvent<MenuStructureChangedEvent>().Subscribe(async _ => await ReloadMenusAsync(), ThreadOption.UIThread);
         }
 
 
@@ -183,7 +183,7 @@ namespace VELVERO.Admin.ViewModels.Control
         public void OpenOrActivateTab(MenuItem menuItem)
         {
             _logger.Debug($"菜单点击触发: Name={menuItem?.Name}, ViewName={menuItem?.ViewName}, ChildrenCount={menuItem?.Children?.Count ?? 0}");
-            ea.GetEvent<TabSourceSelectedEvent>().Publish(menuItem);
+            EventAggregator.GetEvent<TabSourceSelectedEvent>().Publish(menuItem);
         }
 
         private void OnTabSelected(VELVERO.Admin.Module.TabItemModel tab)
@@ -370,19 +370,19 @@ namespace VELVERO.Admin.ViewModels.Control
         {
             if (tabSelectedToken != null)
             {
-                ea.GetEvent<TabSelectedEvent>().Unsubscribe(tabSelectedToken);
+                EventAggregator.GetEvent<TabSelectedEvent>().Unsubscribe(tabSelectedToken);
                 tabSelectedToken = null;
             }
 
             if (tabClosedToken != null)
             {
-                ea.GetEvent<TabClosedEvent>().Unsubscribe(tabClosedToken);
+                EventAggregator.GetEvent<TabClosedEvent>().Unsubscribe(tabClosedToken);
                 tabClosedToken = null;
             }
 
             if (_menuStructureToken != null)
             {
-                ea.GetEvent<MenuStructureChangedEvent>().Unsubscribe(_menuStructureToken);
+                EventAggregator.GetEvent<MenuStructureChangedEvent>().Unsubscribe(_menuStructureToken);
                 _menuStructureToken = null;
             }
         }

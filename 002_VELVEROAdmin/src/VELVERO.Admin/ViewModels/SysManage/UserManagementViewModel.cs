@@ -136,7 +136,7 @@ namespace VELVERO.Admin.ViewModels.SysManage
 
             InitializeAsync();
 
-            _jeecgSyncToken = tf.GetEvent<JeecgMirrorUsersSyncedEvent>()
+            _jeecgSyncToken = EventAggregator.GetEvent<JeecgMirrorUsersSyncedEvent>()
                 .Subscribe(async _ => await PaginationDataGridViewModel.LoadDataAsync(), ThreadOption.UIThread);
         }
 
@@ -164,7 +164,7 @@ namespace VELVERO.Admin.ViewModels.SysManage
             base.CleanUp();
             if (_jeecgSyncToken is not null)
             {
-                tf.GetEvent<JeecgMirrorUsersSyncedEvent>().Unsubscribe(_jeecgSyncToken);
+                EventAggregator.GetEvent<JeecgMirrorUsersSyncedEvent>().Unsubscribe(_jeecgSyncToken);
                 _jeecgSyncToken = null;
             }
         }
