@@ -188,13 +188,13 @@ namespace VELVERO.Admin.ViewModels.Control
 
         private void OnTabSelected(VELVERO.Admin.Module.TabItemModel tab)
         {
-            if (tab.TabSource is MenuItem selectedTab)
+            if (tab.TabSource is MenuItem menuItem)
             {
                 if (SelectedMenuItem != null)
                     SelectedMenuItem.IsSelected = false;
 
                 // 更新选中状态
-                SelectedMenuItem = selectedTab;
+                SelectedMenuItem = menuItem;
                 SelectedMenuItem.IsSelected = true;
                 // 同步菜单树节点的展开与选中
                 ToggleParents(SelectedMenuItem, true);
@@ -204,10 +204,10 @@ namespace VELVERO.Admin.ViewModels.Control
 
         private void OnTabClosed(VELVERO.Admin.Module.TabItemModel tab)
         {
-            if (tab.TabSource is MenuItem closedTab)
+            if (tab.TabSource is MenuItem menuItem)
             {
-                ToggleParents(closedTab, false);
-                closedTab.IsSelected = false;
+                ToggleParents(menuItem, false);
+                menuItem.IsSelected = false;
             }
         }
 
