@@ -210,8 +210,8 @@ namespace VELVERO.Admin.Module
             {
                 return;
             }
-            var closedTab = OpenTabs.Take(index).Where(t => t.IsClosable).ToList();
-            foreach (var item in closedTab)
+            var tabsToClose = OpenTabs.Take(index).Where(t => t.IsClosable).ToList();
+            foreach (var item in tabsToClose)
             {
                 CloseTab(item);
             }
@@ -232,8 +232,8 @@ namespace VELVERO.Admin.Module
             {
                 return;
             }
-            var closedTab = OpenTabs.Skip(index + 1).Where(t => t.IsClosable).ToList();
-            foreach (var item in closedTab)
+            var tabsToClose = OpenTabs.Skip(index + 1).Where(t => t.IsClosable).ToList();
+            foreach (var item in tabsToClose)
             {
                 CloseTab(item);
             }
@@ -249,8 +249,8 @@ namespace VELVERO.Admin.Module
             {
                 return;
             }
-            var closedTab = OpenTabs.Where(t => t != tabItemModel && t.IsClosable).ToList();
-            foreach (var item in closedTab)
+            var tabsToClose = OpenTabs.Where(t => t != tabItemModel && t.IsClosable).ToList();
+            foreach (var item in tabsToClose)
             {
                 CloseTab(item);
             }
@@ -266,8 +266,8 @@ namespace VELVERO.Admin.Module
             {
                 return;
             }
-            var closedTab = OpenTabs.Where(t => t.IsClosable).ToList();
-            foreach (var item in closedTab)
+            var tabsToClose = OpenTabs.Where(t => t.IsClosable).ToList();
+            foreach (var item in tabsToClose)
             {
                 CloseTab(item);
             }
