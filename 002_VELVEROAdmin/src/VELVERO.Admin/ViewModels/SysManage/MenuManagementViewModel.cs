@@ -213,12 +213,12 @@ namespace VELVERO.Admin.ViewModels.SysManage
         {
             if (SelectedRow == null) return;
 
-            var r = System.Windows.MessageBox.Show(
+            var result = System.Windows.MessageBox.Show(
                 $"确定删除「{SelectedRow.Menu.Title}」？若存在子菜单将无法删除。",
                 "确认删除",
                 System.Windows.MessageBoxButton.OKCancel,
                 System.Windows.MessageBoxImage.Question);
-            if (r != System.Windows.MessageBoxResult.OK) return;
+            if (result != System.Windows.MessageBoxResult.OK) return;
 
             try
             {

@@ -280,8 +280,8 @@ namespace VELVERO.Admin.ViewModels.SysManage
             UserInput.Page = PaginationDataGridViewModel.PageIndex;
             UserInput.PageSize = PaginationDataGridViewModel.DataCountPerPage;
 
-            var rlt = await _sysUserService.PageAsync(UserInput);
-            return (rlt.Items, rlt.Total);
+            var result = await _sysUserService.PageAsync(UserInput);
+            return (result.Items, result.Total);
         }
 
         /// <summary>
