@@ -19,31 +19,31 @@ namespace VELVERO.Admin.ViewModels.SysManage
             IRegionManager regionManager) : base(container, regionManager)
 
         {
-            AlertDialogCommand = new DelegateCommand(() => AlertDialogAsync());
-            ConfirmDialogCommand = new DelegateCommand(() => ConfirmDialogAsync());
-            ErrorDialogCommand = new DelegateCommand(() => ErrorDialogAsync());
-            SuccessDialogCommand = new DelegateCommand(() => SuccessDialogAsync());
-            WarningDialogCommand = new DelegateCommand(() => WarningDialogAsync());
+            AlertDialogCommand = new DelegateCommand(() => AlertDialog());
+            ConfirmDialogCommand = new DelegateCommand(() => ConfirmDialog());
+            ErrorDialogCommand = new DelegateCommand(() => ErrorDialog());
+            SuccessDialogCommand = new DelegateCommand(() => SuccessDialog());
+            WarningDialogCommand = new DelegateCommand(() => WarningDialog());
         }
 
-        private void WarningDialogAsync()
+        private void WarningDialog()
         {
         }
 
-        private void SuccessDialogAsync()
+        private void SuccessDialog()
         {
         }
 
-        private void ErrorDialogAsync()
+        private void ErrorDialog()
         {
         }
 
-        private void ConfirmDialogAsync()
+        private void ConfirmDialog()
         {
             Confirm("测试Confirm");
         }
 
-        private void AlertDialogAsync()
+        private void AlertDialog()
         {
             this.Alert("测试Alert");
         }
