@@ -23,8 +23,7 @@ namespace VELVERO.Admin.Helper
                 return result;
             }
 
-            string text = File.ReadAllText(path);
-            JObject root = JObject.Parse(text);
+            JObject root = JObject.Parse(File.ReadAllText(path));
             if (root["JeecgIntegration"] is not JObject jeecg)
             {
                 return result;
@@ -55,8 +54,7 @@ namespace VELVERO.Admin.Helper
                 throw new FileNotFoundException("未找到配置文件 appsettings.json", path);
             }
 
-            string text = File.ReadAllText(path);
-            JObject root = JObject.Parse(text);
+            JObject root = JObject.Parse(File.ReadAllText(path));
             if (root["JeecgIntegration"] is not JObject jeecg)
             {
                 jeecg = new JObject();

@@ -203,8 +203,7 @@ public class AppSettingsViewModel : BindableBase
 		}
 
 		var settings = this.Adapt<AppSettings>();
-		string json = JsonConvert.SerializeObject(settings, Formatting.Indented);
-		File.WriteAllText(filePath, json);
+		File.WriteAllText(filePath, JsonConvert.SerializeObject(settings, Formatting.Indented));
 	}
 
 	private static void AddResourceDictionary(SkinType skinType)

@@ -494,8 +494,7 @@ namespace VELVERO.Admin.ViewModels
                     AppSettingsViewModel.SaveAppSettings();
                     return;
                 }
-                var json = System.IO.File.ReadAllText(filePath);
-                var settings = JsonConvert.DeserializeObject<Core.Model.AppSettings>(json);
+                var settings = JsonConvert.DeserializeObject<Core.Model.AppSettings>(System.IO.File.ReadAllText(filePath));
                 this.AppSettingsViewModel = settings.Adapt<AppSettingsViewModel>();
                 AppSettingsViewModel.SkinType = AppSettingsViewModel.SyncWithSystem ? AppSettingsViewModel.GetSkinTypeBySystem() : AppSettingsViewModel.SkinType;
                 AppSettingsViewModel.UpdateSkin(AppSettingsViewModel.SkinType.Value);
