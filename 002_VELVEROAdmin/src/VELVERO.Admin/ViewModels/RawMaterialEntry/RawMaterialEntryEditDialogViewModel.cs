@@ -505,14 +505,14 @@ namespace VELVERO.Admin.ViewModels.RawMaterialEntry
                 return true;
             }
 
-            var ok2 = await _entryService.EditAsync(Entry);
-            if (!ok2)
+            var edited = await _entryService.EditAsync(Entry);
+            if (!edited)
             {
                 MessageBox.Error("编辑失败！");
                 return false;
             }
 
-            Result = ok2;
+            Result = edited;
             return true;
         }
 
