@@ -540,11 +540,11 @@ public class WeightRecordOperationViewModel : BaseViewModel
         }
         else
         {
-            var needSecondWeightCaptured = isOutbound
+            var secondWeightCaptured = isOutbound
                 ? GrossWeight is not null
                 : TareWeight is not null;
 
-            if (!needSecondWeightCaptured)
+            if (!secondWeightCaptured)
             {
                 MessageBox.Warning(isOutbound ? "当前为已称皮重单据补毛重，必须先采集毛重！" : "当前为已称毛重单据补皮重，必须先采集皮重！");
                 return;
