@@ -43,9 +43,9 @@ public class PrintSettingsViewModel : BaseViewModel
         TestConnectionCommand = new DelegateCommand(async () => await TestConnectionAsync());
         SaveCommand = new DelegateCommand(SaveSettings);
         RefreshTemplatesCommand = new DelegateCommand(async () => await RefreshTemplatesAsync());
-        var s = PrintDotSettings.Load();
-        WsUrl = s.WsUrl;
-        if (!string.IsNullOrWhiteSpace(s.SelectedPrinter)) _selectedPrinter = new PrintDotPrinter(s.SelectedPrinter, false);
+        var settings = PrintDotSettings.Load();
+        WsUrl = settings.WsUrl;
+        if (!string.IsNullOrWhiteSpace(settings.SelectedPrinter)) _selectedPrinter = new PrintDotPrinter(settings.SelectedPrinter, false);
     }
 
     private async Task TestConnectionAsync()
@@ -69,8 +69,8 @@ public class PrintSettingsViewModel : BaseViewModel
 
     private void SaveSettings()
     {
-        var s = new PrintDotSettings { WsUrl = WsUrl.Trim(), SelectedPrinter = SelectedPrinter?.Name ?? string.Empty };
-        s.Save();
+        var settings = new PrintDotSettings { WsUrl = WsUrl.Trim(), SelectedPrinter = SelectedPrinter?.Name ?? string.Empty };
+        settings.Save();
         StatusMessage = "设置已保存";
         System.Windows.MessageBox.Show("PrintDot 设置已保存", "保存成功", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
     }
