@@ -130,8 +130,7 @@ namespace VELVERO.Admin.ViewModels.Customer
             {
                 var updated = await _customerService.GetByIdAsync(customerId);
                 if (updated == null) return;
-                var list = Customers.ToList();
-                var idx = list.FindIndex(c => string.Equals(c.Id, customerId, StringComparison.OrdinalIgnoreCase));
+                var idx = Customers.ToList().FindIndex(c => string.Equals(c.Id, customerId, StringComparison.OrdinalIgnoreCase));
                 if (idx >= 0) Customers[idx] = updated;
             }
             catch (Exception ex)

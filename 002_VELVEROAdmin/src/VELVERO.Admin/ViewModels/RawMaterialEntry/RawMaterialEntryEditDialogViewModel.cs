@@ -956,8 +956,7 @@ namespace VELVERO.Admin.ViewModels.RawMaterialEntry
                 return;
             }
 
-            var newWeight = Math.Round(remainWeight / row.Portions.Value, 2);
-            row.PortionWeight = newWeight;
+            row.PortionWeight = Math.Round(remainWeight / row.Portions.Value, 2);
         }
 
         private void RaiseSplitDisplayPropertyChanged()

@@ -481,16 +481,14 @@ public class WeightRecordOperationViewModel : BaseViewModel
 
     private void CaptureGrossWeight()
     {
-        var snapped = Math.Round(CurrentWeight, 2);
-        GrossWeight = snapped;
+        GrossWeight = Math.Round(CurrentWeight, 2);
         GrossWeightCaptured = true;
         AddLog($"采集毛重：{GrossWeight:N2} kg");
     }
 
     private void CaptureTareWeight()
     {
-        var snapped = Math.Round(CurrentWeight, 2);
-        TareWeight = snapped;
+        TareWeight = Math.Round(CurrentWeight, 2);
         TareWeightCaptured = true;
         AddLog($"采集皮重：{TareWeight:N2} kg");
     }
