@@ -54,15 +54,6 @@ public abstract class BaseViewModel : BindableBase
     /// <summary>事件聚合器</summary>
     protected IEventAggregator EventAggregator { get; }
 
-    /// <summary>事件聚合器（同 EventAggregator）</summary>
-    protected IEventAggregator eventAggregator => EventAggregator;
-
-    /// <summary>事件聚合器（同 EventAggregator）</summary>
-    protected IEventAggregator ea => EventAggregator;
-
-    /// <summary>事件聚合器（同 EventAggregator）</summary>
-    protected IEventAggregator tf => EventAggregator;
-
     /// <summary>是否正在加载</summary>
     public bool IsLoading
     {

@@ -88,7 +88,7 @@ public class PrintBizTemplateBindListViewModel : BaseViewModel
         });
         DetailCommand = new DelegateCommand<PrintBizTemplateBind>(OpenDetail);
 
-        _changeToken = eventAggregator
+        _changeToken = EventAggregator
             .GetEvent<PrintBizTemplateBindChangedEvent>()
             .Subscribe(_ => { RefreshSilentlyAsync().ConfigureAwait(false); }, ThreadOption.UIThread);
 

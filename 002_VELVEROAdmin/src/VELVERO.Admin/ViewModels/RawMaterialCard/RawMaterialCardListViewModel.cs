@@ -166,8 +166,8 @@ public class RawMaterialCardListViewModel : BaseViewModel
             }
         });
 
-        _changedToken = eventAggregator.GetEvent<RawMaterialCardChangedEvent>().Subscribe(async payload => await OnChangedAsync(payload), ThreadOption.UIThread);
-        _syncConflictToken = eventAggregator.GetEvent<SyncConflictEvent>().Subscribe(OnSyncConflict, ThreadOption.UIThread);
+        _changedToken = EventAggregator.GetEvent<RawMaterialCardChangedEvent>().Subscribe(async payload => await OnChangedAsync(payload), ThreadOption.UIThread);
+        _syncConflictToken = EventAggregator.GetEvent<SyncConflictEvent>().Subscribe(OnSyncConflict, ThreadOption.UIThread);
 
         InitializeAsync();
     }
@@ -439,12 +439,12 @@ public class RawMaterialCardListViewModel : BaseViewModel
         base.CleanUp();
         if (_changedToken != null)
         {
-            eventAggregator.GetEvent<RawMaterialCardChangedEvent>().Unsubscribe(_changedToken);
+            EventAggregator.GetEvent<RawMaterialCardChangedEvent>().Unsubscribe(_changedToken);
             _changedToken = null;
         }
         if (_syncConflictToken != null)
         {
-            eventAggregator.GetEvent<SyncConflictEvent>().Unsubscribe(_syncConflictToken);
+            EventAggregator.GetEvent<SyncConflictEvent>().Unsubscribe(_syncConflictToken);
             _syncConflictToken = null;
         }
     }
