@@ -45,7 +45,7 @@ public class RawMaterialEntryTests
         var barcode = await entries.GenerateBarcodeAsync(material.MaterialCode!);
         Assert.Equal($"ZNO-99-{DateTime.Today:yyyyMMdd}-001", barcode);
         var areas = (await host.Resolve<IWarehouseAreaService>().PageAsync(pageNum: 1, pageSize: 500, areaCode: null, areaName: "原料仓",
-            warehouseId: null, delFlag: "0")).Records.OrderBy(a => a.AreaCode).Select(a => a.AreaName).ToList();
+            warehouseId: null, status: "0")).Records.OrderBy(a => a.AreaCode).Select(a => a.AreaName).ToList();
         Assert.True(await entries.AddAsync(new MesXslRawMaterialEntry
         {
             EntryTime = DateTime.Now, WeightRecordId = bill.Id, BillNo = bill.BillNo, SupplierName = bill.SenderUnit,

@@ -36,7 +36,7 @@ public class WarehouseMaterialCardTests
 
         var enabledRaw = await areas.PageAsync(1, 20, null, null, RawWarehouseId, "0");
         Assert.Equal(new[] { "A02", "A01" }, enabledRaw.Records.Select(a => a.AreaCode));
-        Assert.Empty((await areas.PageAsync(pageNum: 1, pageSize: 500, areaCode: "B0", areaName: null, warehouseId: null, delFlag: "0")).Records);
+        Assert.Empty((await areas.PageAsync(pageNum: 1, pageSize: 500, areaCode: "B0", areaName: null, warehouseId: null, status: "0")).Records);
 
         Assert.False(await areas.CheckAreaCodeAsync("a01", null));
         Assert.True(await areas.CheckAreaCodeAsync("C01", null));

@@ -42,9 +42,9 @@ public interface IWarehouseService
 /// </summary>
 public interface IWarehouseAreaService
 {
-    /// <param name="delFlag">状态过滤（"0"=启用）</param>
+    /// <param name="status">状态过滤（"0"=启用）</param>
     Task<WarehouseAreaPageResult> PageAsync(int pageNum, int pageSize, string? areaCode = null, string? areaName = null,
-        string? warehouseId = null, string? delFlag = null, CancellationToken ct = default);
+        string? warehouseId = null, string? status = null, CancellationToken ct = default);
 
     Task<MesXslWarehouseArea?> GetByIdAsync(string id, CancellationToken ct = default);
 

@@ -122,7 +122,7 @@ public class WarehouseAreaPickerDialogViewModel : BaseViewModel, IDialogResultab
                 areaCode: SearchAreaCode?.Trim(),
                 areaName: SearchAreaName?.Trim(),
                 warehouseId: null,
-                delFlag: "0");
+                status: "0");
 
             Records.Clear();
             foreach (var record in result.Records)
