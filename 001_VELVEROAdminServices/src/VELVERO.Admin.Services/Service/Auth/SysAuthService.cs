@@ -1113,43 +1113,43 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
     {
         foreach (var userEl in records)
         {
-            DateTime? rowT = null;
-            if (userEl.TryGetProperty("updateTime", out var u))
+            DateTime? updateTime = null;
+            if (userEl.TryGetProperty("updateTime", out var updateTimeEl))
             {
-                rowT = TryParseJeecgRemoteDateTime(u);
+                updateTime = TryParseJeecgRemoteDateTime(updateTimeEl);
             }
 
-            DateTime? c;
-            if (userEl.TryGetProperty("createTime", out var cEl))
+            DateTime? createTime;
+            if (userEl.TryGetProperty("createTime", out var createTimeEl))
             {
-                c = TryParseJeecgRemoteDateTime(cEl);
+                createTime = TryParseJeecgRemoteDateTime(createTimeEl);
             }
             else
             {
-                c = null;
+                createTime = null;
             }
 
-            DateTime? t;
-            if (rowT.HasValue && c.HasValue)
+            DateTime? latestTime;
+            if (updateTime.HasValue && createTime.HasValue)
             {
-                t = rowT.Value >= c.Value ? rowT : c;
+                latestTime = updateTime.Value >= createTime.Value ? updateTime : createTime;
             }
             else
             {
-                t = rowT.HasValue ? rowT : c;
+                latestTime = updateTime.HasValue ? updateTime : createTime;
             }
 
-            if (!t.HasValue)
+            if (!latestTime.HasValue)
             {
                 continue;
             }
 
-            var tUtc = t.Value.Kind == DateTimeKind.Utc
-                ? t.Value
-                : t.Value.ToUniversalTime();
-            if (!maxUtc.HasValue || tUtc > maxUtc.Value)
+            var latestTimeUtc = latestTime.Value.Kind == DateTimeKind.Utc
+                ? latestTime.Value
+                : latestTime.Value.ToUniversalTime();
+            if (!maxUtc.HasValue || latestTimeUtc > maxUtc.Value)
             {
-                maxUtc = tUtc;
+                maxUtc = latestTimeUtc;
             }
         }
     }
