@@ -1344,9 +1344,9 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
             DateTime? incrementalCursorLocal = null;
             if (useIncremental)
             {
-                var u = syncState.LastUserListSyncUtc!.Value;
-                u = u.AddMinutes(-Math.Max(0, overlapMinutes));
-                incrementalCursorLocal = u.ToLocalTime();
+                var cursorUtc = syncState.LastUserListSyncUtc!.Value;
+                cursorUtc = cursorUtc.AddMinutes(-Math.Max(0, overlapMinutes));
+                incrementalCursorLocal = cursorUtc.ToLocalTime();
             }
 
             var httpOk = true;
@@ -1497,13 +1497,13 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
                 long total = 0;
                 if (resultEl.TryGetProperty("total", out var totalEl))
                 {
-                    if (totalEl.TryGetInt64(out var tl))
+                    if (totalEl.TryGetInt64(out var totalInt64))
                     {
-                        total = tl;
+                        total = totalInt64;
                     }
-                    else if (totalEl.TryGetInt32(out var ti))
+                    else if (totalEl.TryGetInt32(out var totalInt32))
                     {
-                        total = ti;
+                        total = totalInt32;
                     }
                 }
 
@@ -1641,13 +1641,13 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
             long total = 0;
             if (resultEl.ValueKind == JsonValueKind.Object && resultEl.TryGetProperty("total", out var totalEl))
             {
-                if (totalEl.TryGetInt64(out var tl))
+                if (totalEl.TryGetInt64(out var totalInt64))
                 {
-                    total = tl;
+                    total = totalInt64;
                 }
-                else if (totalEl.TryGetInt32(out var ti))
+                else if (totalEl.TryGetInt32(out var totalInt32))
                 {
-                    total = ti;
+                    total = totalInt32;
                 }
             }
 
