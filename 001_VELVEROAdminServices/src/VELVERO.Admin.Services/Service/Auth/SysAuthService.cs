@@ -1761,12 +1761,12 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
             remoteId ??= remoteUser.Username;
 
             // 按主键或账号查找已有镜像行
-            var existing = await _dbContext.Queryable<JeecgSysUser>()
+            var existingRows = await _dbContext.Queryable<JeecgSysUser>()
                 .ClearFilter()
                 .Where(x => x.Id == remoteId || x.Username == remoteUser.Username)
                 .Take(1)
                 .ToListAsync();
-            var existingRow = existing.FirstOrDefault();
+            var existingRow = existingRows.FirstOrDefault();
             var isUpdate = existingRow != null;
             var oldUsername = existingRow?.Username;
             var oldRealname = existingRow?.Realname;
@@ -1793,12 +1793,12 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
             mirror.ClientId = userEl.TryGetProperty("clientId", out var clientIdEl) ? clientIdEl.GetString() : mirror.ClientId;
             mirror.BpmStatus = userEl.TryGetProperty("bpmStatus", out var bpmStatusEl) ? bpmStatusEl.GetString() : mirror.BpmStatus;
             mirror.Sign = userEl.TryGetProperty("sign", out var signEl) ? signEl.GetString() : mirror.Sign;
-            mirror.SignEnable = userEl.TryGetProperty("signEnable", out var signEn) && signEn.ValueKind == JsonValueKind.Number && signEn.TryGetInt32(out var signEnableVal) ? signEnableVal : mirror.SignEnable;
-            mirror.MainDepPostId = userEl.TryGetProperty("mainDepPostId", out var mb) ? mb.GetString() : mirror.MainDepPostId;
-            mirror.PositionType = userEl.TryGetProperty("positionType", out var pt) ? pt.GetString() : mirror.PositionType;
-            mirror.LastPwdUpdateTime = userEl.TryGetProperty("lastPwdUpdateTime", out var lp) ? TryParseJeecgRemoteDateTime(lp) : mirror.LastPwdUpdateTime;
-            mirror.Sort = userEl.TryGetProperty("sort", out var so) && so.ValueKind == JsonValueKind.Number && so.TryGetInt32(out var sortVal) ? sortVal : mirror.Sort;
-            mirror.IzHideContact = userEl.TryGetProperty("izHideContact", out var iz) ? iz.GetString() : mirror.IzHideContact;
+            mirror.SignEnable = userEl.TryGetProperty("signEnable", out var signEnableEl) && signEnableEl.ValueKind == JsonValueKind.Number && signEnableEl.TryGetInt32(out var signEnableVal) ? signEnableVal : mirror.SignEnable;
+            mirror.MainDepPostId = userEl.TryGetProperty("mainDepPostId", out var mainDepPostIdEl) ? mainDepPostIdEl.GetString() : mirror.MainDepPostId;
+            mirror.PositionType = userEl.TryGetProperty("positionType", out var positionTypeEl) ? positionTypeEl.GetString() : mirror.PositionType;
+            mirror.LastPwdUpdateTime = userEl.TryGetProperty("lastPwdUpdateTime", out var lastPwdUpdateTimeEl) ? TryParseJeecgRemoteDateTime(lastPwdUpdateTimeEl) : mirror.LastPwdUpdateTime;
+            mirror.Sort = userEl.TryGetProperty("sort", out var sortEl) && sortEl.ValueKind == JsonValueKind.Number && sortEl.TryGetInt32(out var sortVal) ? sortVal : mirror.Sort;
+            mirror.IzHideContact = userEl.TryGetProperty("izHideContact", out var izHideContactEl) ? izHideContactEl.GetString() : mirror.IzHideContact;
 
             var newUsername = mirror.Username;
             var newRealname = mirror.Realname;
