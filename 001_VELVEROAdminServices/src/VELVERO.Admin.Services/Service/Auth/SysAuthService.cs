@@ -2005,29 +2005,29 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
     {
         if (el.ValueKind == JsonValueKind.String)
         {
-            if (DateTime.TryParse(el.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var t))
+            if (DateTime.TryParse(el.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var parsed))
             {
-                return t;
+                return parsed;
             }
 
-            if (DateTime.TryParse(el.GetString(), CultureInfo.GetCultureInfo("zh-CN"), DateTimeStyles.AssumeLocal, out t))
+            if (DateTime.TryParse(el.GetString(), CultureInfo.GetCultureInfo("zh-CN"), DateTimeStyles.AssumeLocal, out parsed))
             {
-                return t;
+                return parsed;
             }
 
             return null;
         }
 
-        if (el.ValueKind == JsonValueKind.Number && el.TryGetInt64(out var n))
+        if (el.ValueKind == JsonValueKind.Number && el.TryGetInt64(out var epochValue))
         {
-            if (n > 1_000_000_000_000L)
+            if (epochValue > 1_000_000_000_000L)
             {
-                return DateTimeOffset.FromUnixTimeMilliseconds(n).LocalDateTime;
+                return DateTimeOffset.FromUnixTimeMilliseconds(epochValue).LocalDateTime;
             }
 
-            if (n > 1_000_000_000L)
+            if (epochValue > 1_000_000_000L)
             {
-                return DateTimeOffset.FromUnixTimeSeconds(n).LocalDateTime;
+                return DateTimeOffset.FromUnixTimeSeconds(epochValue).LocalDateTime;
             }
         }
 
@@ -2039,99 +2039,99 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
     /// </summary>
     private static JeecgUserProfile ParseJeecgUser(JsonElement userInfoEl)
     {
-        var p = new JeecgUserProfile();
+        var profile = new JeecgUserProfile();
         if (userInfoEl.ValueKind != JsonValueKind.Object)
         {
-            return p;
+            return profile;
         }
 
-        if (userInfoEl.TryGetProperty("username", out var usernameEl)) p.Username = usernameEl.GetString();
-        if (string.IsNullOrWhiteSpace(p.Username) && userInfoEl.TryGetProperty("account", out var accountEl))
+        if (userInfoEl.TryGetProperty("username", out var usernameEl)) profile.Username = usernameEl.GetString();
+        if (string.IsNullOrWhiteSpace(profile.Username) && userInfoEl.TryGetProperty("account", out var accountEl))
         {
-            p.Username = accountEl.ValueKind == JsonValueKind.String ? accountEl.GetString() : null;
+            profile.Username = accountEl.ValueKind == JsonValueKind.String ? accountEl.GetString() : null;
         }
 
-        if (userInfoEl.TryGetProperty("realname", out var realnameEl)) p.RealName = realnameEl.GetString();
-        if (userInfoEl.TryGetProperty("nickname", out var nicknameEl)) p.NickName = nicknameEl.GetString();
-        if (userInfoEl.TryGetProperty("phone", out var phoneEl)) p.Phone = phoneEl.GetString();
-        if (userInfoEl.TryGetProperty("email", out var emailEl)) p.Email = emailEl.GetString();
-        if (userInfoEl.TryGetProperty("avatar", out var avatarEl)) p.Avatar = avatarEl.GetString();
-        if (userInfoEl.TryGetProperty("address", out var addressEl)) p.Address = addressEl.GetString();
-        if (userInfoEl.TryGetProperty("telephone", out var telephoneEl)) p.OfficePhone = telephoneEl.GetString();
-        if (userInfoEl.TryGetProperty("workNo", out var workNoEl)) p.JobNum = workNoEl.GetString();
-        if (userInfoEl.TryGetProperty("idCard", out var idCardEl)) p.IdCardNum = idCardEl.GetString();
-        if (userInfoEl.TryGetProperty("description", out var descriptionEl)) p.Remark = descriptionEl.GetString();
+        if (userInfoEl.TryGetProperty("realname", out var realnameEl)) profile.RealName = realnameEl.GetString();
+        if (userInfoEl.TryGetProperty("nickname", out var nicknameEl)) profile.NickName = nicknameEl.GetString();
+        if (userInfoEl.TryGetProperty("phone", out var phoneEl)) profile.Phone = phoneEl.GetString();
+        if (userInfoEl.TryGetProperty("email", out var emailEl)) profile.Email = emailEl.GetString();
+        if (userInfoEl.TryGetProperty("avatar", out var avatarEl)) profile.Avatar = avatarEl.GetString();
+        if (userInfoEl.TryGetProperty("address", out var addressEl)) profile.Address = addressEl.GetString();
+        if (userInfoEl.TryGetProperty("telephone", out var telephoneEl)) profile.OfficePhone = telephoneEl.GetString();
+        if (userInfoEl.TryGetProperty("workNo", out var workNoEl)) profile.JobNum = workNoEl.GetString();
+        if (userInfoEl.TryGetProperty("idCard", out var idCardEl)) profile.IdCardNum = idCardEl.GetString();
+        if (userInfoEl.TryGetProperty("description", out var descriptionEl)) profile.Remark = descriptionEl.GetString();
 
         if (userInfoEl.TryGetProperty("birthday", out var birthdayEl)
             && birthdayEl.ValueKind == JsonValueKind.String
             && DateTime.TryParse(birthdayEl.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var birthday))
         {
-            p.Birthday = birthday;
+            profile.Birthday = birthday;
         }
 
         if (userInfoEl.TryGetProperty("sex", out var sexEl))
         {
-            p.Sex = ResolveUserSex(sexEl);
+            profile.Sex = ResolveUserSex(sexEl);
         }
 
         if (userInfoEl.TryGetProperty("status", out var statusEl))
         {
-            p.Status = ResolveUserStatus(statusEl);
+            profile.Status = ResolveUserStatus(statusEl);
         }
 
         if (TryResolveTenantId(userInfoEl, out var tenantId))
         {
-            p.TenantId = tenantId;
+            profile.TenantId = tenantId;
         }
 
         if (userInfoEl.TryGetProperty("updateTime", out var updateTimeEl))
         {
-            p.JeecgSourceUpdateTime = TryParseJeecgRemoteDateTime(updateTimeEl);
+            profile.JeecgSourceUpdateTime = TryParseJeecgRemoteDateTime(updateTimeEl);
         }
 
         if (userInfoEl.TryGetProperty("createTime", out var createTimeEl))
         {
-            p.JeecgSourceCreateTime = TryParseJeecgRemoteDateTime(createTimeEl);
+            profile.JeecgSourceCreateTime = TryParseJeecgRemoteDateTime(createTimeEl);
         }
 
         if (userInfoEl.TryGetProperty("id", out var uidEl))
         {
-            p.JeecgBizUserId = uidEl.ValueKind switch
+            profile.JeecgBizUserId = uidEl.ValueKind switch
             {
                 JsonValueKind.String => TruncateJeecgSyncField(uidEl.GetString(), 64),
-                JsonValueKind.Number => uidEl.TryGetInt64(out var lid)
-                    ? lid.ToString(CultureInfo.InvariantCulture)
+                JsonValueKind.Number => uidEl.TryGetInt64(out var numericId)
+                    ? numericId.ToString(CultureInfo.InvariantCulture)
                     : TruncateJeecgSyncField(uidEl.GetRawText(), 64),
-                _ => p.JeecgBizUserId
+                _ => profile.JeecgBizUserId
             };
         }
 
         if (userInfoEl.TryGetProperty("orgCode", out var orgEl) && orgEl.ValueKind == JsonValueKind.String)
         {
-            p.OrgCode = TruncateJeecgSyncField(orgEl.GetString(), 64);
+            profile.OrgCode = TruncateJeecgSyncField(orgEl.GetString(), 64);
         }
 
         if (userInfoEl.TryGetProperty("departIds", out var deptEl) && deptEl.ValueKind == JsonValueKind.String)
         {
-            p.DepartIds = TruncateJeecgSyncField(deptEl.GetString(), 512);
+            profile.DepartIds = TruncateJeecgSyncField(deptEl.GetString(), 512);
         }
 
         if (userInfoEl.TryGetProperty("post", out var postEl) && postEl.ValueKind == JsonValueKind.String)
         {
-            p.PosTitle = TruncateJeecgSyncField(postEl.GetString(), 32);
+            profile.PosTitle = TruncateJeecgSyncField(postEl.GetString(), 32);
         }
 
         if (userInfoEl.TryGetProperty("password", out var pwdEl) && pwdEl.ValueKind == JsonValueKind.String)
         {
-            p.PasswordHex = TruncateJeecgSyncField(pwdEl.GetString(), 512);
+            profile.PasswordHex = TruncateJeecgSyncField(pwdEl.GetString(), 512);
         }
 
         if (userInfoEl.TryGetProperty("salt", out var saltEl) && saltEl.ValueKind == JsonValueKind.String)
         {
-            p.Salt = TruncateJeecgSyncField(saltEl.GetString(), 64);
+            profile.Salt = TruncateJeecgSyncField(saltEl.GetString(), 64);
         }
 
-        return p;
+        return profile;
     }
 
     private static string? TruncateJeecgSyncField(string? value, int maxLen)
