@@ -747,7 +747,7 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
             return;
         }
 
-        var localTenants = await _dbContext
+        var templateTenant = await _dbContext
             .Queryable<SysTenant>()
             .ClearFilter()
             .OrderBy(t => t.Id)
@@ -784,25 +784,25 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
             var newTenant = new SysTenant
             {
                 Id = tenantId,
-                UserId = localTenants?.UserId ?? _currentUser?.Id ?? 0,
-                OrgId = localTenants?.OrgId ?? _currentUser?.OrgId ?? 0,
-                TenantType = localTenants?.TenantType ?? TenantTypeEnum.Id,
-                DbType = localTenants?.DbType ?? DbType.Sqlite,
-                Connection = localTenants?.Connection,
-                ConfigId = localTenants?.ConfigId,
-                SlaveConnections = localTenants?.SlaveConnections,
-                EnableReg = localTenants?.EnableReg ?? YesNoEnum.N,
-                RegWayId = localTenants?.RegWayId,
+                UserId = templateTenant?.UserId ?? _currentUser?.Id ?? 0,
+                OrgId = templateTenant?.OrgId ?? _currentUser?.OrgId ?? 0,
+                TenantType = templateTenant?.TenantType ?? TenantTypeEnum.Id,
+                DbType = templateTenant?.DbType ?? DbType.Sqlite,
+                Connection = templateTenant?.Connection,
+                ConfigId = templateTenant?.ConfigId,
+                SlaveConnections = templateTenant?.SlaveConnections,
+                EnableReg = templateTenant?.EnableReg ?? YesNoEnum.N,
+                RegWayId = templateTenant?.RegWayId,
                 Logo = companyLogo,
                 Title = string.IsNullOrWhiteSpace(tenantName) ? $"租户{tenantId}" : tenantName!,
-                ViceTitle = localTenants?.ViceTitle,
-                ViceDesc = localTenants?.ViceDesc,
-                Watermark = localTenants?.Watermark,
-                Copyright = localTenants?.Copyright,
-                Icp = localTenants?.Icp,
-                IcpUrl = localTenants?.IcpUrl,
-                OrderNo = localTenants?.OrderNo ?? 100,
-                Remark = localTenants?.Remark,
+                ViceTitle = templateTenant?.ViceTitle,
+                ViceDesc = templateTenant?.ViceDesc,
+                Watermark = templateTenant?.Watermark,
+                Copyright = templateTenant?.Copyright,
+                Icp = templateTenant?.Icp,
+                IcpUrl = templateTenant?.IcpUrl,
+                OrderNo = templateTenant?.OrderNo ?? 100,
+                Remark = templateTenant?.Remark,
                 Status = status,
                 CreateTime = DateTime.Now,
                 UpdateTime = DateTime.Now,
