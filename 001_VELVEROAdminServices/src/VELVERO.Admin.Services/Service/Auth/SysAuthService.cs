@@ -1090,9 +1090,9 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
             return statusNum == (int)StatusEnum.Enable ? StatusEnum.Enable : StatusEnum.Disable;
         }
 
-        if (statusEl.ValueKind == JsonValueKind.String && int.TryParse(statusEl.GetString(), out var statusText))
+        if (statusEl.ValueKind == JsonValueKind.String && int.TryParse(statusEl.GetString(), out var parsedStatus))
         {
-            return statusText == (int)StatusEnum.Enable ? StatusEnum.Enable : StatusEnum.Disable;
+            return parsedStatus == (int)StatusEnum.Enable ? StatusEnum.Enable : StatusEnum.Disable;
         }
 
         return StatusEnum.Disable;
@@ -2222,9 +2222,9 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
             };
         }
 
-        if (sexEl.ValueKind == JsonValueKind.String && int.TryParse(sexEl.GetString(), out var sexText))
+        if (sexEl.ValueKind == JsonValueKind.String && int.TryParse(sexEl.GetString(), out var parsedSex))
         {
-            return sexText switch
+            return parsedSex switch
             {
                 1 => GenderEnum.Male,
                 2 => GenderEnum.Female,
@@ -2245,9 +2245,9 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
             return statusNum == (int)StatusEnum.Enable ? StatusEnum.Enable : StatusEnum.Disable;
         }
 
-        if (statusEl.ValueKind == JsonValueKind.String && int.TryParse(statusEl.GetString(), out var statusText))
+        if (statusEl.ValueKind == JsonValueKind.String && int.TryParse(statusEl.GetString(), out var parsedStatus))
         {
-            return statusText == (int)StatusEnum.Enable ? StatusEnum.Enable : StatusEnum.Disable;
+            return parsedStatus == (int)StatusEnum.Enable ? StatusEnum.Enable : StatusEnum.Disable;
         }
 
         return StatusEnum.Disable;
@@ -2332,14 +2332,14 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
 
     private async Task<int> getSysTokenExpireAsync()
     {
-        var v = await _sysConfigService.GetConfigValue<int>("sys_token_expire");
-        return v > 0 ? v : 30;
+        var expireMinutes = await _sysConfigService.GetConfigValue<int>("sys_token_expire");
+        return expireMinutes > 0 ? expireMinutes : 30;
     }
 
     private async Task<int> getSysTokenIdleExtendMinutesAsync()
     {
-        var v = await _sysConfigService.GetConfigValue<int>("sys_token_idle_extend_minutes");
-        return v > 0 ? v : 20;
+        var idleExtendMinutes = await _sysConfigService.GetConfigValue<int>("sys_token_idle_extend_minutes");
+        return idleExtendMinutes > 0 ? idleExtendMinutes : 20;
     }
 
     private async Task<bool> getSysTokenNeverExpireAsync()
