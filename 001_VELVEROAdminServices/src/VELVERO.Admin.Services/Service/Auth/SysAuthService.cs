@@ -2358,7 +2358,7 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
         _tokenStore[accessToken] = new UserContext
         {
             UserId        = user.Id,
-            IsSuperAdmin  = (int)user.AccountType == (int)AccountTypeEnum.SuperAdmin,
+            IsSuperAdmin  = user.AccountType == AccountTypeEnum.SuperAdmin,
             Account       = user.Account,
             AccountType   = user.AccountType,
             OrgId         = user.OrgId,
@@ -2441,7 +2441,7 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
         _tokenStore[newToken] = new UserContext
         {
             UserId        = user.Id,
-            IsSuperAdmin  = (int)user.AccountType == (int)AccountTypeEnum.SuperAdmin,
+            IsSuperAdmin  = user.AccountType == AccountTypeEnum.SuperAdmin,
             Account       = user.Account,
             AccountType   = user.AccountType,
             OrgId         = user.OrgId,
