@@ -27,7 +27,7 @@ public static class BaseViewModelExtensions
     {
         var container = ContainerLocator.Container;
         BaseViewModel.EndSession(container.Resolve<IRegionManager>());
-        container.Resolve<ISysAuthService>().LogoutAsync();
+        container.Resolve<ISysAuthService>().Logout();
         AppSession.CurrentUser = null;
 
         var loginWindow = container.Resolve<LoginWindow>();

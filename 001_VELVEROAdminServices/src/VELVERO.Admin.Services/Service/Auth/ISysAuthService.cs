@@ -5,7 +5,7 @@ namespace VELVERO.Admin.Services.Service.Auth;
 public interface ISysAuthService
 {
     Task<LoginOutput> LoginAsync(LoginInput request);
-    void LogoutAsync();
+    void Logout();
     Task<bool> IsAuthenticatedAsync();
     bool ValidateToken(string accessToken);
     Task RefreshToken(string accessToken);

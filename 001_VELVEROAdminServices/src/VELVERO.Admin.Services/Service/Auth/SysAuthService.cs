@@ -2463,7 +2463,7 @@ public class SysAuthService : ISysAuthService, ISingletonDependency
     }
     
     /// <inheritdoc/>
-    public void LogoutAsync()
+    public void Logout()
     {
         if (_currentUser != null)
         {
