@@ -161,8 +161,8 @@ namespace VELVERO.Admin.Services.Service.Menu
             // 避免 SqlSugar 插入时对 Children 递归写入
             input.Children = new List<SysMenu>();
 
-            var n = await _dbContext.Insertable(input).ExecuteCommandAsync();
-            if (n <= 0)
+            var affected = await _dbContext.Insertable(input).ExecuteCommandAsync();
+            if (affected <= 0)
                 return (false, "保存失败", 0);
 
             // 默认租户模式下与 sys_menu 无 FK，须为当前租户补一条 sys_tenant_menu，否则登录菜单树会丢弃该条
@@ -208,8 +208,8 @@ namespace VELVERO.Admin.Services.Service.Menu
             existing.Remark = input.Remark;
             existing.UpdateTime = DateTime.Now;
 
-            var n = await _dbContext.Updateable(existing).ExecuteCommandAsync();
-            return n > 0 ? (true, "保存成功") : (false, "更新失败");
+            var affected = await _dbContext.Updateable(existing).ExecuteCommandAsync();
+            return affected > 0 ? (true, "保存成功") : (false, "更新失败");
         }
 
         public async Task<(bool Success, string Message)> DeleteMenuAsync(long id)
@@ -222,8 +222,8 @@ namespace VELVERO.Admin.Services.Service.Menu
 
             await _dbContext.Deleteable<SysRoleMenu>().Where(r => r.MenuId == id).ExecuteCommandAsync();
             await _dbContext.Deleteable<SysTenantMenu>().Where(t => t.MenuId == id).ExecuteCommandAsync();
-            var n = await _dbContext.Deleteable<SysMenu>().Where(m => m.Id == id).ExecuteCommandAsync();
-            return n > 0 ? (true, "已删除") : (false, "删除失败");
+            var affected = await _dbContext.Deleteable<SysMenu>().Where(m => m.Id == id).ExecuteCommandAsync();
+            return affected > 0 ? (true, "已删除") : (false, "删除失败");
         }
 
         /// <summary>
