@@ -179,9 +179,9 @@ public class SysTenantSyncService : ISysTenantSyncService, ISingletonDependency
             return statusNumber == 1 ? StatusEnum.启用 : StatusEnum.禁用;
         }
 
-        if (statusEl.ValueKind == JsonValueKind.String && int.TryParse(statusEl.GetString(), out var statusString))
+        if (statusEl.ValueKind == JsonValueKind.String && int.TryParse(statusEl.GetString(), out var parsedStatus))
         {
-            return statusString == 1 ? StatusEnum.启用 : StatusEnum.禁用;
+            return parsedStatus == 1 ? StatusEnum.启用 : StatusEnum.禁用;
         }
 
         return StatusEnum.禁用;
