@@ -87,18 +87,18 @@ namespace VELVERO.Admin.Services.Service.MixerMaterial
                     return;
 
                 string action = string.Empty;
-                string? docId = null;
+                string? mixerMaterialId = null;
 
                 if (doc.RootElement.TryGetProperty("action", out var actionEl))
                     action = actionEl.GetString() ?? string.Empty;
-                if (doc.RootElement.TryGetProperty("mixerMaterialId", out var docIdEl)
-                    && docIdEl.ValueKind == JsonValueKind.String)
-                    docId = docIdEl.GetString();
+                if (doc.RootElement.TryGetProperty("mixerMaterialId", out var mixerMaterialIdEl)
+                    && mixerMaterialIdEl.ValueKind == JsonValueKind.String)
+                    mixerMaterialId = mixerMaterialIdEl.GetString();
                 else if (doc.RootElement.TryGetProperty("id", out var fallbackIdEl)
                          && fallbackIdEl.ValueKind == JsonValueKind.String)
-                    docId = fallbackIdEl.GetString();
+                    mixerMaterialId = fallbackIdEl.GetString();
 
-                var changed = new MixerMaterialChangedPayload { Action = action, MixerMaterialId = docId };
+                var changed = new MixerMaterialChangedPayload { Action = action, MixerMaterialId = mixerMaterialId };
                 _ = Task.Run(async () =>
                 {
                     await _mixerMaterialService.SyncFromRemoteAsync().ConfigureAwait(false);
