@@ -49,8 +49,8 @@ public class PrintBizTemplateBindService : PrintRemoteCache<PrintBizTemplateBind
 
             var signal = new PrintBizTemplateBindChangedPayload
             {
-                Action = root.TryGetProperty("action", out var a) && a.ValueKind == JsonValueKind.String ? a.GetString() ?? string.Empty : string.Empty,
-                BindId = root.TryGetProperty("bindId", out var b) && b.ValueKind == JsonValueKind.String ? b.GetString() : null
+                Action = root.TryGetProperty("action", out var actionEl) && actionEl.ValueKind == JsonValueKind.String ? actionEl.GetString() ?? string.Empty : string.Empty,
+                BindId = root.TryGetProperty("bindId", out var bindIdEl) && bindIdEl.ValueKind == JsonValueKind.String ? bindIdEl.GetString() : null
             };
             _logger.Information($"收到业务打印绑定变更信号: action={signal.Action}, bindId={signal.BindId}");
             _eventAggregator.GetEvent<PrintBizTemplateBindChangedEvent>().Publish(signal);
