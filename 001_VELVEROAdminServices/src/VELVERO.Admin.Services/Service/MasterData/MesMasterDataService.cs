@@ -484,7 +484,7 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
                     result.Remove(op.EntityId);
                     break;
                 case OperationType.UpdateStatus:
-                    if (result.TryGetValue(op.EntityId, out var s)) s.Status = op.NewStatus;
+                    if (result.TryGetValue(op.EntityId, out var entity)) entity.Status = op.NewStatus;
                     break;
             }
         }
