@@ -1,4 +1,5 @@
 extern alias backend;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Prism.Events;
 using VELVERO.Admin.Core.Entity;
@@ -124,6 +125,45 @@ public class PartnerVehicleTests
     }
 
     [Fact]
+    public async Task SupplierChangesQueuedOffline_SurviveAnOnlinePull_AndReplayWithoutFalseConflicts()
+    {
+        var (backend, settings) = await TestHost.StartBackendAsync();
+        await using var _ = backend;
+        settings["JeecgIntegration:NetworkProbeIntervalSeconds"] = "3600";
+        using var host = new TestHost(settings);
+        var store = backend.Services.GetRequiredService<JeecgStore>();
+        foreach (var id in new[] { "1500000000000000001", "1500000000000000002" })
+            store.Suppliers.Update(id, s => s with { UpdateTime = new DateTime(2026, 1, 8, 9, 0, 0) });
+        var suppliers = host.Resolve<ISupplierService>();
+        await suppliers.PageAsync(1, 20, null, null, null, null, null);
+
+        // 网络监测仍算在线，请求失败转离线入队
+        var config = host.Resolve<IConfiguration>();
+        var baseUrl = config["JeecgIntegration:BaseUrl"];
+        config["JeecgIntegration:BaseUrl"] = "http://127.0.0.1:9/jeecg-boot";
+        Assert.True(await suppliers.AddAsync(new MesXslSupplier { SupplierCode = "GYS900", SupplierName = "离线供应商" }));
+        Assert.True(await suppliers.UpdateStatusAsync("1500000000000000001", "1"));
+        var first = (await suppliers.GetByIdAsync("1500000000000000001"))!;
+        first.SupplierShortName = "离线简称";
+        Assert.True(await suppliers.EditAsync(first));
+        var second = (await suppliers.GetByIdAsync("1500000000000000002"))!;
+        second.SupplierShortName = "改后删除";
+        Assert.True(await suppliers.EditAsync(second));
+        Assert.True(await suppliers.DeleteAsync(second.Id!));
+
+        config["JeecgIntegration:BaseUrl"] = baseUrl;
+        var added = Assert.Single((await suppliers.PageAsync(1, 20, "GYS900", null, null, null, null)).Records);
+        Assert.True(await suppliers.UpdateStatusAsync(added.Id!, "1"));
+        Assert.Equal("1", (await suppliers.GetByIdAsync(added.Id!))!.Status);
+
+        await suppliers.PushPendingOnReconnectAsync();
+        var edited = store.Suppliers.Find("1500000000000000001")!;
+        Assert.Equal(("1", "离线简称"), (edited.Status, edited.SupplierShortName));
+        Assert.Null(store.Suppliers.Find("1500000000000000002"));
+        Assert.Equal("1", Assert.Single(store.Suppliers.Where(s => s.SupplierCode == "GYS900")).Status);
+    }
+
+    [Fact]
     public async Task BackendChange_ReachesEachListThroughItsChangedEvent()
     {
         var (backend, settings) = await TestHost.StartBackendAsync();
@@ -143,7 +183,8 @@ public class PartnerVehicleTests
         store.Suppliers.Update("1500000000000000001", s => s with { SupplierShortName = "华盛" });
         store.Customers.Update("1500000000000000101", c => c with { CustomerShortName = "苏轮" });
         store.Vehicles.Update("1500000000000000201", v => v with { DriverName = "赵师傅" });
-        var expected = new[] { "edit:1500000000000000001", "edit:1500000000000000101", "edit:1500000000000000201" };
+        ea.GetEvent<RemoteCommandReceivedEvent>().Publish(new RemoteCommandPayload { CommandJson = "{\"cmd\":\"MES_SUPPLIER_CHANGED\",\"supplierId\":\"1500000000000000002\"}" });
+        var expected = new[] { "edit:1500000000000000001", "edit:1500000000000000101", "edit:1500000000000000201", ":1500000000000000002" };
         await SyncStartTests.WaitUntilAsync(() => { lock (events) return expected.All(events.Contains); });
         lock (events) Assert.Subset(events.ToHashSet(), expected.ToHashSet());
         Assert.Equal("苏轮", (await customers.GetByIdAsync("1500000000000000101"))!.CustomerShortName);

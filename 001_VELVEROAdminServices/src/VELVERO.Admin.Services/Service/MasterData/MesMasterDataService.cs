@@ -200,6 +200,8 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
             catch (Exception ex) { _logger.Warning($"[{_entityName}修改] 远端异常，转离线入队：{ex.Message}"); }
         }
 
+        // 修改已带上状态，取代之前未推送的状态切换：先推状态会改掉服务端更新时间，修改就被判冲突
+        lock (_cacheLock) _pendingOps.RemoveAll(x => x.OpType == OperationType.UpdateStatus && string.Equals(x.EntityId, local.Id, StringComparison.OrdinalIgnoreCase));
         // 同一记录的多次离线修改并入第一条（保留其 updateTime 锚点）
         if (!TryMergeIntoPending(local))
         {
@@ -234,6 +236,8 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
             catch (Exception ex) { _logger.Warning($"[{_entityName}删除] 远端异常，转离线入队：{ex.Message}"); }
         }
 
+        // 之前未推送的修改、状态切换被删除取代；先推修改会改掉服务端更新时间，删除就被判冲突
+        RemovePendingOpsByEntityId(id);
         EnqueuePendingOperation(new PendingOperation { OpType = OperationType.Delete, EntityId = id, AnchorUpdateTime = CachedUpdateTime(id) });
         RemoveFromLocalCache(id);
         return true;
@@ -538,7 +542,14 @@ public abstract class MesMasterDataService<T> where T : class, IMesSyncEntity
 
     private void ReplaceCache(List<T> remote)
     {
-        lock (_cacheLock) { _localCache = remote.Select(Clone).ToList(); SaveCacheToDiskUnsafe(); }
+        lock (_cacheLock)
+        {
+            // 尚未推送的离线新增只在本地缓存里（临时 Id），替换时保留
+            _localCache = remote.Select(Clone)
+                .Concat(_localCache.Where(v => IsLocalTempId(v.Id) && _pendingOps.Any(x => string.Equals(x.EntityId, v.Id, StringComparison.OrdinalIgnoreCase))))
+                .ToList();
+            SaveCacheToDiskUnsafe();
+        }
     }
 
     private void UpsertLocalCache(T entity)

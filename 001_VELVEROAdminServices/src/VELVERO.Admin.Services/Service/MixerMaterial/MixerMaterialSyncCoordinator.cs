@@ -89,7 +89,7 @@ namespace VELVERO.Admin.Services.Service.MixerMaterial
                 string action = string.Empty;
                 string? mixerMaterialId = null;
 
-                if (doc.RootElement.TryGetProperty("action", out var actionEl))
+                if (doc.RootElement.TryGetProperty("action", out var actionEl) && actionEl.ValueKind == JsonValueKind.String)
                     action = actionEl.GetString() ?? string.Empty;
                 if (doc.RootElement.TryGetProperty("mixerMaterialId", out var mixerMaterialIdEl)
                     && mixerMaterialIdEl.ValueKind == JsonValueKind.String)

@@ -93,7 +93,7 @@ public class SupplierSyncCoordinator : ISingletonDependency
 
             _eventAggregator.GetEvent<SupplierChangedEvent>().Publish(new SupplierChangedPayload
             {
-                Action = actionProp.GetString() ?? string.Empty,
+                Action = actionProp.ValueKind == JsonValueKind.String ? actionProp.GetString() ?? string.Empty : string.Empty,
                 SupplierId = idProp.ValueKind == JsonValueKind.String ? idProp.GetString() : null
             });
         }
