@@ -53,10 +53,9 @@ public class SystemManagementTests
         foreach (var account in new[] { "offline1", "offline2", "offline3" })
         {
             await users.CreateAsync(new SysUser { Account = account, RealName = account });
-            await Task.Delay(5);
         }
 
-        var ids = (await users.PageAsync(new PageUserInput())).Items.ToDictionary(u => u.Account, u => u.Id);
+        var ids = (await users.PageAsync(new PageUserInput { Sex = GenderEnum.未知 })).Items.ToDictionary(u => u.Account, u => u.Id);
         Assert.Equal(1, await users.DeleteAsync(ids["offline1"]));
         Assert.Equal(2, await users.BatchDeleteAsync([ids["offline2"], ids["offline3"]]));
         Assert.Equal(0, (await users.PageAsync(new PageUserInput())).Total);

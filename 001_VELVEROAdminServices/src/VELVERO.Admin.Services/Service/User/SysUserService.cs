@@ -57,8 +57,11 @@ public class SysUserService : ISysUserService, ISingletonDependency
 
         if (input.Sex != null)
         {
-            var sexValue = input.Sex == GenderEnum.男 ? 1 : 2;
-            query = query.Where(u => u.Sex == sexValue);
+            // 未知：Jeecg 性别不是 1/2（含空），与 MapToOutput 一致
+            var sexValue = ToJeecgSex(input.Sex);
+            query = sexValue == null
+                ? query.Where(u => u.Sex == null || (u.Sex != 1 && u.Sex != 2))
+                : query.Where(u => u.Sex == sexValue);
         }
 
         if (input.Status != null)
@@ -111,7 +114,7 @@ public class SysUserService : ISysUserService, ISingletonDependency
 
         var jeecgUser = new JeecgSysUser
         {
-            Id = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(System.Globalization.CultureInfo.InvariantCulture),
+            Id = SnowflakeId.Next().ToString(System.Globalization.CultureInfo.InvariantCulture),
             Username = sysUser.Account,
             Realname = sysUser.RealName,
             Password = string.IsNullOrWhiteSpace(sysUser.Password)
