@@ -78,10 +78,9 @@ public class JeecgBackendGateway : IJeecgBackendGateway, ISingletonDependency
 
                 var lastReceiveTicks = DateTime.UtcNow.Ticks;
                 var inactivitySeconds = _configuration.GetValue("JeecgIntegration:WebSocketInactivityReconnectSeconds", 0);
-                CancellationTokenSource? inactivityCts = null;
-                if (inactivitySeconds > 0)
+                using var inactivityCts = inactivitySeconds > 0 ? CancellationTokenSource.CreateLinkedTokenSource(cancellationToken) : null;
+                if (inactivityCts != null)
                 {
-                    inactivityCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                     _ = Task.Run(() => InactivityReconnectLoopAsync(ws, () => Interlocked.Read(ref lastReceiveTicks), inactivityCts.Token), inactivityCts.Token);
                 }
 
@@ -168,7 +167,16 @@ public class JeecgBackendGateway : IJeecgBackendGateway, ISingletonDependency
                     break;
                 }
 
-                await ws.SendAsync(new ArraySegment<byte>(payload), WebSocketMessageType.Text, endOfMessage: true, cancellationToken);
+                // 与 SendWebSocketMessageAsync 共用发送锁：同一连接不能并发发送
+                await _wsSendLock.WaitAsync(cancellationToken);
+                try
+                {
+                    await ws.SendAsync(new ArraySegment<byte>(payload), WebSocketMessageType.Text, endOfMessage: true, cancellationToken);
+                }
+                finally
+                {
+                    _wsSendLock.Release();
+                }
             }
             catch (OperationCanceledException)
             {

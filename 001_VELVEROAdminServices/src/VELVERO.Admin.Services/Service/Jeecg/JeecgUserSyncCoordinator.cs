@@ -92,7 +92,7 @@ namespace VELVERO.Admin.Services.Service.Jeecg
             }
         }
 
-        private void OnRemoteCommand(RemoteCommandPayload payload)
+        private async void OnRemoteCommand(RemoteCommandPayload payload)
         {
             try
             {
@@ -103,7 +103,7 @@ namespace VELVERO.Admin.Services.Service.Jeecg
                 }
 
                 _logger.Information("收到设备统一通道(STOMP)用户变更信号，入队 Outbox: " + raw);
-                _ = _mirrorOutbox.EnqueuePullAsync("Signal", raw, CancellationToken.None);
+                await _mirrorOutbox.EnqueuePullAsync("Signal", raw, CancellationToken.None);
             }
             catch (Exception ex)
             {
@@ -129,7 +129,7 @@ namespace VELVERO.Admin.Services.Service.Jeecg
             }
         }
 
-        private void OnNetworkStatusChanged(NetworkStatusChangedPayload payload)
+        private async void OnNetworkStatusChanged(NetworkStatusChangedPayload payload)
         {
             if (payload == null || !payload.IsOnline)
             {
@@ -139,7 +139,7 @@ namespace VELVERO.Admin.Services.Service.Jeecg
             try
             {
                 _logger.Information("检测到网络恢复，入队一次用户全量拉取（断线重连补偿）。");
-                _ = _mirrorOutbox.EnqueuePullAsync("Boot", "{\"reason\":\"network-reconnected\"}", CancellationToken.None);
+                await _mirrorOutbox.EnqueuePullAsync("Boot", "{\"reason\":\"network-reconnected\"}", CancellationToken.None);
             }
             catch (Exception ex)
             {
