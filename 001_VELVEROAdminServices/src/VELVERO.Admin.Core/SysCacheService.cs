@@ -14,7 +14,7 @@ public class SysCacheService : ISysCacheService, ISingletonDependency
         if (!_cache.TryGetValue(key, out var item)) return default!;
         if (item.ExpireAt <= DateTime.Now)
         {
-            _cache.TryRemove(key, out _);
+            _cache.TryRemove(new KeyValuePair<string, (object? Value, DateTime ExpireAt)>(key, item));
             return default!;
         }
 

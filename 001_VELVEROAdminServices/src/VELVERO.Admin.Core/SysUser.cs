@@ -28,7 +28,7 @@ public class SysUser
 
     /// <summary>年龄（按生日计算）</summary>
     [SugarColumn(IsIgnore = true)]
-    public int Age => Birthday == null ? 0 : DateTime.Today.Year - Birthday.Value.Year - (DateTime.Today.DayOfYear < Birthday.Value.DayOfYear ? 1 : 0);
+    public int Age => Birthday == null ? 0 : DateTime.Today.Year - Birthday.Value.Year - (DateTime.Today < Birthday.Value.Date.AddYears(DateTime.Today.Year - Birthday.Value.Year) ? 1 : 0);
 
     public string? Phone { get; set; }
 

@@ -179,12 +179,9 @@ namespace VELVERO.Admin.Services.Service.AutoUpdate
         {
             try
             {
-                // 配置自动更新器
-                AutoUpdater.ApplicationExitEvent += () =>
-                {
-                    // 应用程序退出时的处理
-                    Debug.WriteLine("应用程序准备退出以完成更新");
-                };
+                // 配置自动更新器（先摘掉上次挂上的处理，多次调用也只挂一个）
+                AutoUpdater.ApplicationExitEvent -= OnApplicationExit;
+                AutoUpdater.ApplicationExitEvent += OnApplicationExit;
 
                 // 启动自动更新
                 AutoUpdater.Start(downloadUrl, (Assembly)null);
@@ -193,6 +190,14 @@ namespace VELVERO.Admin.Services.Service.AutoUpdate
             {
                 throw new Exception($"更新启动失败: {ex.Message}");
             }
+        }
+
+        /// <summary>
+        /// 应用程序退出时的处理
+        /// </summary>
+        private static void OnApplicationExit()
+        {
+            Debug.WriteLine("应用程序准备退出以完成更新");
         }
 
         /// <summary>
