@@ -5,6 +5,7 @@ using Prism.Ioc;
 using Prism.Navigation.Regions;
 using System.Collections.ObjectModel;
 using System.Windows;
+using HandyControl.Controls;
 using HandyControl.Tools.Extension;
 
 namespace VELVERO.Admin.ViewModels.RawMaterialEntry
@@ -109,9 +110,10 @@ namespace VELVERO.Admin.ViewModels.RawMaterialEntry
                         string.Equals(x.MaterialCode, SearchCode, StringComparison.OrdinalIgnoreCase));
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 Materials.Clear();
+                Growl.Error($"加载密炼物料失败：{ex.Message}");
             }
             finally
             {
