@@ -3,6 +3,7 @@ using Prism.Ioc;
 using Prism.Navigation.Regions;
 using System;
 using System.Windows;
+using HandyControl.Controls;
 using HandyControl.Tools.Extension;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
@@ -69,7 +70,7 @@ namespace VELVERO.Admin.ViewModels.WeightRecord
                 Customers.Clear();
                 foreach (var c in result.Records) Customers.Add(c);
             }
-            catch { Customers.Clear(); }
+            catch (Exception ex) { Customers.Clear(); Growl.Error($"加载客户失败：{ex.Message}"); }
             finally { IsLoading = false; }
         }
 
