@@ -1,3 +1,4 @@
+using HandyControl.Controls;
 using HandyControl.Tools.Extension;
 using Prism.Commands;
 using Prism.Ioc;
@@ -137,9 +138,10 @@ public class WarehouseAreaPickerDialogViewModel : BaseViewModel, IDialogResultab
                     string.Equals(x.AreaName, SearchAreaName, StringComparison.OrdinalIgnoreCase));
             }
         }
-        catch
+        catch (Exception ex)
         {
             Records.Clear();
+            Growl.Error($"加载库区失败：{ex.Message}");
         }
         finally
         {
