@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using HandyControl.Controls;
 using HandyControl.Tools.Extension;
 using Prism.Commands;
 using Prism.Navigation.Regions;
@@ -118,9 +119,10 @@ public class MixerMaterialPickerDialogViewModel : BaseViewModel, IDialogResultab
             }
             NotifySelectionChanged();
         }
-        catch
+        catch (Exception ex)
         {
             Materials.Clear();
+            Growl.Error($"加载密炼物料失败：{ex.Message}");
         }
         finally
         {
