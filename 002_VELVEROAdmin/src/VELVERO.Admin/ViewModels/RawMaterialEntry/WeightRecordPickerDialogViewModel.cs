@@ -1,3 +1,4 @@
+using HandyControl.Controls;
 using HandyControl.Tools.Extension;
 using Prism.Commands;
 using Prism.Ioc;
@@ -132,9 +133,10 @@ public class WeightRecordPickerDialogViewModel : BaseViewModel, IDialogResultabl
                     string.Equals(x.BillNo, SearchBillNo, StringComparison.OrdinalIgnoreCase));
             }
         }
-        catch
+        catch (Exception ex)
         {
             Records.Clear();
+            Growl.Error($"加载榜单失败：{ex.Message}");
         }
         finally
         {
