@@ -1,3 +1,4 @@
+using HandyControl.Controls;
 using HandyControl.Tools.Extension;
 using Prism.Commands;
 using Prism.Navigation.Regions;
@@ -73,9 +74,10 @@ public class SupplierPickerDialogViewModel : BaseViewModel, IDialogResultable<bo
             foreach (var s in result.Records)
                 Suppliers.Add(s);
         }
-        catch
+        catch (Exception ex)
         {
             Suppliers.Clear();
+            Growl.Error($"加载供应商失败：{ex.Message}");
         }
         finally
         {
