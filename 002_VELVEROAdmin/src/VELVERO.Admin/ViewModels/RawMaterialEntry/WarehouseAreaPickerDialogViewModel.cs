@@ -23,6 +23,7 @@ public class WarehouseAreaPickerDialogViewModel : BaseViewModel, IDialogResultab
     private string _searchAreaCode;
     private MesXslWarehouseArea? _selectedRecord;
     private bool _result;
+    private int _loadSeq;
 
     #region 属性
 
@@ -114,6 +115,7 @@ public class WarehouseAreaPickerDialogViewModel : BaseViewModel, IDialogResultab
 
     private async Task LoadAsync()
     {
+        var loadSeq = ++_loadSeq;
         try
         {
             IsLoading = true;
@@ -125,6 +127,8 @@ public class WarehouseAreaPickerDialogViewModel : BaseViewModel, IDialogResultab
                 warehouseId: null,
                 status: "0");
 
+            // 等待期间又发起了新的加载（如 Initialize 带条件搜索）：只保留最后一次加载的结果
+            if (loadSeq != _loadSeq) return;
             Records.Clear();
             foreach (var record in result.Records)
             {
@@ -140,12 +144,13 @@ public class WarehouseAreaPickerDialogViewModel : BaseViewModel, IDialogResultab
         }
         catch (Exception ex)
         {
+            if (loadSeq != _loadSeq) return;
             Records.Clear();
             Growl.Error($"加载库区失败：{ex.Message}");
         }
         finally
         {
-            IsLoading = false;
+            if (loadSeq == _loadSeq) IsLoading = false;
         }
     }
 
