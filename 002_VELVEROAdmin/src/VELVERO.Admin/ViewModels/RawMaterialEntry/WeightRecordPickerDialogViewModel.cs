@@ -23,6 +23,7 @@ public class WeightRecordPickerDialogViewModel : BaseViewModel, IDialogResultabl
     private string _searchPlateNumber;
     private MesXslWeightRecord? _selectedRecord;
     private bool _result;
+    private int _loadSeq;
 
     #region 属性
 
@@ -110,6 +111,7 @@ public class WeightRecordPickerDialogViewModel : BaseViewModel, IDialogResultabl
 
     private async Task LoadAsync()
     {
+        var loadSeq = ++_loadSeq;
         try
         {
             IsLoading = true;
@@ -120,6 +122,8 @@ public class WeightRecordPickerDialogViewModel : BaseViewModel, IDialogResultabl
                 plateNumber: SearchPlateNumber?.Trim(),
                 isDeliveryNo: "1");
 
+            // 等待期间又发起了新的加载（如 Initialize 带条件搜索）：只保留最后一次加载的结果
+            if (loadSeq != _loadSeq) return;
             Records.Clear();
             foreach (var record in result.Records)
             {
@@ -135,12 +139,13 @@ public class WeightRecordPickerDialogViewModel : BaseViewModel, IDialogResultabl
         }
         catch (Exception ex)
         {
+            if (loadSeq != _loadSeq) return;
             Records.Clear();
             Growl.Error($"加载榜单失败：{ex.Message}");
         }
         finally
         {
-            IsLoading = false;
+            if (loadSeq == _loadSeq) IsLoading = false;
         }
     }
 
