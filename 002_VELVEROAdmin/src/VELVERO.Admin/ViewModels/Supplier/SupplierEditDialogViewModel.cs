@@ -66,13 +66,14 @@ namespace VELVERO.Admin.ViewModels.Supplier
                 var statusOpts = await _dictSyncService.GetDictOptionsAsync("xslmes_supplier_status", false);
                 StatusOptions.Clear();
                 foreach (var item in statusOpts) StatusOptions.Add(item);
-                if (StatusOptions.Count == 0)
-                {
-                    StatusOptions.Add(new KeyValuePair<string, string>("启用", "0"));
-                    StatusOptions.Add(new KeyValuePair<string, string>("停用", "1"));
-                }
             }
             catch { }
+
+            if (StatusOptions.Count == 0)
+            {
+                StatusOptions.Add(new KeyValuePair<string, string>("启用", "0"));
+                StatusOptions.Add(new KeyValuePair<string, string>("停用", "1"));
+            }
         }
 
         public void InitializeForAdd()
