@@ -155,17 +155,17 @@ public class SupplierListViewModel : BaseViewModel
             StatusOptions.Clear();
             foreach (var item in statusOpts)
                 StatusOptions.Add(item);
-
-            if (StatusOptions.Count == 0)
-            {
-                StatusOptions.Add(new KeyValuePair<string, string>("全部", ""));
-                StatusOptions.Add(new KeyValuePair<string, string>("启用", "0"));
-                StatusOptions.Add(new KeyValuePair<string, string>("停用", "1"));
-            }
         }
         catch
         {
             /* 失败降级到普通加载 */
+        }
+
+        if (StatusOptions.Count == 0)
+        {
+            StatusOptions.Add(new KeyValuePair<string, string>("全部", ""));
+            StatusOptions.Add(new KeyValuePair<string, string>("启用", "0"));
+            StatusOptions.Add(new KeyValuePair<string, string>("停用", "1"));
         }
 
         await LoadAsync();
