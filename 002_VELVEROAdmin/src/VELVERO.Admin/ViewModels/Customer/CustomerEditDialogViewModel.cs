@@ -69,7 +69,7 @@ public class CustomerEditDialogViewModel : BaseViewModel, IDialogResultable<bool
             CustomerRegionOptions.Clear();
             foreach (var item in regionOpts) CustomerRegionOptions.Add(item);
         }
-        catch { }
+        catch (Exception ex) { Growl.Error("加载客户下拉选项失败：" + ex.Message); }
 
         if (StatusOptions.Count == 0)
         {
