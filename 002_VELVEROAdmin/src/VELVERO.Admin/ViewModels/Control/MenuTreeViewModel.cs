@@ -412,6 +412,11 @@ namespace VELVERO.Admin.ViewModels.Control
                 {
                     var childItem = new MenuItem();
                     ConvertMenuItem(child, childItem, target);
+
+                    // 子目录同样仅在还存在子菜单时才展示
+                    if (child.Type == MenuTypeEnum.目录 && !childItem.Children.Any())
+                        continue;
+
                     target.Children.Add(childItem);
                 }
             }
