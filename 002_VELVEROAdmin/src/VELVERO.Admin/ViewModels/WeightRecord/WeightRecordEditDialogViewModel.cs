@@ -193,6 +193,10 @@ public class WeightRecordEditDialogViewModel : BaseViewModel, IDialogResultable<
         {
             Record.NetWeight = Math.Round(Record.GrossWeight.Value - Record.TareWeight.Value, 2);
         }
+        else
+        {
+            Record.NetWeight = null;
+        }
 
         // 从内部字段赋值
         Record.MixerMaterialIds = _mixerMaterialIds;
