@@ -73,9 +73,16 @@ namespace VELVERO.Admin.ViewModels.SysManage
 
         private async Task InitializeAsync()
         {
-            await LoadDictTreeAsync();
-            await UIHelper.WaitForRenderAsync();
-            await PaginationDataGridViewModel.LoadDataAsync();
+            try
+            {
+                await LoadDictTreeAsync();
+                await UIHelper.WaitForRenderAsync();
+                await PaginationDataGridViewModel.LoadDataAsync();
+            }
+            catch (Exception ex)
+            {
+                HandyControl.Controls.Growl.Error($"加载数据字典失败：{ex.Message}");
+            }
         }
 
         private async Task<(IEnumerable<JeecgDictItemOutput> Items, int Total)> FetchAsync()
