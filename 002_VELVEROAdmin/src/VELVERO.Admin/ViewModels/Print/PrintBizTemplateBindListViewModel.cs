@@ -78,13 +78,18 @@ public class PrintBizTemplateBindListViewModel : BaseViewModel
     {
         _bindService = bindService;
 
-        SearchCommand = new DelegateCommand(ApplyFilter);
+        SearchCommand = new DelegateCommand(() =>
+        {
+            ApplyFilter();
+            UpdateStatus();
+        });
         ResetCommand = new DelegateCommand(() =>
         {
             FilterBizCode = null;
             FilterBizName = null;
             FilterTemplateCode = null;
             ApplyFilter();
+            UpdateStatus();
         });
         DetailCommand = new DelegateCommand<PrintBizTemplateBind>(OpenDetail);
 
