@@ -980,8 +980,9 @@ public class WeightRecordOperationViewModel : BaseViewModel
             RaisePropertyChanged(nameof(HasSelectedCustomer));
             DriverName = selected.Source.DriverName;
             DriverPhone = selected.Source.DriverPhone;
-            _mixerMaterialIds = selected.Source.MixerMaterialIds;
+            // 先设名称再设 Id：手动模式下名称 setter 会清空 Id
             MixerMaterialNames = selected.Source.MixerMaterialNames;
+            _mixerMaterialIds = selected.Source.MixerMaterialIds;
             IsMixerMaterialManual = string.Equals(selected.Source.MaterialType, "2", StringComparison.Ordinal);
             RaisePropertyChanged(nameof(MixerMaterialDisplay));
             RaisePropertyChanged(nameof(HasSelectedMixerMaterials));
