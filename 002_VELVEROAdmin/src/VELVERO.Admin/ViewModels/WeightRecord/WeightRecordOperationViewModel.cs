@@ -1121,6 +1121,11 @@ public class WeightRecordOperationViewModel : BaseViewModel
         if (string.IsNullOrWhiteSpace(PlateNumber))
             return;
 
+        // 调用方不等待本方法即清空表单，await 之后只用这里记下的值
+        var plateNumber = PlateNumber;
+        var selectedSupplier = _selectedSupplier;
+        var selectedCustomer = _selectedCustomer;
+
         try
         {
             if (_matchedVehicle is not null)
@@ -1158,9 +1163,9 @@ public class WeightRecordOperationViewModel : BaseViewModel
                     });
                     var parts = new List<string>();
                     if (driverChanged) parts.Add("司机信息");
-                    if (supplierChanged) parts.Add($"供应商→{_selectedSupplier!.SupplierName}");
-                    if (customerChanged) parts.Add($"客户→{_selectedCustomer!.CustomerName}");
-                    AddLog($"车辆档案已更新：{PlateNumber}（{string.Join("、", parts)}）");
+                    if (supplierChanged) parts.Add($"供应商→{selectedSupplier!.SupplierName}");
+                    if (customerChanged) parts.Add($"客户→{selectedCustomer!.CustomerName}");
+                    AddLog($"车辆档案已更新：{plateNumber}（{string.Join("、", parts)}）");
                 }
             }
             else if (VehicleLookupStatus == "NotFound")
@@ -1184,7 +1189,7 @@ public class WeightRecordOperationViewModel : BaseViewModel
                     Status = "0"
                 };
                 await _vehicleService.AddAsync(newVehicle);
-                AddLog($"已新建车辆档案：{PlateNumber}");
+                AddLog($"已新建车辆档案：{plateNumber}");
             }
         }
         catch
