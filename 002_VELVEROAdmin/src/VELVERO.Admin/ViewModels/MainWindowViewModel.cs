@@ -636,6 +636,8 @@ namespace VELVERO.Admin.ViewModels
             {
                 _backendConnectivityCts.Cancel();
             }
+            _backendConnectivityCts.Dispose();
+            _httpClient.Dispose();
             _jeecgUserSyncCoordinator.Stop();
         }
     }
