@@ -408,7 +408,8 @@ public class RawMaterialCardListViewModel : BaseViewModel
     {
         try
         {
-            var root = JsonDocument.Parse(templateJson).RootElement;
+            using var doc = JsonDocument.Parse(templateJson);
+            var root = doc.RootElement;
             double w = 210, h = 297;
             if (root.TryGetProperty("page", out var page))
             {
