@@ -156,6 +156,7 @@ namespace VELVERO.Admin.ViewModels.SysManage
             catch (Exception ex)
             {
                 Debug.WriteLine($"初始化失败: {ex.Message}");
+                Growl.Error($"加载用户列表失败：{ex.Message}");
             }
         }
 
