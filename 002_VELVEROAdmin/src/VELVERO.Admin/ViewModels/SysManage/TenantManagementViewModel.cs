@@ -55,8 +55,15 @@ namespace VELVERO.Admin.ViewModels.SysManage
 
         private async Task InitializeAsync()
         {
-            await Core.Helper.UIHelper.WaitForRenderAsync();
-            await PaginationDataGridViewModel.LoadDataAsync();
+            try
+            {
+                await Core.Helper.UIHelper.WaitForRenderAsync();
+                await PaginationDataGridViewModel.LoadDataAsync();
+            }
+            catch (Exception ex)
+            {
+                HandyControl.Controls.Growl.Error($"加载租户列表失败：{ex.Message}");
+            }
         }
 
         private async Task<(IEnumerable<TenantOutput> Items, int Total)> FetchTenantsAsync()
