@@ -292,4 +292,19 @@ public class SupplierListViewModel : BaseViewModel
     }
 
     #endregion
+
+    protected override void CleanUp()
+    {
+        base.CleanUp();
+        if (_supplierChangedToken != null)
+        {
+            EventAggregator.GetEvent<SupplierChangedEvent>().Unsubscribe(_supplierChangedToken);
+            _supplierChangedToken = null;
+        }
+        if (_syncConflictToken != null)
+        {
+            EventAggregator.GetEvent<SyncConflictEvent>().Unsubscribe(_syncConflictToken);
+            _syncConflictToken = null;
+        }
+    }
 }
