@@ -100,8 +100,8 @@ namespace VELVERO.Admin.ViewModels.SysManage
 
         private async Task LoadTreeAsync()
         {
-            TreeNodes.Clear();
             var tree = await _categorySyncService.LoadTreeAsync();
+            TreeNodes.Clear();
             foreach (var item in tree)
             {
                 TreeNodes.Add(MapTreeNode(item));
