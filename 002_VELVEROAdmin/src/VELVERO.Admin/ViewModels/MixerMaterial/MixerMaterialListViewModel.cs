@@ -146,13 +146,14 @@ namespace VELVERO.Admin.ViewModels.MixerMaterial
                 foreach (var major in _categoryTree)
                     MajorCategoryOptions.Add(new KeyValuePair<string, string>(major.Name ?? major.Code ?? major.Id, major.Id));
                 LoadMinorCategoryOptions();
-
-                await LoadAsync();
             }
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine("密炼物料列表初始化失败: " + ex.Message);
+                Growl.Error("加载密炼物料分类失败：" + ex.Message);
             }
+
+            await LoadAsync();
         }
 
         /// <summary>小类选项取所选大类的子节点；未选大类时只有“全部”</summary>
