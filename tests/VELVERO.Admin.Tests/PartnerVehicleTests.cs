@@ -134,8 +134,10 @@ public class PartnerVehicleTests
         var store = backend.Services.GetRequiredService<JeecgStore>();
         foreach (var id in new[] { "1500000000000000001", "1500000000000000002" })
             store.Suppliers.Update(id, s => s with { UpdateTime = new DateTime(2026, 1, 8, 9, 0, 0) });
+        var pulled = new TaskCompletionSource();
+        host.Resolve<IEventAggregator>().GetEvent<SupplierChangedEvent>().Subscribe(p => { if (p.Action == "pull") pulled.TrySetResult(); });
         var suppliers = host.Resolve<ISupplierService>();
-        await suppliers.PageAsync(1, 20, null, null, null, null, null);
+        await pulled.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
         // 网络监测仍算在线，请求失败转离线入队
         var config = host.Resolve<IConfiguration>();
